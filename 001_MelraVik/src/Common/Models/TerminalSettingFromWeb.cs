@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+
+namespace MelraVik.Common.Models
+{
+    /// <summary>
+    /// The lists are not initialised, so they are null when the payload omits them.
+    /// </summary>
+    public class TerminalSettingFromWeb
+    {
+        public Guid TerminalId { get; set; }
+        public string DefaultOutputDeviceHash { get; set; }
+        public List<OutputDevice> OutputDevices { get; set; } 
+        public List<EventHandler> EventHandlers { get; set; } 
+        public List<EventDescription> Events { get; set; } 
+    }
+
+    public class OutputDevice
+    {
+        public string Hash { get; set; }
+        public string Type { get; set; }
+        public string DeviceId { get; set; }
+        public string DeviceName { get; set; }
+    }
+
+    /// <summary>
+    /// Inside this namespace, this type hides System.EventHandler. Code that imports both System
+    /// and this namespace must qualify the name.
+    /// </summary>
+    public class EventHandler
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string VoiceType { get; set; }
+        public string FileUrl { get; set; }
+        public List<Guid> EventIds { get; set; }
+        public object Properties { get; set; }
+    }
+    
+    public class EventDescription
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public object Properties { get; set; }
+    }
+}
