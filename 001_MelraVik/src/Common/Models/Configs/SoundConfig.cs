@@ -14,6 +14,10 @@ namespace MelraVik.Common.Models.Configs
         public string SpeechText { get; set; }
         public bool IsEnable {get; set;}
         public string DeviceName { get; set; } = "";
+        /// <summary>
+        /// Every selected playback device; null or empty means only the single device above.
+        /// </summary>
+        public List<SoundDevice> Devices { get; set; }
         public bool EnableSpeakMode { get; set; }
     }
 
