@@ -23,7 +23,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ib = iikoTransport.Utils.imslog;
+using Brarovo.Front.Api.MelraVik;
 
 namespace MelraVik.Play.Handlers
 {

@@ -56,7 +56,7 @@ namespace MelraVik.Play.Handlers
             NoChanges
         }
 
-        private readonly BlockingCollection<MelraVik.Common.Models.EntityAction> _reserveChanges = new BlockingCollection<MelraVik.Common.Models.EntityAction>();
+        private readonly BlockingCollection<Brarovo.Front.Api.MelraVik.EntityAction> _reserveChanges = new BlockingCollection<Brarovo.Front.Api.MelraVik.EntityAction>();
         private readonly Dictionary<Guid, ReserveOrderSnapshot> _reserveSnapshots = new Dictionary<Guid, ReserveOrderSnapshot>();
         /// <summary>
         /// Read and written only by GetCurrentStatus on the processing task, with no locking, so it
@@ -68,7 +68,7 @@ namespace MelraVik.Play.Handlers
 
         public BookingHandler(
             Dictionary<Guid, ReserveOrderSnapshot> reserveSnapshots,
-            BlockingCollection<MelraVik.Common.Models.EntityAction> reserveOrderChanges,
+            BlockingCollection<Brarovo.Front.Api.MelraVik.EntityAction> reserveOrderChanges,
             AppSettings settings,
             SoundManager soundManager,
             ITtsRoutingService ttsRouter,
@@ -107,7 +107,7 @@ namespace MelraVik.Play.Handlers
                 {
                     // Blocks until an action arrives. Cancelling the token throws
                     // OperationCanceledException, which ends the loop at the outer catch.
-                    foreach (MelraVik.Common.Models.EntityAction entityAction in _reserveChanges.GetConsumingEnumerable(ct))
+                    foreach (Brarovo.Front.Api.MelraVik.EntityAction entityAction in _reserveChanges.GetConsumingEnumerable(ct))
                     {
                         ct.ThrowIfCancellationRequested();
 
@@ -622,7 +622,7 @@ namespace MelraVik.Play.Handlers
         /// <summary>
         /// Producer side of the queue. It only enqueues, and the processing loop does the work.
         /// </summary>
-        public void Add(MelraVik.Common.Models.EntityAction entityAction)
+        public void Add(Brarovo.Front.Api.MelraVik.EntityAction entityAction)
         {
             he.Info($"Adding action for reserve {entityAction.Id} to processing queue");
             _reserveChanges.Add(entityAction);

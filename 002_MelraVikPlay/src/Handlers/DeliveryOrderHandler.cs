@@ -23,6 +23,7 @@ using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Security;
+using Brarovo.Front.Api.MelraVik;
 
 namespace MelraVik.Play.Handlers
 {

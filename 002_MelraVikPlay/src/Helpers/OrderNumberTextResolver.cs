@@ -13,7 +13,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
 using MelraVik.Common.Enums;
-using MelraVik.Common.Helpers;
 using MelraVik.Common.Models;
 using MelraVik.Common.Models.Configs;
 using MelraVik.Play.Infrastructure;
@@ -147,7 +146,7 @@ namespace MelraVik.Play.Helpers
                 // Arrivals widgets carry their display code in their own id and are resolved
                 // directly against the current settings; only local screens with a display hash go
                 // through FindBoundDisplay.
-                if (device.DeviceType != DeviceType.ArrivalsBooth)
+                if (device.DeviceType != DeviceType.Arrivals)
                 {
                     bool lastKnown;
                     var display = FindBoundDisplay(device, arrivalsService, log, out lastKnown);
@@ -188,7 +187,7 @@ namespace MelraVik.Play.Helpers
 
             // Widgets are not bound to a display through a hash, so they have no bound display
             // here.
-            if (device == null || device.DeviceType == DeviceType.ArrivalsBooth)
+            if (device == null || device.DeviceType == DeviceType.Arrivals)
             {
                 return null;
             }
@@ -288,7 +287,7 @@ namespace MelraVik.Play.Helpers
 
             // Arrivals widget: the code is in the device itself
             if (!ArrivalsService.TryParseArrivalsDeviceId(
-                    device.DeviceType == DeviceType.ArrivalsBooth ? device.DeviceId : device.RefDisplayHash,
+                    device.DeviceType == DeviceType.Arrivals ? device.DeviceId : device.RefDisplayHash,
                     out _, out var code))
             {
                 return null;
@@ -551,7 +550,7 @@ namespace MelraVik.Play.Helpers
             // Any registered Arrivals participant means the Arrivals settings are in effect. The
             // widget counts: it is the only participant when the local display is the sole screen type.
             return GetPlaybackDevices(config).Any(d => d != null
-                && d.DeviceType != DeviceType.Local && d.DeviceType != DeviceType.LocalDisplay);
+                && d.DeviceType != DeviceType.WindowsPlayer && d.DeviceType != DeviceType.LocalDisplay);
         }
 
         public static List<SoundDevice> GetPlaybackDevices(SoundConfig config)

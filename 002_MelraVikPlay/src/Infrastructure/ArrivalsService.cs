@@ -153,7 +153,7 @@ namespace MelraVik.Play.Infrastructure
         /// Applies discovered Arrivals operations: registers PlaySound modules, removes lost ones
         /// and updates the PlaySoundSettings state.
         /// </summary>
-        protected override void ApplyDiscoveredOperations(List<(int ModuleId, string OperationName, string Service)> operations)
+        protected override void ApplyDiscoveredOperations(List<(int moduleId, string serviceName, string operationName)> operations)
         {
             // Rebuilds from this pass alone the set of modules exposing PlaySound; modules in
             // registeredModuleIds but absent from it are treated as gone in the second loop. The

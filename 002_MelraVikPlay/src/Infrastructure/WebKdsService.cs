@@ -94,26 +94,26 @@ namespace MelraVik.Play.Infrastructure
         /// another module id is only logged. ModuleId counts as registered only if at least one
         /// entry carries it exactly; otherwise any earlier registration is removed.
         /// </summary>
-        protected override void ApplyDiscoveredOperations(List<(int ModuleId, string ServiceName, string OperationName)> operations)
+        protected override void ApplyDiscoveredOperations(List<(int moduleId, string serviceName, string operationName)> operations)
         {
             var found = false;
             foreach (var operation in operations)
             {
                 // Entries for other services or other operations are skipped without any log.
-                if (!string.Equals(operation.ServiceName, ServiceName, StringComparison.OrdinalIgnoreCase)
-                    || !IsTrackedOperation(operation.OperationName))
+                if (!string.Equals(operation.serviceName, ServiceName, StringComparison.OrdinalIgnoreCase)
+                    || !IsTrackedOperation(operation.operationName))
                 {
                     continue;
                 }
 
-                if (operation.ModuleId == ModuleId)
+                if (operation.moduleId == ModuleId)
                 {
                     found = true;
                 }
                 else
                 {
                     // A matching operation under another module id never counts as registered.
-                    LogForeignModule(operation.ModuleId);
+                    LogForeignModule(operation.moduleId);
                 }
             }
 
