@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using MelraVik.Common.Enums;
 using MelraVik.Common.Models;
 using MelraVik.Common.Models.Configs;
+using MelraVik.Play.Audio.Players;
 using MelraVik.Play.Helpers;
 using MelraVik.Play.Infrastructure;
 using MelraVik.Play.Infrastructure.Logger;

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Reflection;
 using IPluginLogger = MelraVik.Play.Interfaces.IPluginLogger;
 using EventHandler = MelraVik.Common.Models.EventHandler;
+using EventDescription = MelraVik.Play.Models.EventDescription;
 
 namespace MelraVik.Play.Helpers
 {

@@ -17,7 +17,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MelraVik.Common.Enums;
 using MelraVik.Play.Models;
-using SoundManager;
 
 namespace MelraVik.Play.Helpers
 {

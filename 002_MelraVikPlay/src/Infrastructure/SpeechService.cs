@@ -4,12 +4,9 @@ using System.IO;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading.Tasks;
-using MelraVik.Common.Events;
-using MelraVik.Common.TextProcess;
 using MelraVik.Play.Infrastructure.Logger;
 using MelraVik.Play.Interfaces;
 using Newtonsoft.Json;
-using Brarovo.Front.Api.Data.Menu;
 using LogLevel = MelraVik.Play.Interfaces.LogLevel;
 namespace MelraVik.Play.Infrastructure
 {

@@ -13,6 +13,18 @@ namespace MelraVik.Common.Models
         public List<OutputDevice> OutputDevices { get; set; } 
         public List<EventHandler> EventHandlers { get; set; } 
         public List<EventDescription> Events { get; set; } 
+        public List<RefDisplay> RefDisplays { get; set; }
+    }
+
+    /// <summary>
+    /// Binds an output device of an event handler to one display, DisplayHash being
+    /// "terminalId:displayCode".
+    /// </summary>
+    public class RefDisplay
+    {
+        public string EventHandlerId { get; set; }
+        public string OutputDeviceHash { get; set; }
+        public string DisplayHash { get; set; }
     }
 
     public class OutputDevice
