@@ -25,6 +25,7 @@ namespace MelraVik.Play.Handlers
     /// </summary>
     public class BookingHandler : BaseHandler
     {
+        private IPluginLogger he => ib;
         public enum ReserveChangeType
         {
             ReserveCreated,

@@ -78,7 +78,7 @@ namespace MelraVik.Play.Helpers
                     return eventDescription;
                 });
 
-                MappingSettingsToPluginConfig(data, settingsData.OutputDevices, settingsData.DefaultOutputDeviceHash);
+                PluginConfigManager.Save(MappingSettingsToPluginConfig(data, settingsData.OutputDevices, settingsData.DefaultOutputDeviceHash));
                 return data;
             }
             catch (Exception ex)

@@ -17,6 +17,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MelraVik.Common.Enums;
 using MelraVik.Play.Models;
+using SoundMaker = MelraVik.Play.Helpers.SoundManager.SoundMaker;
 
 namespace MelraVik.Play.Helpers
 {

@@ -18,6 +18,11 @@ namespace MelraVik.Play.Models
     /// <summary>
     /// Динамическая (нечисловая) переменная.
     /// </summary>
-    DynamicVariable
+    DynamicVariable,
+
+    /// <summary>
+    /// Статическое слово (имя, под которым его читает PhraseGenerator).
+    /// </summary>
+    Static = StaticWord
   }
 }

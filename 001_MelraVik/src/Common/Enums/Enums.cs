@@ -92,7 +92,11 @@ namespace MelraVik.Common.Enums
         Processing3StatusChanges,
         Processing4StatusChanges,
         ServedStatusChanges,
-        ProcessedStatusChanges
+        ProcessedStatusChanges,
+        // Names under which KitchenOrderStateGrowthChecker reports the stage that grew.
+        NewOrder = IdleStatusChanges, NewProcessing1 = Processing1StatusChanges, NewProcessing2 = Processing2StatusChanges,
+        NewProcessing3 = Processing3StatusChanges, NewProcessing4 = Processing4StatusChanges,
+        NewServed = ServedStatusChanges, NewProcessed = ProcessedStatusChanges
     }
     /// <summary>
     /// The last six members were added on one line after Cancelled. Their numeric values follow on
@@ -112,7 +116,15 @@ namespace MelraVik.Common.Enums
         Cancelled,
         Waiting,
         NewDeliveryPickup,
-        ChequePrinted, CookingState, Unconfirmed, DeliveryCourierAssigned, PreparedState, PackedState
+        ChequePrinted, CookingState, Unconfirmed, DeliveryCourierAssigned, PreparedState, PackedState,
+        // Pickup stages, and the names under which the delivery handler and DeliveryOrderRules
+        // set and read the members above.
+        PickupCooking, PickupPrepared, PickupPacked,
+        None = NoChanges, PickupNew = NewDeliveryPickup, Cooking = CookingStarted, Prepared = PreparedState,
+        Printed = ChequePrinted, CourierAssigned = DeliveryCourierAssigned,
+        DeliveryStatusCookingCompleted = CookingCompleted, DeliveryStatusPacked = Packed,
+        DeliveryStatusOnWay = OnWay, DeliveryStatusDelivered = Delivered, DeliveryStatusClosed = Closed,
+        DeliveryStatusCancelled = Cancelled, DeliveryStatusWaiting = Waiting
     }
     /// <summary>
     /// Description holds the display text for each order type.

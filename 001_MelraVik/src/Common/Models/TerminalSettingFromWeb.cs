@@ -33,6 +33,24 @@ namespace MelraVik.Common.Models
         public string Type { get; set; }
         public string DeviceId { get; set; }
         public string DeviceName { get; set; }
+        /// <summary>
+        /// Arrivals devices only: the module, its login and the displays it drives.
+        /// </summary>
+        public int ArrivalsModuleId { get; set; }
+        public string ArrivalsLogin { get; set; }
+        public List<DisplayInfo> Displays { get; set; }
+    }
+
+    /// <summary>
+    /// One display of an Arrivals output device and the event handlers that it voices.
+    /// </summary>
+    public class DisplayInfo
+    {
+        public string DisplayCode { get; set; }
+        public string DisplayId { get; set; }
+        public string DisplayName { get; set; }
+        public List<Guid> HandlerIds { get; set; }
+        public string AudioOutput { get; set; }
     }
 
     /// <summary>

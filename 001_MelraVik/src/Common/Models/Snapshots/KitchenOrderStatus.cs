@@ -1,8 +1,8 @@
 namespace MelraVik.Common.Models.Snapshots
 {
     /// <summary>
-    /// This copy lists the same members in the same order, with the same values, as
-    /// KitchenOrderStatus in MelraVik.Common.Enums. They are still separate types, so a value
+    /// Up to ServedKitchenOrder this copy lists the same members in the same order, with the same
+    /// values, as KitchenOrderStatus in MelraVik.Common.Enums. They are still separate types, so a value
     /// from one must be converted before use as the other.
     /// </summary>
     public enum KitchenOrderStatus
@@ -47,6 +47,10 @@ namespace MelraVik.Common.Models.Snapshots
         Processing3KitchenOrder,   // 30: Блюдо в процессе 3 готовки
         Processing4KitchenOrder,   // 31: Блюдо в процессе 4 готовки
         ProcessedKitchenOrder,     // 32: Блюдо готово и ожидает выдачи
-        ServedKitchenOrder         // 33: Блюдо уже выдано гостю
+        ServedKitchenOrder,        // 33: Блюдо уже выдано гостю
+        /// <summary>
+        /// Only in this copy: the stage ranges that DeliveryOrderRules voices for delivery.
+        /// </summary>
+        CookingStarted, Packed, Waiting, Delivered
     }
 }
