@@ -61,6 +61,12 @@ namespace MelraVik.Play
 
         public bool UseDefaultDevice { get; set; } //Не используется
         public string Language { get; set; } //ru or en
+        public int PhrasesGenerationTimeoutSec { get; set; } //Таймаут генерации фраз, 0 - 30 секунд
+        public string PluginSigningKey { get; set; } //Ключ подписи запросов к генератору фраз
+        public bool NoMergeNumberGeneration { get; set; } //Номер заказа генерируется отдельно от фразы
+
+        [JsonIgnore] public string EffectiveVoiceServer => VoiceServer?.Trim();
+        [JsonIgnore] public string EffectivePluginSigningKey => PluginSigningKey?.Trim();
     }
 
     /// <summary>

@@ -144,16 +144,16 @@ namespace MelraVik.Play.Handlers
                             var hasChages = false;
                             ib.Info($"[BalanserOrderHandler] {kitchenOrder.Id} {status}");
 
-                            // Append records the first status without sound, so the first
-                            // announcement comes from a later Update that changes it. Other event
+                            // Created records the first status without sound, so the first
+                            // announcement comes from a later Updated that changes it. Other event
                             // types do nothing.
-                            if (action.EventType == ActionEventType.Append)
+                            if (action.EventType == ActionEventType.Created)
                             {
                                 StoreSnapshot(kitchenOrder.Id, status);
                             }
-                            else if (action.EventType == ActionEventType.Update)
+                            else if (action.EventType == ActionEventType.Updated)
                             {
-                                // An Update for an id with no stored status counts as a change and
+                                // An Updated for an id with no stored status counts as a change and
                                 // is voiced.
                                 DetectChanges(kitchenOrder.Id, status, out hasChages);
                                 if (hasChages)

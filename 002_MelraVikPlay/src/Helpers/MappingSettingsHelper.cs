@@ -312,15 +312,16 @@ namespace MelraVik.Play.Helpers
         }
 
         /// <summary>
-        /// A null device counts as internal, and any unrecognised type string maps to UNKNOWN.
+        /// A null device counts as internal, and any unrecognised type string maps to Unknown.
         /// </summary>
         private DeviceType ResolveDeviceType(OutputDevice device)
         {
-            if (device == null) return DeviceType.IS_INTERNAL;
-            if (string.Equals(device.Type, "arrivals", StringComparison.OrdinalIgnoreCase)) return DeviceType.DIGITAL_SIGNAGE;
-            if (string.Equals(device.Type, "customer-screen", StringComparison.OrdinalIgnoreCase)) return DeviceType.CUSTOMER_DISPLAY;
-            if (string.Equals(device.Type, "melravik", StringComparison.OrdinalIgnoreCase)) return DeviceType.IS_INTERNAL;
-            return DeviceType.UNKNOWN;
+            if (device == null) return DeviceType.WindowsPlayer;
+            if (string.Equals(device.Type, "arrivals", StringComparison.OrdinalIgnoreCase)) return DeviceType.Arrivals;
+            if (string.Equals(device.Type, "webkds", StringComparison.OrdinalIgnoreCase)) return DeviceType.WebKDS;
+            if (string.Equals(device.Type, "customer-screen", StringComparison.OrdinalIgnoreCase)) return DeviceType.LocalDisplay;
+            if (string.Equals(device.Type, "melravik", StringComparison.OrdinalIgnoreCase)) return DeviceType.WindowsPlayer;
+            return DeviceType.Unknown;
         }
 
         private void FillConfigFromType(EventDescription evt, List<OutputDevice> devices, ref DeliveryOrderConfig deliveryOrderConfig)
@@ -662,7 +663,7 @@ namespace MelraVik.Play.Helpers
         {
             // Display hashes attach only to devices of type "melravik", looked up by device
             // hash ignoring case.
-            if (device == null || ResolveDeviceType(device) != DeviceType.IS_INTERNAL) return null;
+            if (device == null || ResolveDeviceType(device) != DeviceType.WindowsPlayer) return null;
             var map = evt?.Settings?.RefDisplayHashes;
             if (map == null || string.IsNullOrWhiteSpace(device.Hash)) return null;
             return map.TryGetValue(device.Hash, out var displayHash) ? displayHash : null;

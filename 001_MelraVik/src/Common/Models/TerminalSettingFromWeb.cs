@@ -63,6 +63,10 @@ namespace MelraVik.Common.Models
         public string Name { get; set; }
         public string VoiceType { get; set; }
         public string FileUrl { get; set; }
+        public Guid? VoiceId { get; set; }
+        public string TTS { get; set; }
+        public string OutputDeviceHash { get; set; }
+        public List<string> OutputDeviceHashes { get; set; }
         public List<Guid> EventIds { get; set; }
         public object Properties { get; set; }
     }

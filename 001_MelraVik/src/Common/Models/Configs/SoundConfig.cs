@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using MelraVik.Common.Enums;
 using MelraVik.Common.Attributes;
 
 namespace MelraVik.Common.Models.Configs
@@ -14,6 +16,10 @@ namespace MelraVik.Common.Models.Configs
         public string SpeechText { get; set; }
         public bool IsEnable {get; set;}
         public string DeviceName { get; set; } = "";
+        public string DeviceId { get; set; }
+        public DeviceType DeviceType { get; set; }
+        public Guid? VoiceId { get; set; }
+        public Guid? HandlerId { get; set; }
         /// <summary>
         /// Every selected playback device; null or empty means only the single device above.
         /// </summary>

@@ -23,7 +23,7 @@ namespace Brarovo.Front.Api.MelraVik
         /// <param name="log">Logger for warnings about unavailable counters.</param>
         public ResourceMonitor(IPluginLogger? log = null)
         {
-            _log = log ?? new PluginLogger(LogLevel.Trace);
+            _log = log ?? new PluginLogger(LogLevel.Debug);
             _process = Process.GetCurrentProcess();
             _cpuCounter = CreateCpuCounter();
         }
