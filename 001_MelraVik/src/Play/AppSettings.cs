@@ -64,6 +64,7 @@ namespace MelraVik.Play
         public int PhrasesGenerationTimeoutSec { get; set; } //Таймаут генерации фраз, 0 - 30 секунд
         public string PluginSigningKey { get; set; } //Ключ подписи запросов к генератору фраз
         public bool NoMergeNumberGeneration { get; set; } //Номер заказа генерируется отдельно от фразы
+        public MelraVik.Common.Enums.TtsMode TtsMode { get; set; } //Legacy - speak, Generator - генератор фраз
 
         [JsonIgnore] public string EffectiveVoiceServer => VoiceServer?.Trim();
         [JsonIgnore] public string EffectivePluginSigningKey => PluginSigningKey?.Trim();
