@@ -53,7 +53,7 @@ namespace Brarovo.Front.Api.MelraVik
                 () => PluginConfigManager.Current, settings.VoiceServer, settings.Voice, settings.ApiKey, log: _log);
             var cache = Own(new TtsCacheManager(Path.Combine(configsFolder, "TTS"), log: _log));
             var generator = Own(new MelraVikGeneratorService(settings, _log));
-            var phraseGenerator = new PhraseGenerator(new PhraseTokenizer(_log), cache, generator, settings, _log);
+            var phraseGenerator = new PhraseGenerator(new PhraseTokenizer(_log, new TextFormatter(settings.DelimiterCount, settings.NoMergeNumberGeneration)), cache, generator, settings, _log);
             _arrivalsService = new ArrivalsService(_log, voiceTimeoutSeconds: settings.VoiceTimeout);
             _webKdsService = new WebKdsService(_log, settings.VoiceTimeout);
             var router = new TtsRoutingService(soundManager, phraseGenerator, settings, settings.TtsMode, _log, _arrivalsService);
