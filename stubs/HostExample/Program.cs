@@ -29,7 +29,7 @@ var json = new JsonSerializerSettings
 {
     Converters =
     {
-        new As<IOrderItem, OrderLine>(), new As<IKitchenOrderItem, KitchenOrderLine>(), new As<IOrderType, OrderType>(),
+        new As<IOrder, Order>(), new As<IOrderItem, OrderLine>(), new As<IKitchenOrderItem, KitchenOrderLine>(), new As<IOrderType, OrderType>(),
         new As<ITable, Table>(), new As<IClient, Client>(), new As<IUser, User>(),
     },
 };
@@ -77,9 +77,11 @@ static void Apply<TInterface, TEntity>(HostEntities<TInterface> entities, string
             entities.Add(JsonConvert.DeserializeObject<TEntity>(text, json));
             break;
         case "update":
+            // The front hands out a new object for each change, so the changed entity is a copy.
             var existing = entities.Find(Guid.Parse((string)JObject.Parse(text)["Id"])) ?? throw new ArgumentException("no entity with that Id");
-            JsonConvert.PopulateObject(text, existing, json);
-            entities.Update(existing);
+            var changed = JsonConvert.DeserializeObject<TEntity>(JsonConvert.SerializeObject(existing), json);
+            JsonConvert.PopulateObject(text, changed, json);
+            entities.Update(changed);
             break;
         case "remove":
             entities.Remove(Guid.Parse(text));
