@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Brarovo.Front.Api;
+using Brarovo.Front.Api.Data.Brd;
+using Brarovo.Front.Api.Data.Kitchen;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.MelraVik;
+using MelraVik.Common.Models.Configs;
+using MelraVik.Play.Helpers;
+using NAudio.Wave;
+using Xunit;
+
+namespace MelraVik.Tests
+{
+    /// <summary>
+    /// Each job runs from the plug-in's start on host data changes, and ends in a WAV file written
+    /// by the audio stand-in.
+    /// </summary>
+    [Collection("Host")]
+    public class PluginJobTests : IDisposable
+    {
+        private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
+        private readonly StringWriter _console = new StringWriter();
+        private readonly TextWriter _originalConsole = Console.Out;
+        private readonly string _sound;
+        private readonly MelraVikPlugin _plugin;
+        private readonly V1 _config;
+
+        public PluginJobTests()
+        {
+            Environment.SetEnvironmentVariable("MELRAVIK_AUDIO_OUT", Path.Combine(_folder, "out"));
+            Environment.SetEnvironmentVariable("MELRAVIK_AUDIO_DEVICES", "Hall;Kitchen");
+            Environment.SetEnvironmentVariable("MELRAVIK_AUDIO_MUTED", "Hall");
+            _sound = Path.Combine(_folder, "chime.wav");
+            using (var writer = new WaveFileWriter(_sound, new WaveFormat(8000, 16, 1)))
+                writer.Write(new byte[8000], 0, 8000);
+            FrontHost.ConfigsDirectoryPath = _folder;
+            Console.SetOut(TextWriter.Synchronized(_console));
+            _plugin = new MelraVikPlugin();
+            var config = new PluginConfig { IsEnabled = true };
+            _config = (V1)config.Versions;
+            PluginConfigManager.Save(config);
+        }
+
+        public void Dispose()
+        {
+            _plugin.Dispose();
+            Console.SetOut(_originalConsole);
+            FrontHost.Reset();
+            Environment.SetEnvironmentVariable("MELRAVIK_AUDIO_MUTED", null);
+        }
+
+        private SoundConfig Sound(string device = "Kitchen") =>
+            new SoundConfig { Name = "test", IsEnable = true, DeviceName = device, Sounds = new List<Sound> { new Sound(_sound, true) } };
+
+        private string[] WaitForWavs(int count)
+        {
+            var folder = Path.Combine(_folder, "out");
+            SpinWait.SpinUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder).Length >= count, TimeSpan.FromSeconds(10));
+            Thread.Sleep(300);
+            return Directory.Exists(folder) ? Directory.GetFiles(folder).OrderBy(f => f).ToArray() : new string[0];
+        }
+
+        [Fact]
+        public void BalancerStateChange_PlaysItsSoundOnTheNamedDevice_AndADisabledStatePlaysNothing()
+        {
+            _config.BalanserConfig.IsEnable = true;
+            _config.BalanserConfig.ProcessingStateOrder = Sound();
+            var order = new Order { Number = 5 };
+            FrontHost.Orders.Add(order);
+            KitchenOrder KitchenOrder(KitchenOrderProcessingStatus status) =>
+                new KitchenOrder { Id = order.Id, Number = 5, BaseOrderId = order.Id, ProcessingStatus = status };
+            FrontHost.KitchenOrders.Add(KitchenOrder(KitchenOrderProcessingStatus.Starting));
+            SpinWait.SpinUntil(() => _console.ToString().Contains("TimeToCook"), TimeSpan.FromSeconds(10));
+            FrontHost.KitchenOrders.Update(KitchenOrder(KitchenOrderProcessingStatus.Propagated));
+            var wav = Assert.Single(WaitForWavs(1));
+            FrontHost.KitchenOrders.Update(KitchenOrder(KitchenOrderProcessingStatus.Delivered));
+
+            Assert.Single(WaitForWavs(2));
+            Assert.EndsWith("-Kitchen.wav", wav);
+            using var reader = new WaveFileReader(wav);
+            Assert.Equal(TimeSpan.FromSeconds(0.5), reader.TotalTime);
+        }
+
+        [Fact]
+        public void ClosedOrder_PlaysOrderClosed()
+        {
+            _config.KitchenOrderConfig.IsEnable = true;
+            _config.KitchenOrderConfig.OrderClosed = Sound();
+            var order = new Order { Number = 8 };
+            FrontHost.Orders.Add(order);
+            FrontHost.Orders.Update(new Order { Id = order.Id, Number = 8, Status = OrderStatus.Closed });
+
+            Assert.Single(WaitForWavs(1));
+        }
+
+        [Fact]
+        public void NewReserve_PlaysReserveCreated()
+        {
+            _config.ReserveOrderConfig.IsEnable = true;
+            _config.ReserveOrderConfig.ReserveCreated = Sound();
+            FrontHost.Reserves.Add(new Reserve { GuestsCount = 2, EstimatedStartTime = DateTime.Now.AddDays(1) });
+
+            Assert.Single(WaitForWavs(1));
+        }
+
+        [Fact]
+        public void NewDeliveryOrder_PlaysNewDeliverOrder()
+        {
+            _config.DeliveryOrderConfig.IsEnable = true;
+            _config.DeliveryOrderConfig.NewDeliverOrder = Sound();
+            FrontHost.DeliveryOrders.Add(new DeliveryOrder { Number = 9, DeliveryStatus = DeliveryStatus.New });
+
+            Assert.Single(WaitForWavs(1));
+        }
+
+        [Fact]
+        public void MutedDevice_StillPlays_AndTheCashierIsTold()
+        {
+            _config.DeliveryOrderConfig.IsEnable = true;
+            _config.DeliveryOrderConfig.NewDeliverOrder = Sound("Hall");
+            FrontHost.DeliveryOrders.Add(new DeliveryOrder { Number = 10, DeliveryStatus = DeliveryStatus.New });
+
+            Assert.EndsWith("-Hall.wav", Assert.Single(WaitForWavs(1)));
+            Assert.Contains("[CASHIER WARNING]", _console.ToString());
+            Assert.Contains("device muted", _console.ToString());
+        }
+    }
+}
