@@ -38,5 +38,51 @@ namespace MelraVik.Tests
                 FrontHost.Reset();
             }
         }
+
+        private static string RunPlugin(string settings, Action<string> whileRunning, Func<string, bool> until)
+        {
+            var configs = Directory.CreateTempSubdirectory().FullName;
+            if (settings != null) File.WriteAllText(Path.Combine(configs, "AppSettings.json"), settings);
+            FrontHost.ConfigsDirectoryPath = configs;
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(output));
+            try
+            {
+                using (new MelraVikPlugin())
+                {
+                    whileRunning(Path.Combine(configs, "AppSettings.json"));
+                    SpinWait.SpinUntil(() => until(output.ToString()), TimeSpan.FromSeconds(10));
+                }
+                return output.ToString();
+            }
+            finally
+            {
+                Console.SetOut(console);
+                FrontHost.Reset();
+            }
+        }
+
+        [Fact]
+        public void EditedSettings_AreReloaded_AndABrokenValueKeepsTheLastGoodOnes()
+        {
+            var log = RunPlugin(null, path =>
+            {
+                File.WriteAllText(path, File.ReadAllText(path).Replace("\"Timeout\": 15", "\"Timeout\": 20"));
+                Thread.Sleep(1500);
+                File.WriteAllText(path, File.ReadAllText(path).Replace("\"Timeout\": 20", "\"Timeout\": \"abc\""));
+            }, text => text.Contains("settings are not reloaded"));
+
+            Assert.Contains("AppSettings.json reloaded", log);
+            Assert.Contains("settings are not reloaded", log);
+        }
+
+        [Fact]
+        public void LogPerformance_StartsTheResourceMonitor()
+        {
+            var log = RunPlugin("{\"AppSettings\":{\"LogPerformance\":true}}", path => { }, text => text.Contains("[ResourceMonitor] CPU"));
+
+            Assert.Contains("[ResourceMonitor] CPU", log);
+        }
     }
 }

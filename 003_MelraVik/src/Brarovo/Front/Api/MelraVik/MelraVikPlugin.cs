@@ -45,7 +45,11 @@ namespace Brarovo.Front.Api.MelraVik
             provider.CreateIfNotExists(configsFolder);
             var settings = provider.GetAppSettings() ?? new AppSettings();
             _disposables.Add(new AppSettingsWatcher(configsFolder, AppSettingsProvider.AppSettingsFileName,
-                changed => JsonConvert.PopulateObject(JsonConvert.SerializeObject(changed), settings), _log));
+                changed =>
+                {
+                    JsonConvert.PopulateObject(JsonConvert.SerializeObject(changed), settings);
+                    _log.Info("[MelraVikPlugin] AppSettings.json reloaded");
+                }, _log));
             PluginConfigManager.ConfigDirectory = configsFolder;
 
             var notifier = new PlaybackIssueNotifier(PluginContext.CashierMessages.ShowWarning, _log);
@@ -115,8 +119,11 @@ namespace Brarovo.Front.Api.MelraVik
                     delayedHandler.DelayedOrdersHandle(deliverySnapshots, settings.Timeout, v1.DeliveryOrderConfig);
                 }
             });
-            var monitor = Own(new ResourceMonitor(_log));
-            _ = monitor.StartMonitoringAsync(_cts.Token);
+            if (settings.LogPerformance)
+            {
+                var monitor = Own(new ResourceMonitor());
+                _ = monitor.StartMonitoringAsync(_cts.Token);
+            }
             _log.Info("[MelraVikPlugin] Started");
         }
 

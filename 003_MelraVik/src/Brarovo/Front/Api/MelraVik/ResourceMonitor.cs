@@ -55,6 +55,7 @@ namespace Brarovo.Front.Api.MelraVik
                 var cpu = _cpuCounter.NextValue() / Environment.ProcessorCount;
                 // Bytes to whole megabytes, truncating; 157286400 gives 150.
                 var ram = _process.WorkingSet64 / 1024 / 1024;
+                _log.Debug($"[ResourceMonitor] CPU: {cpu:F1}%, RAM: {ram} MB");
                 await Task.Delay(1000, token).ConfigureAwait(false);
             }
         }
