@@ -56,10 +56,10 @@ namespace MelraVik.Tests
         private SoundConfig Sound(string device = "Kitchen") =>
             new SoundConfig { Name = "test", IsEnable = true, DeviceName = device, Sounds = new List<Sound> { new Sound(_sound, true) } };
 
-        private string[] WaitForWavs(int count)
+        private string[] WaitForWavs(int count, int seconds = 10)
         {
             var folder = Path.Combine(_folder, "out");
-            SpinWait.SpinUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder).Length >= count, TimeSpan.FromSeconds(10));
+            SpinWait.SpinUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder).Length >= count, TimeSpan.FromSeconds(seconds));
             Thread.Sleep(300);
             return Directory.Exists(folder) ? Directory.GetFiles(folder).OrderBy(f => f).ToArray() : new string[0];
         }
@@ -105,6 +105,18 @@ namespace MelraVik.Tests
             FrontHost.Reserves.Add(new Reserve { GuestsCount = 2, EstimatedStartTime = DateTime.Now.AddDays(1) });
 
             Assert.Single(WaitForWavs(1));
+        }
+
+        [Fact]
+        public void ReserveDueSoon_GetsThePeriodicPrepReminder()
+        {
+            _config.ReserveOrderConfig.IsEnable = true;
+            _config.ReserveOrderConfig.ReservePrepReminder = Sound();
+            // Due within the default BookingNotificationTimeout of 30 minutes.
+            FrontHost.Reserves.Add(new Reserve { GuestsCount = 2, EstimatedStartTime = DateTime.Now.AddMinutes(30).AddSeconds(-5) });
+
+            Assert.NotEmpty(WaitForWavs(1, 40));
+            Assert.Contains("Time to cook" + FrontHost.Reserves.All[0].Id, _console.ToString());
         }
 
         [Fact]
