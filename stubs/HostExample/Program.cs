@@ -4,6 +4,10 @@
 //   add <kind> <json>       adds an entity (kind: order, kitchen, reserve, delivery, client)
 //   update <kind> <json>    changes the entity whose "Id" the JSON names, with the JSON's values
 //   remove <kind> <id>      removes an entity
+//   module arrivals [<settings json>]
+//                           registers a stand-in Arrivals module (PlaySound, and PlaySoundSettings
+//                           answering the given JSON); it prints each call that reaches it
+//   module webkds           registers a stand-in WebKDS module (PlaySound), printing each call
 //   wait <seconds>          waits, so that the plug-in's loops can finish their work
 // Lines starting with '#' are skipped. Every change raises the host's change notification.
 using System;
@@ -18,6 +22,7 @@ using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Organization.Sections;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.MelraVik;
+using MelraVik.Play.Infrastructure;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -53,7 +58,9 @@ using (var input = args.Length > 1 ? new StreamReader(args[1]) : Console.In)
         Console.WriteLine($"> {line.Trim()}");
         try
         {
-            if (parts[0] == "wait")
+            if (parts[0] == "module")
+                RegisterModule(parts[1], parts.Length > 2 ? parts[2] : "{\"displays\":[]}");
+            else if (parts[0] == "wait")
                 Thread.Sleep(TimeSpan.FromSeconds(double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture)));
             else if (parts.Length == 3 && kinds.TryGetValue(parts[1], out var apply))
                 apply(parts[0], parts[2]);
@@ -65,6 +72,18 @@ using (var input = args.Length > 1 ? new StreamReader(args[1]) : Console.In)
             Console.WriteLine($"command failed: {ex.Message}");
         }
     }
+}
+
+static void RegisterModule(string kind, string settings)
+{
+    var (id, service, operations) = kind == "arrivals"
+        ? (ArrivalsService.ArrivalsModuleId, ArrivalsService.ServiceName, new[] { "PlaySound", ArrivalsService.SoundSettingsOperationName })
+        : (WebKdsService.ModuleId, WebKdsService.ServiceName, new[] { "PlaySound" });
+    FrontHost.RegisterModule(new ExternalModule(id, service, operations, (operation, request) =>
+    {
+        Console.WriteLine($"[{kind} module {id}] {operation} {request}");
+        return operation == "PlaySound" ? "{\"Accepted\":true}" : settings;
+    }));
 }
 
 static void Apply<TInterface, TEntity>(HostEntities<TInterface> entities, string verb, string text, JsonSerializerSettings json)
