@@ -205,10 +205,11 @@ namespace MelraVik.Play.Handlers
 
             // Each branch fetches the entity from the front API and captures the object, its
             // number and its id; a missing entity logs a warning and returns without
-            // pre-generation. Default and Banquet both read ordinary orders.
+            // pre-generation. Default, Order and Banquet read ordinary orders.
             switch (type)
             {
                 case EntityType.Default:
+                case EntityType.Order:
                 case EntityType.Banquet:
                     {
                         var order = PluginContext.Operations.TryGetOrderById(orderId);

@@ -135,7 +135,7 @@ namespace MelraVik.Play.Handlers
                             _reserveOrderConfig = versions.ReserveOrderConfig;
                             // If the sounds cannot be prepared, the action is dropped. It is not
                             // retried.
-                            if (!TryPrepareSounds(_reserveOrderConfig, "ReserveOrderHandler", entityAction.Id, EntityType.Booking, out _))
+                            if (!TryPrepareSounds(_reserveOrderConfig, "ReserveOrderHandler", entityAction.Id, EntityType.Reserve, out _))
                                 continue;
 
                             // This first read only logs the state and drops actions for bookings

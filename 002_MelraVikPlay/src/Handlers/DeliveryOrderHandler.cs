@@ -145,7 +145,7 @@ namespace MelraVik.Play.Handlers
 
                             // If the sounds cannot be prepared for this order, the event is
                             // skipped before any delay or lookup.
-                            if (!TryPrepareSounds(deliveryOrderConfig, "DeliveryOrderHandler", deliveryOrderChange.Id, EntityType.Delivery, out _))
+                            if (!TryPrepareSounds(deliveryOrderConfig, "DeliveryOrderHandler", deliveryOrderChange.Id, EntityType.DeliveryOrder, out _))
                                 continue;
 
                             await Task.Delay(_delay, token);

@@ -145,7 +145,7 @@ namespace MelraVik.Play.Handlers
                var v1 = PluginConfigManager.Current?.Versions as V1;
                if (v1 != null)
                {
-                 TryPrepareSounds(v1.KitchenOrderConfig, "OrderHandler", orderId, EntityType.OrderType, out _);
+                 TryPrepareSounds(v1.KitchenOrderConfig, "OrderHandler", orderId, EntityType.Order, out _);
                }
 
                // The order's status is read only after this wait; cancellation during the wait
