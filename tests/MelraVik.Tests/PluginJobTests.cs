@@ -130,6 +130,26 @@ namespace MelraVik.Tests
         }
 
         [Fact]
+        public void LateDeliveryOrder_IsAnnouncedByThePeriodicCheck()
+        {
+            _config.DeliveryOrderConfig.IsEnable = true;
+            _config.DeliveryOrderConfig.TimeOutStateOrder = Sound();
+            // Cooking started 40 minutes ago and takes 10, so it is 15 minutes (the default
+            // Timeout) past due well before now.
+            var order = new DeliveryOrder { Number = 11, DeliveryStatus = DeliveryStatus.New };
+            FrontHost.KitchenOrders.Add(new KitchenOrder
+            {
+                Number = 11,
+                BaseOrderId = order.Id,
+                Items = new List<IKitchenOrderItem> { new KitchenOrderLine { Processing1BeginTime = DateTime.Now.AddMinutes(-40), CookingTime = TimeSpan.FromMinutes(10) } },
+            });
+            FrontHost.DeliveryOrders.Add(order);
+
+            Assert.NotEmpty(WaitForWavs(1, 40));
+            Assert.Contains("Order is late " + order.Id, _console.ToString());
+        }
+
+        [Fact]
         public void MutedDevice_StillPlays_AndTheCashierIsTold()
         {
             _config.DeliveryOrderConfig.IsEnable = true;
