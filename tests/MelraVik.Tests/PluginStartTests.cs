@@ -14,29 +14,16 @@ namespace MelraVik.Tests
         [Fact]
         public void Start_WritesDefaultSettings_AndAChangedOrderReachesOrderHandler()
         {
-            var configs = Directory.CreateTempSubdirectory().FullName;
-            FrontHost.ConfigsDirectoryPath = configs;
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(output));
-            try
+            var order = new Order { Number = 7 };
+            var log = RunPlugin(null, path =>
             {
-                using (new MelraVikPlugin())
-                {
-                    Assert.True(File.Exists(Path.Combine(configs, "AppSettings.json")));
-                    var order = new Order { Number = 7 };
-                    FrontHost.Orders.Add(order);
-                    order.Status = OrderStatus.Closed;
-                    FrontHost.Orders.Update(order);
+                Assert.True(File.Exists(path));
+                FrontHost.Orders.Add(order);
+                order.Status = OrderStatus.Closed;
+                FrontHost.Orders.Update(order);
+            }, text => text.Contains($"Closed order {order.Id}"));
 
-                    Assert.True(SpinWait.SpinUntil(() => output.ToString().Contains($"Closed order {order.Id}"), TimeSpan.FromSeconds(10)));
-                }
-            }
-            finally
-            {
-                Console.SetOut(console);
-                FrontHost.Reset();
-            }
+            Assert.Contains($"Closed order {order.Id}", log);
         }
 
         private static string RunPlugin(string settings, Action<string> whileRunning, Func<string, bool> until)
