@@ -8,7 +8,9 @@ using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.MelraVik;
+using MelraVik.Common.Enums;
 using MelraVik.Common.Models.Configs;
+using MelraVik.Play.Infrastructure;
 using MelraVik.Play.Helpers;
 using NAudio.Wave;
 using Xunit;
@@ -147,6 +149,43 @@ namespace MelraVik.Tests
 
             Assert.NotEmpty(WaitForWavs(1, 40));
             Assert.Contains("Order is late " + order.Id, _console.ToString());
+        }
+
+        [Fact]
+        public void ScreenDevices_WithoutModulesPlayLocally_ThenGetThePlaySoundOfAVisibleOrder()
+        {
+            _config.KitchenOrderConfig.IsEnable = true;
+            _config.KitchenOrderConfig.OrderClosed = Sound();
+            _config.KitchenOrderConfig.OrderClosed.HandlerId = Guid.NewGuid();
+            _config.KitchenOrderConfig.OrderClosed.Devices = new List<SoundDevice>
+            {
+                new SoundDevice { DeviceName = "Hall screen", DeviceId = "12:HALL", DeviceType = DeviceType.Arrivals },
+                new SoundDevice { DeviceName = "Kitchen screen", DeviceId = "kds-1", DeviceType = DeviceType.WebKDS },
+            };
+            void Close(int number)
+            {
+                var order = new Order { Number = number };
+                FrontHost.Orders.Add(order);
+                FrontHost.Orders.Update(new Order { Id = order.Id, Number = number, Status = OrderStatus.Closed });
+            }
+            Close(12);
+            Assert.Single(WaitForWavs(1));
+            Assert.Contains("Arrivals plugin is not available", _console.ToString());
+
+            var calls = new List<string>();
+            ExternalModule Module(int id, string service, params string[] operations) => new ExternalModule(id, service, operations, (operation, request) =>
+            {
+                lock (calls) calls.Add($"{operation} {request}");
+                return operation == "PlaySound" ? "{\"Accepted\":true}" : "{\"displays\":[{\"code\":\"HALL\",\"areas\":[{\"orderTypes\":[\"common\"]}]}]}";
+            });
+            FrontHost.RegisterModule(Module(ArrivalsService.ArrivalsModuleId, ArrivalsService.ServiceName, "PlaySound", ArrivalsService.SoundSettingsOperationName));
+            FrontHost.RegisterModule(Module(WebKdsService.ModuleId, WebKdsService.ServiceName, "PlaySound"));
+            Close(13);
+
+            Assert.True(SpinWait.SpinUntil(() => { lock (calls) return calls.Count(c => c.StartsWith("PlaySound ")) == 2; }, TimeSpan.FromSeconds(10)));
+            Assert.Contains(calls, c => c.Contains("\"code\":\"HALL\""));
+            Assert.Contains(calls, c => c.Contains("\"displayId\":\"kds-1\""));
+            Assert.Single(WaitForWavs(2, 2));
         }
 
         [Fact]
