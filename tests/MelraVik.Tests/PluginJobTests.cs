@@ -26,6 +26,7 @@ namespace MelraVik.Tests
     {
         private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
         private readonly StringWriter _console = new StringWriter();
+        private readonly TextWriter _syncConsole;
         private readonly TextWriter _originalConsole = Console.Out;
         private readonly string _sound;
         private readonly MelraVikPlugin _plugin;
@@ -40,7 +41,8 @@ namespace MelraVik.Tests
             using (var writer = new WaveFileWriter(_sound, new WaveFormat(8000, 16, 1)))
                 writer.Write(new byte[8000], 0, 8000);
             FrontHost.ConfigsDirectoryPath = _folder;
-            Console.SetOut(TextWriter.Synchronized(_console));
+            _syncConsole = TextWriter.Synchronized(_console);
+            Console.SetOut(_syncConsole);
             _plugin = new MelraVikPlugin();
             var config = new PluginConfig { IsEnabled = true };
             _config = (V1)config.Versions;
@@ -54,6 +56,9 @@ namespace MelraVik.Tests
             FrontHost.Reset();
             Environment.SetEnvironmentVariable("MELRAVIK_AUDIO_MUTED", null);
         }
+
+        // The synchronized writer locks itself while the plug-in writes.
+        private string Log { get { lock (_syncConsole) return _console.ToString(); } }
 
         private SoundConfig Sound(string device = "Kitchen") =>
             new SoundConfig { Name = "test", IsEnable = true, DeviceName = device, Sounds = new List<Sound> { new Sound(_sound, true) } };
@@ -76,7 +81,7 @@ namespace MelraVik.Tests
             KitchenOrder KitchenOrder(KitchenOrderProcessingStatus status) =>
                 new KitchenOrder { Id = order.Id, Number = 5, BaseOrderId = order.Id, ProcessingStatus = status };
             FrontHost.KitchenOrders.Add(KitchenOrder(KitchenOrderProcessingStatus.Starting));
-            SpinWait.SpinUntil(() => _console.ToString().Contains("TimeToCook"), TimeSpan.FromSeconds(10));
+            SpinWait.SpinUntil(() => Log.Contains("TimeToCook"), TimeSpan.FromSeconds(10));
             FrontHost.KitchenOrders.Update(KitchenOrder(KitchenOrderProcessingStatus.Propagated));
             var wav = Assert.Single(WaitForWavs(1));
             FrontHost.KitchenOrders.Update(KitchenOrder(KitchenOrderProcessingStatus.Delivered));
@@ -118,7 +123,7 @@ namespace MelraVik.Tests
             FrontHost.Reserves.Add(new Reserve { GuestsCount = 2, EstimatedStartTime = DateTime.Now.AddMinutes(30).AddSeconds(-5) });
 
             Assert.NotEmpty(WaitForWavs(1, 40));
-            Assert.Contains("Time to cook" + FrontHost.Reserves.All[0].Id, _console.ToString());
+            Assert.Contains("Time to cook" + FrontHost.Reserves.All[0].Id, Log);
         }
 
         [Fact]
@@ -148,7 +153,7 @@ namespace MelraVik.Tests
             FrontHost.DeliveryOrders.Add(order);
 
             Assert.NotEmpty(WaitForWavs(1, 40));
-            Assert.Contains("Order is late " + order.Id, _console.ToString());
+            Assert.Contains("Order is late " + order.Id, Log);
         }
 
         [Fact]
@@ -170,7 +175,7 @@ namespace MelraVik.Tests
             }
             Close(12);
             Assert.Single(WaitForWavs(1));
-            Assert.Contains("Arrivals plugin is not available", _console.ToString());
+            Assert.Contains("Arrivals plugin is not available", Log);
 
             var calls = new List<string>();
             ExternalModule Module(int id, string service, params string[] operations) => new ExternalModule(id, service, operations, (operation, request) =>
@@ -196,8 +201,8 @@ namespace MelraVik.Tests
             FrontHost.DeliveryOrders.Add(new DeliveryOrder { Number = 10, DeliveryStatus = DeliveryStatus.New });
 
             Assert.EndsWith("-Hall.wav", Assert.Single(WaitForWavs(1)));
-            Assert.Contains("[CASHIER WARNING]", _console.ToString());
-            Assert.Contains("device muted", _console.ToString());
+            Assert.Contains("[CASHIER WARNING]", Log);
+            Assert.Contains("device muted", Log);
         }
     }
 }

@@ -26,6 +26,17 @@ namespace MelraVik.Tests
             Assert.Contains($"Closed order {order.Id}", log);
         }
 
+        [Fact]
+        public void OrderClosedBeforeTheStart_IsSeeded_AndNotAnnouncedAgain()
+        {
+            var order = new Order { Number = 6, Status = OrderStatus.Closed };
+            FrontHost.Orders.Add(order);
+            var log = RunPlugin(null, path => FrontHost.Orders.Update(order), text => text.Contains($"CleanupOrderSounds: entityId={order.Id}"));
+
+            Assert.Contains($"Closed order {order.Id}", log);
+            Assert.DoesNotContain($"Not yet notified that order {order.Id}", log);
+        }
+
         private static string RunPlugin(string settings, Action<string> whileRunning, Func<string, bool> until)
         {
             var configs = Directory.CreateTempSubdirectory().FullName;
@@ -33,15 +44,17 @@ namespace MelraVik.Tests
             FrontHost.ConfigsDirectoryPath = configs;
             var output = new StringWriter();
             var console = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(output));
+            var sync = TextWriter.Synchronized(output);
+            string Log() { lock (sync) return output.ToString(); }
+            Console.SetOut(sync);
             try
             {
                 using (new MelraVikPlugin())
                 {
                     whileRunning(Path.Combine(configs, "AppSettings.json"));
-                    SpinWait.SpinUntil(() => until(output.ToString()), TimeSpan.FromSeconds(10));
+                    SpinWait.SpinUntil(() => until(Log()), TimeSpan.FromSeconds(10));
                 }
-                return output.ToString();
+                return Log();
             }
             finally
             {

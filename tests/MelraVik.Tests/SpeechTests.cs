@@ -37,7 +37,9 @@ namespace MelraVik.Tests
             FrontHost.ConfigsDirectoryPath = folder;
             var output = new StringWriter();
             var console = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(output));
+            var sync = TextWriter.Synchronized(output);
+            string Log() { lock (sync) return output.ToString(); }
+            Console.SetOut(sync);
             try
             {
                 using (new MelraVikPlugin())
@@ -49,9 +51,9 @@ namespace MelraVik.Tests
                     PluginConfigManager.Save(config);
                     var order = new Order { Number = 21 };
                     FrontHost.Orders.Add(order);
-                    SpinWait.SpinUntil(() => ttsMode == 0 || output.ToString().Contains("saved 1 files to cache"), TimeSpan.FromSeconds(20));
+                    SpinWait.SpinUntil(() => ttsMode == 0 || Log().Contains("saved 1 files to cache"), TimeSpan.FromSeconds(20));
                     FrontHost.Orders.Update(new Order { Id = order.Id, Number = 21, Status = OrderStatus.Closed });
-                    SpinWait.SpinUntil(() => output.ToString().Contains("Playback completed"), TimeSpan.FromSeconds(20));
+                    SpinWait.SpinUntil(() => Log().Contains("Playback completed"), TimeSpan.FromSeconds(20));
                 }
             }
             finally
@@ -61,7 +63,7 @@ namespace MelraVik.Tests
                 voiceServer.Kill(true);
             }
 
-            Assert.Contains(route, output.ToString());
+            Assert.Contains(route, Log());
             Assert.EndsWith("-Kitchen.wav", Assert.Single(Directory.GetFiles(Path.Combine(folder, "out"))));
             if (ttsMode == 0) Assert.Contains("speak: 'Заказ 21 закрыт'", server.ToString());
             else Assert.Contains(Directory.GetFiles(Path.Combine(folder, "TTS")), f => f.Contains("закрыт"));

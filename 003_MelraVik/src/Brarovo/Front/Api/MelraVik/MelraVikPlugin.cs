@@ -18,7 +18,6 @@ using MelraVik.Play.Helpers;
 using MelraVik.Play.Infrastructure;
 using MelraVik.Play.Infrastructure.Logger;
 using MelraVik.Play.Interfaces;
-using MelraVik.Play.Services;
 using Newtonsoft.Json;
 
 namespace Brarovo.Front.Api.MelraVik
@@ -62,7 +61,6 @@ namespace Brarovo.Front.Api.MelraVik
             _webKdsService = new WebKdsService(_log, settings.VoiceTimeout);
             var router = new TtsRoutingService(soundManager, phraseGenerator, settings, settings.TtsMode, _log, _arrivalsService);
             BaseHandler.ArrivalsService = _arrivalsService;
-            _ = new ResourcesService(configsFolder, _log);
             _speechService = new SpeechService(_log);
             if (settings.LocalMode) _ = _speechService.StartServer();
 
