@@ -47,7 +47,8 @@ namespace MelraVik.Tests
                     var config = new PluginConfig { IsEnabled = true };
                     var kitchen = ((V1)config.Versions).KitchenOrderConfig;
                     kitchen.IsEnable = true;
-                    kitchen.OrderClosed = new SoundConfig { Name = "closed", IsEnable = true, EnableSpeakMode = true, SpeechText = "Заказ {order_number} закрыт", DeviceName = "Kitchen" };
+                    // A default template with the order number in it.
+                    kitchen.OrderClosed = new SoundConfig { Name = "closed", IsEnable = true, EnableSpeakMode = true, SpeechText = kitchen.ProcessedKitchenOrder.SpeechText, DeviceName = "Kitchen" };
                     PluginConfigManager.Save(config);
                     var order = new Order { Number = 21 };
                     FrontHost.Orders.Add(order);
@@ -65,8 +66,8 @@ namespace MelraVik.Tests
 
             Assert.Contains(route, Log());
             Assert.EndsWith("-Kitchen.wav", Assert.Single(Directory.GetFiles(Path.Combine(folder, "out"))));
-            if (ttsMode == 0) Assert.Contains("speak: 'Заказ 21 закрыт'", server.ToString());
-            else Assert.Contains(Directory.GetFiles(Path.Combine(folder, "TTS")), f => f.Contains("закрыт"));
+            if (ttsMode == 0) Assert.Contains("speak: 'Заказ № 21 полностью приготовлен'", server.ToString());
+            else Assert.Contains(Directory.GetFiles(Path.Combine(folder, "TTS")), f => f.Contains("приготовлен"));
         }
 
         private static int FreePort()

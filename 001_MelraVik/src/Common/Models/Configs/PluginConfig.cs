@@ -73,7 +73,8 @@ namespace MelraVik.Common.Models.Configs
             soundConfig.Name = nameAttr?.Name ?? prop.Name;
 
             var speechAttr = prop.GetCustomAttributes(typeof(PropertySpeechAttribute), false).FirstOrDefault() as PropertySpeechAttribute;
-            soundConfig.SpeechText = speechAttr?.Name ?? prop.Name;
+            // The template's {0} slot is the order number, which the speech path reads as {order_number}.
+            soundConfig.SpeechText = speechAttr?.Name?.Replace("{0}", "{order_number}") ?? prop.Name;
         }
 
         /// <summary>
