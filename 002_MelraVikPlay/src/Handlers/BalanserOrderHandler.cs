@@ -96,8 +96,8 @@ namespace MelraVik.Play.Handlers
                                 ib.Debug($"[BalanserOrderHandler] Kitchen order {action.Id} not found, event={action.EventType}");
                                 continue;
                             }
-                            // Repeated now that the base order id is known; its result is ignored.
-                            TryPrepareSounds(_balanserConfig, nameof(BalanserOrderHandler), kitchenOrder.BaseOrderId, EntityType.KitchenOrder, out _);
+                            // Repeated now that the kitchen order is found; its result is ignored.
+                            TryPrepareSounds(_balanserConfig, nameof(BalanserOrderHandler), kitchenOrder.Id, EntityType.KitchenOrder, out _);
 
                             await Task.Delay(_delay, token);
                             ib.Info(" [BalanserOrderHandler] Checking balancer notifications");
