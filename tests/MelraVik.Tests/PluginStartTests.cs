@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Threading;
 using Brarovo.Front.Api;
+using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.MelraVik;
+using MelraVik.Common.Models.Configs;
+using MelraVik.Play.Helpers;
 using Xunit;
 
 namespace MelraVik.Tests
@@ -35,6 +38,22 @@ namespace MelraVik.Tests
 
             Assert.Contains($"Closed order {order.Id}", log);
             Assert.DoesNotContain($"Not yet notified that order {order.Id}", log);
+        }
+
+        [Fact]
+        public void DeliveryOrderFromBeforeTheStart_IsSeeded_SoItsNextStatusIsAChange()
+        {
+            var order = new DeliveryOrder { Number = 9, DeliveryStatus = DeliveryStatus.New };
+            FrontHost.DeliveryOrders.Add(order);
+            var log = RunPlugin(null, path =>
+            {
+                var config = new PluginConfig { IsEnabled = true };
+                ((V1)config.Versions).DeliveryOrderConfig.IsEnable = true;
+                PluginConfigManager.Save(config);
+                FrontHost.DeliveryOrders.Update(new DeliveryOrder { Id = order.Id, Number = 9, DeliveryStatus = DeliveryStatus.OnWay });
+            }, text => text.Contains("Order #9 status: "));
+
+            Assert.Contains("Order #9 status: Confirmed -> DeliveryStatusOnWay", log);
         }
 
         private static string RunPlugin(string settings, Action<string> whileRunning, Func<string, bool> until)
