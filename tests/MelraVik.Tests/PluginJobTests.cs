@@ -93,15 +93,22 @@ namespace MelraVik.Tests
         }
 
         [Fact]
-        public void ClosedOrder_PlaysOrderClosed()
+        public void ClosedOrder_PlaysOrderClosed_ButNotWhileTheSectionIsOff()
         {
-            _config.KitchenOrderConfig.IsEnable = true;
             _config.KitchenOrderConfig.OrderClosed = Sound();
-            var order = new Order { Number = 8 };
-            FrontHost.Orders.Add(order);
-            FrontHost.Orders.Update(new Order { Id = order.Id, Number = 8, Status = OrderStatus.Closed });
+            Guid Close(int number)
+            {
+                var order = new Order { Number = number };
+                FrontHost.Orders.Add(order);
+                FrontHost.Orders.Update(new Order { Id = order.Id, Number = number, Status = OrderStatus.Closed });
+                return order.Id;
+            }
+            var off = Close(7);
+            SpinWait.SpinUntil(() => Log.Contains($"CleanupOrderSounds: entityId={off}"), TimeSpan.FromSeconds(10));
+            _config.KitchenOrderConfig.IsEnable = true;
+            Close(8);
 
-            Assert.Single(WaitForWavs(1));
+            Assert.Single(WaitForWavs(2, 3));
         }
 
         [Fact]

@@ -172,8 +172,8 @@ namespace MelraVik.Play.Handlers
                    if (PluginConfigManager.Current?.Versions is V1 v1Config)
                    {
                      // The announcement is awaited, so the next queued order waits until it
-                     // finishes.
-                     if (v1Config.KitchenOrderConfig?.OrderClosed != null)
+                     // finishes. A section switched off announces nothing, as TryPrepareSounds logs.
+                     if (v1Config.KitchenOrderConfig?.IsEnable == true && v1Config.KitchenOrderConfig.OrderClosed != null)
                        await ProcessNotificationSoundAsync(v1Config.KitchenOrderConfig.OrderClosed, order.Number, orderId, order).ConfigureAwait(false);
                    }
                  }
