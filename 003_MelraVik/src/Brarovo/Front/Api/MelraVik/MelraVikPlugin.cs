@@ -105,9 +105,8 @@ namespace Brarovo.Front.Api.MelraVik
                 BaseHandler.ArrivalsRegistered = IsArrivalsRegistered();
             });
 
-            _arrivalsService.DiscoverOnStartup();
+            BaseHandler.ArrivalsRegistered = _arrivalsService.DiscoverOnStartup();
             _webKdsService.DiscoverOnStartup();
-            BaseHandler.ArrivalsRegistered = IsArrivalsRegistered();
 
             RunEvery(TimeSpan.FromSeconds(30), () =>
             {
