@@ -22,9 +22,11 @@ namespace MelraVik.Play.Helpers
 
         public static PluginConfig Current => _current ?? LoadOrCreateDefault();
 
+        private static string Folder => ConfigDirectory ?? AppContext.BaseDirectory;
+
         public static PluginConfig LoadOrCreateDefault()
         {
-            var path = Path.Combine(ConfigDirectory ?? AppContext.BaseDirectory, ConfigFileName);
+            var path = Path.Combine(Folder, ConfigFileName);
             try
             {
                 if (File.Exists(path))
@@ -38,8 +40,8 @@ namespace MelraVik.Play.Helpers
 
         public static PluginConfig Save(PluginConfig config)
         {
-            Directory.CreateDirectory(ConfigDirectory ?? AppContext.BaseDirectory);
-            File.WriteAllText(Path.Combine(ConfigDirectory ?? AppContext.BaseDirectory, ConfigFileName), JsonConvert.SerializeObject(config, Formatting.Indented));
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(Path.Combine(Folder, ConfigFileName), JsonConvert.SerializeObject(config, Formatting.Indented));
             return _current = config;
         }
     }
