@@ -18,7 +18,7 @@ namespace MelraVik.Tests
         public void Start_WritesDefaultSettings_AndAChangedOrderReachesOrderHandler()
         {
             var order = new Order { Number = 7 };
-            var log = RunPlugin(null, path =>
+            var log = RunPlugin(null, (path, _) =>
             {
                 Assert.True(File.Exists(path));
                 FrontHost.Orders.Add(order);
@@ -34,7 +34,7 @@ namespace MelraVik.Tests
         {
             var order = new Order { Number = 6, Status = OrderStatus.Closed };
             FrontHost.Orders.Add(order);
-            var log = RunPlugin(null, path => FrontHost.Orders.Update(order), text => text.Contains($"CleanupOrderSounds: entityId={order.Id}"));
+            var log = RunPlugin(null, (path, _) => FrontHost.Orders.Update(order), text => text.Contains($"CleanupOrderSounds: entityId={order.Id}"));
 
             Assert.Contains($"Closed order {order.Id}", log);
             Assert.DoesNotContain($"Not yet notified that order {order.Id}", log);
@@ -45,7 +45,7 @@ namespace MelraVik.Tests
         {
             var order = new DeliveryOrder { Number = 9, DeliveryStatus = DeliveryStatus.New };
             FrontHost.DeliveryOrders.Add(order);
-            var log = RunPlugin(null, path =>
+            var log = RunPlugin(null, (path, _) =>
             {
                 var config = new PluginConfig { IsEnabled = true };
                 ((V1)config.Versions).DeliveryOrderConfig.IsEnable = true;
@@ -56,7 +56,11 @@ namespace MelraVik.Tests
             Assert.Contains("Order #9 status: Confirmed -> DeliveryStatusOnWay", log);
         }
 
-        private static string RunPlugin(string settings, Action<string> whileRunning, Func<string, bool> until)
+        /// <summary>
+        /// Starts the plug-in on a new configs folder, runs whileRunning with the path of its
+        /// AppSettings.json and a reader of the log so far, and returns the log once until holds.
+        /// </summary>
+        internal static string RunPlugin(string settings, Action<string, Func<string>> whileRunning, Func<string, bool> until, int seconds = 10)
         {
             var configs = Directory.CreateTempSubdirectory().FullName;
             if (settings != null) File.WriteAllText(Path.Combine(configs, "AppSettings.json"), settings);
@@ -70,8 +74,8 @@ namespace MelraVik.Tests
             {
                 using (new MelraVikPlugin())
                 {
-                    whileRunning(Path.Combine(configs, "AppSettings.json"));
-                    SpinWait.SpinUntil(() => until(Log()), TimeSpan.FromSeconds(10));
+                    whileRunning(Path.Combine(configs, "AppSettings.json"), Log);
+                    SpinWait.SpinUntil(() => until(Log()), TimeSpan.FromSeconds(seconds));
                 }
                 return Log();
             }
@@ -85,7 +89,7 @@ namespace MelraVik.Tests
         [Fact]
         public void EditedSettings_AreReloaded_AndABrokenValueKeepsTheLastGoodOnes()
         {
-            var log = RunPlugin(null, path =>
+            var log = RunPlugin(null, (path, _) =>
             {
                 File.WriteAllText(path, File.ReadAllText(path).Replace("\"Timeout\": 15", "\"Timeout\": 20"));
                 Thread.Sleep(1500);
@@ -99,7 +103,7 @@ namespace MelraVik.Tests
         [Fact]
         public void LogPerformance_StartsTheResourceMonitor()
         {
-            var log = RunPlugin("{\"AppSettings\":{\"LogPerformance\":true}}", path => { }, text => text.Contains("[ResourceMonitor] CPU"));
+            var log = RunPlugin("{\"AppSettings\":{\"LogPerformance\":true}}", (path, _) => { }, text => text.Contains("[ResourceMonitor] CPU"));
 
             Assert.Contains("[ResourceMonitor] CPU", log);
         }

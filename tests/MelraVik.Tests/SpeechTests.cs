@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Orders;
-using Brarovo.Front.Api.MelraVik;
 using MelraVik.Common.Models.Configs;
 using MelraVik.Play.Helpers;
 using Xunit;
@@ -26,45 +25,38 @@ namespace MelraVik.Tests
         [InlineData(1, "Generator: WAV taken from cache")]
         public void SpokenOrderClosed_IsSynthesized_AndPlaysOnTheNamedDevice(int ttsMode, string route)
         {
-            var folder = Directory.CreateTempSubdirectory().FullName;
             var port = FreePort();
             var server = new StringBuilder();
             var voiceServer = StartVoiceServer(port, server);
-            File.WriteAllText(Path.Combine(folder, "AppSettings.json"),
-                $"{{\"AppSettings\":{{\"VoiceServer\":\"http://127.0.0.1:{port}\",\"ApiKey\":\"k\",\"PluginSigningKey\":\"k\",\"TtsMode\":{ttsMode}}}}}");
-            Environment.SetEnvironmentVariable("MELRAVIK_AUDIO_OUT", Path.Combine(folder, "out"));
             Environment.SetEnvironmentVariable("MELRAVIK_AUDIO_DEVICES", "Hall;Kitchen");
-            FrontHost.ConfigsDirectoryPath = folder;
-            var output = new StringWriter();
-            var console = Console.Out;
-            var sync = TextWriter.Synchronized(output);
-            string Log() { lock (sync) return output.ToString(); }
-            Console.SetOut(sync);
+            string folder = null, log;
             try
             {
-                using (new MelraVikPlugin())
-                {
-                    var config = new PluginConfig { IsEnabled = true };
-                    var kitchen = ((V1)config.Versions).KitchenOrderConfig;
-                    kitchen.IsEnable = true;
-                    // A default template with the order number in it.
-                    kitchen.OrderClosed = new SoundConfig { Name = "closed", IsEnable = true, EnableSpeakMode = true, SpeechText = kitchen.ProcessedKitchenOrder.SpeechText, DeviceName = "Kitchen" };
-                    PluginConfigManager.Save(config);
-                    var order = new Order { Number = 21 };
-                    FrontHost.Orders.Add(order);
-                    SpinWait.SpinUntil(() => ttsMode == 0 || Log().Contains("saved 1 files to cache"), TimeSpan.FromSeconds(20));
-                    FrontHost.Orders.Update(new Order { Id = order.Id, Number = 21, Status = OrderStatus.Closed });
-                    SpinWait.SpinUntil(() => Log().Contains("Playback completed"), TimeSpan.FromSeconds(20));
-                }
+                log = PluginStartTests.RunPlugin(
+                    $"{{\"AppSettings\":{{\"VoiceServer\":\"http://127.0.0.1:{port}\",\"ApiKey\":\"k\",\"PluginSigningKey\":\"k\",\"TtsMode\":{ttsMode}}}}}",
+                    (path, readLog) =>
+                    {
+                        folder = Path.GetDirectoryName(path);
+                        Environment.SetEnvironmentVariable("MELRAVIK_AUDIO_OUT", Path.Combine(folder, "out"));
+                        var config = new PluginConfig { IsEnabled = true };
+                        var kitchen = ((V1)config.Versions).KitchenOrderConfig;
+                        kitchen.IsEnable = true;
+                        // A default template with the order number in it.
+                        kitchen.OrderClosed = new SoundConfig { Name = "closed", IsEnable = true, EnableSpeakMode = true, SpeechText = kitchen.ProcessedKitchenOrder.SpeechText, DeviceName = "Kitchen" };
+                        PluginConfigManager.Save(config);
+                        var order = new Order { Number = 21 };
+                        FrontHost.Orders.Add(order);
+                        SpinWait.SpinUntil(() => ttsMode == 0 || readLog().Contains("saved 1 files to cache"), TimeSpan.FromSeconds(20));
+                        FrontHost.Orders.Update(new Order { Id = order.Id, Number = 21, Status = OrderStatus.Closed });
+                    },
+                    text => text.Contains("Playback completed"), 20);
             }
             finally
             {
-                Console.SetOut(console);
-                FrontHost.Reset();
                 voiceServer.Kill(true);
             }
 
-            Assert.Contains(route, Log());
+            Assert.Contains(route, log);
             Assert.EndsWith("-Kitchen.wav", Assert.Single(Directory.GetFiles(Path.Combine(folder, "out"))));
             if (ttsMode == 0) Assert.Contains("speak: 'Заказ № 21 полностью приготовлен'", server.ToString());
             else Assert.Contains(Directory.GetFiles(Path.Combine(folder, "TTS")), f => f.Contains("приготовлен"));
