@@ -79,7 +79,10 @@ app.MapGet("/{**path}", (string path) =>
 });
 
 Console.WriteLine($"Voice server stand-in on http://127.0.0.1:{port}, files from {filesDir}");
-app.Run();
+await app.StartAsync();
+// The line that the plug-in's SpeechService waits for before it uses a server it started.
+Console.WriteLine("Application startup complete");
+await app.WaitForShutdownAsync();
 
 static async Task<JObject> ReadJson(HttpRequest request)
 {

@@ -59,12 +59,15 @@ namespace MelraVik.Tests
         /// <summary>
         /// Starts the plug-in on a new configs folder, runs whileRunning with the path of its
         /// AppSettings.json and a reader of the log so far, and returns the log once until holds.
+        /// A given plug-in config is saved there before the start.
         /// </summary>
-        internal static string RunPlugin(string settings, Action<string, Func<string>> whileRunning, Func<string, bool> until, int seconds = 10)
+        internal static string RunPlugin(string settings, Action<string, Func<string>> whileRunning, Func<string, bool> until, int seconds = 10, PluginConfig pluginConfig = null)
         {
             var configs = Directory.CreateTempSubdirectory().FullName;
             if (settings != null) File.WriteAllText(Path.Combine(configs, "AppSettings.json"), settings);
             FrontHost.ConfigsDirectoryPath = configs;
+            PluginConfigManager.ConfigDirectory = configs;
+            if (pluginConfig != null) PluginConfigManager.Save(pluginConfig);
             var output = new StringWriter();
             var console = Console.Out;
             var sync = TextWriter.Synchronized(output);

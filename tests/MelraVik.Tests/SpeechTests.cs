@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Orders;
@@ -60,6 +62,56 @@ namespace MelraVik.Tests
             Assert.EndsWith("-Kitchen.wav", Assert.Single(Directory.GetFiles(Path.Combine(folder, "out"))));
             if (ttsMode == 0) Assert.Contains("speak: 'Заказ № 21 полностью приготовлен'", server.ToString());
             else Assert.Contains(Directory.GetFiles(Path.Combine(folder, "TTS")), f => f.Contains("приготовлен"));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void LegacyMode_PlaysClosedOrdersAssembledFromBaseWordsAndNumerals_OrSpeaksWhereNumeralsAreMissing(bool localMode)
+        {
+            // In local mode the start launches the stand-in through Scripts/dist/voicover.exe, on 5005.
+            var port = localMode ? 5005 : FreePort();
+            var server = new StringBuilder();
+            var voiceServer = localMode ? null : StartVoiceServer(port, server);
+            Environment.SetEnvironmentVariable("MELRAVIK_AUDIO_DEVICES", "Kitchen");
+            var config = new PluginConfig { IsEnabled = true, IsSpeechEnabled = true };
+            var kitchen = ((V1)config.Versions).KitchenOrderConfig;
+            kitchen.IsEnable = true;
+            kitchen.OrderClosed = new SoundConfig { Name = "closed", IsEnable = true, EnableSpeakMode = true, SpeechText = "Заказ {order_number} закрыт", DeviceName = "Kitchen" };
+            // Orders with a source are voiced by their whole number; 0 has no numeral of its own.
+            var orders = new[] { 117, 342, 0 }.Select(number => new Order { Number = number, OriginName = "Kiosk" }).ToArray();
+            string output = null, log;
+            try
+            {
+                log = PluginStartTests.RunPlugin(
+                    $"{{\"AppSettings\":{{\"VoiceServer\":\"http://127.0.0.1:{port}\",\"ApiKey\":\"{(localMode ? "example-api-key" : "k")}\",\"LocalMode\":{(localMode ? "true" : "false")}}}}}",
+                    (path, readLog) =>
+                    {
+                        output = Path.Combine(Path.GetDirectoryName(path), "out");
+                        Environment.SetEnvironmentVariable("MELRAVIK_AUDIO_OUT", output);
+                        Assert.True(SpinWait.SpinUntil(() => readLog().Contains("Finished generating base words"), TimeSpan.FromSeconds(60)));
+                        foreach (var order in orders) FrontHost.Orders.Add(order);
+                        Thread.Sleep(1000);
+                        foreach (var order in orders)
+                        {
+                            order.Status = OrderStatus.Closed;
+                            FrontHost.Orders.Update(order);
+                        }
+                    },
+                    text => Regex.Matches(text, "Playback completed").Count == 3, 30, config);
+            }
+            finally
+            {
+                voiceServer?.Kill(true);
+            }
+
+            var speakRequests = localMode ? log : server.ToString();
+            Assert.Equal(2, Regex.Matches(log, "Legacy: cache found").Count);
+            Assert.DoesNotContain("speak: 'Заказ 117 закрыт'", speakRequests);
+            Assert.DoesNotContain("speak: 'Заказ 342 закрыт'", speakRequests);
+            Assert.Contains("speak: 'Заказ 0 закрыт'", speakRequests);
+            Assert.Equal(3, Directory.GetFiles(output).Length);
+            if (localMode) Assert.False(Listens(port), "the launched voice server outlived the plug-in");
         }
 
         private static int FreePort()

@@ -59,11 +59,12 @@ namespace MelraVik.Play.Helpers
             {
                 // A null entityType collects every enabled section; otherwise each section serves
                 // only its listed entity types, and the kitchen section is shared by Kitchen,
-                // Front and Runner.
-                bool isCookingConfigEnabled = v1.KitchenOrderConfig.IsEnable && (!entityType.HasValue || entityType == EntityType.Kitchen || entityType == EntityType.Front || entityType == EntityType.Runner);
-                bool isOrderConfigEnabled = v1.BalanserConfig.IsEnable && (!entityType.HasValue || entityType == EntityType.Runner);
-                bool isDeliveryConfigEnabled = v1.DeliveryOrderConfig.IsEnable && (!entityType.HasValue || entityType == EntityType.Delivery);
-                bool isReserveConfigEnabled = v1.ReserveOrderConfig.IsEnable && (!entityType.HasValue || entityType == EntityType.Table);
+                // Front and Runner. The handlers pass Order (as Front), KitchenOrder (as Runner),
+                // DeliveryOrder (as Delivery) and Reserve (as Table).
+                bool isCookingConfigEnabled = v1.KitchenOrderConfig.IsEnable && (!entityType.HasValue || entityType == EntityType.Kitchen || entityType == EntityType.Front || entityType == EntityType.Runner || entityType == EntityType.Order || entityType == EntityType.KitchenOrder);
+                bool isOrderConfigEnabled = v1.BalanserConfig.IsEnable && (!entityType.HasValue || entityType == EntityType.Runner || entityType == EntityType.KitchenOrder);
+                bool isDeliveryConfigEnabled = v1.DeliveryOrderConfig.IsEnable && (!entityType.HasValue || entityType == EntityType.Delivery || entityType == EntityType.DeliveryOrder);
+                bool isReserveConfigEnabled = v1.ReserveOrderConfig.IsEnable && (!entityType.HasValue || entityType == EntityType.Table || entityType == EntityType.Reserve);
 
                 if (isCookingConfigEnabled)
                     phrases.AddRange(ExtractPhrasesFromConfig(v1.KitchenOrderConfig, text => _variableHelper.ReplaceOrderVariables(text, entity)));

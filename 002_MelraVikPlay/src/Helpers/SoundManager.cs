@@ -18,7 +18,7 @@ namespace MelraVik.Play.Helpers
         private Dictionary<int, byte[]> _dictionaryDec = new Dictionary<int, byte[]>();
         private Dictionary<int, byte[]> _dictionaryHundParts = new Dictionary<int, byte[]>();
         private Dictionary<int, byte[]> _dictionaryTwoDigits = new Dictionary<int, byte[]>();
-        private Dictionary<int, byte[]> _orderNumbers = new Dictionary<int, byte[]>();
+        private ConcurrentDictionary<int, byte[]> _orderNumbers = new ConcurrentDictionary<int, byte[]>();
         internal ConcurrentDictionary<Guid, ConcurrentDictionary<string, byte[]>> _ordersSounds = new ConcurrentDictionary<Guid, ConcurrentDictionary<string, byte[]>>();
         private readonly ConcurrentDictionary<Guid, DateTime> _orderTimestamps = new ConcurrentDictionary<Guid, DateTime>();
         #endregion
@@ -469,7 +469,7 @@ namespace MelraVik.Play.Helpers
             {
                 // A failed build removes any earlier entry for this number, so later phrases fail
                 // instead of reusing old audio.
-                _orderNumbers.Remove(orderNumber.Value);
+                _orderNumbers.TryRemove(orderNumber.Value, out _);
                 _log.Warn($"[SoundManager] Order number {orderNumber.Value} audio is not built: no audio for its numerals");
                 return;
             }
@@ -544,7 +544,7 @@ namespace MelraVik.Play.Helpers
 
         public void RemoveOrderNumber(int orderNumber)
         {
-            if (_orderNumbers.Remove(orderNumber))
+            if (_orderNumbers.TryRemove(orderNumber, out _))
             {
                 LogInfo($"[SoundManager] Removed order number {orderNumber} from number sounds cache");
             }

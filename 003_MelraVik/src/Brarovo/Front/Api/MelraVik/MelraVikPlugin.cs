@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Orders;
 using MelraVik.Common.Converters;
+using MelraVik.Common.Enums;
 using MelraVik.Common.Models.Configs;
 using MelraVik.Common.Models.Snapshots;
 using MelraVik.Play;
@@ -62,7 +63,9 @@ namespace Brarovo.Front.Api.MelraVik
             var router = new TtsRoutingService(soundManager, phraseGenerator, settings, settings.TtsMode, _log, _arrivalsService);
             BaseHandler.ArrivalsService = _arrivalsService;
             _speechService = new SpeechService(_log);
-            if (settings.LocalMode) _ = _speechService.StartServer();
+            var voiceServerStarted = settings.LocalMode ? _speechService.StartServer() : Task.CompletedTask;
+            soundManager.SetNoMergeMode(settings);
+            if (settings.TtsMode == TtsMode.Legacy) _ = StartSoundManagerAsync(soundManager, voiceServerStarted);
 
             var orderChanges = Own(new BlockingCollection<Guid>());
             var balancerChanges = Own(new BlockingCollection<EntityAction>());
@@ -133,6 +136,27 @@ namespace Brarovo.Front.Api.MelraVik
             foreach (var disposable in Enumerable.Reverse(_disposables)) disposable.Dispose();
             _cts.Dispose();
             _log.Info("[MelraVikPlugin] Stopped");
+        }
+
+        /// <summary>
+        /// Legacy path: once the local voice server (if any) is up, SoundManager generates the
+        /// base words of the configs' templates and the numerals, then, in no-merge mode, the
+        /// numbers from the smallest active order number on.
+        /// </summary>
+        private async Task StartSoundManagerAsync(SoundManager soundManager, Task voiceServerStarted)
+        {
+            try
+            {
+                await voiceServerStarted.ConfigureAwait(false);
+                await soundManager.CreateAsync().ConfigureAwait(false);
+                var activeNumbers = PluginContext.Operations.GetOrders(false, false)
+                    .Where(o => o.Status != OrderStatus.Closed).Select(o => o.Number);
+                await soundManager.InitNumberPreGeneratorAsync(activeNumbers.DefaultIfEmpty(0).Min(), text => soundManager.CreateSound(text)).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _log.Error($"[MelraVikPlugin] SoundManager start failed: {ex.Message}", ex);
+            }
         }
 
         private static bool IsArrivalsRegistered()
