@@ -114,7 +114,7 @@ namespace MelraVik.Tests
             if (localMode) Assert.False(Listens(port), "the launched voice server outlived the plug-in");
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -138,13 +138,13 @@ namespace MelraVik.Tests
             }
         }
 
-        private static Process StartVoiceServer(int port, StringBuilder output)
+        internal static Process StartVoiceServer(int port, StringBuilder output, string files = null)
         {
             var root = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(root.FullName, "MelraVik.slnx"))) root = root.Parent;
             var process = new Process
             {
-                StartInfo = new ProcessStartInfo("dotnet", $"run --no-build --project {Path.Combine(root.FullName, "stubs", "VoiceServer")} -- {port} --signing-key k --api-key k")
+                StartInfo = new ProcessStartInfo("dotnet", $"run --no-build --project {Path.Combine(root.FullName, "stubs", "VoiceServer")} -- {port} --signing-key k --api-key k{(files == null ? "" : $" --files {files}")}")
                 { RedirectStandardOutput = true, UseShellExecute = false },
             };
             process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };

@@ -471,9 +471,9 @@ namespace MelraVik.Play.Helpers
                 Name = eventHandler?.Name,
                 VoiceType = eventHandler?.VoiceType,
                 FileUrl = eventHandler?.FileUrl,
-                VoiceId = eventHandler.VoiceId,
+                VoiceId = eventHandler?.VoiceId,
                 GenerationMask = properties.ContainsKey("mask") ? (string)properties["mask"] : null,
-                TTS = eventHandler.TTS,
+                TTS = eventHandler?.TTS,
                 HandlerId = eventHandler?.Id,
                 OutputDeviceHashes = MergeOutputDeviceHashes(eventHandler?.OutputDeviceHash, eventHandler?.OutputDeviceHashes),
                 RefDisplayHashes = GetHandlerRefDisplays(eventHandler, refDisplayLookup)

@@ -73,7 +73,8 @@ namespace Brarovo.Front.Api.MelraVik
             var deliveryChanges = Own(new BlockingCollection<EntityAction>());
             var deliverySnapshots = new ConcurrentDictionary<Guid, DeliverySnapshot>();
 
-            var orderHandler = Own(new OrderHandler(orderChanges, new ConcurrentDictionary<Guid, bool>(), new ConcurrentDictionary<Guid, DateTime>(),
+            var closedOrders = new ConcurrentDictionary<Guid, DateTime>();
+            var orderHandler = Own(new OrderHandler(orderChanges, new ConcurrentDictionary<Guid, bool>(), closedOrders,
                 settings, soundManager, router, _log, notifier, _webKdsService));
             var balancerHandler = Own(new BalanserOrderHandler(balancerChanges, new Dictionary<Guid, BalanserSnapshot>(), settings, soundManager, router, _log, notifier, _webKdsService));
             var bookingHandler = Own(new BookingHandler(new Dictionary<Guid, ReserveOrderSnapshot>(), reserveChanges, settings, soundManager, router, _log, notifier));
@@ -113,6 +114,7 @@ namespace Brarovo.Front.Api.MelraVik
 
             RunEvery(TimeSpan.FromSeconds(30), () =>
             {
+                OrderHandler.RemoveExpiredClosedOrders(closedOrders, DateTime.UtcNow, OrderHandler.ClosedOrdersRetention);
                 if (PluginConfigManager.Current.Versions is V1 v1)
                 {
                     readyToMakeHandler.Handle(_bookings, settings.BookingNotificationTimeout, v1.ReserveOrderConfig);
