@@ -36,10 +36,12 @@ namespace MelraVik.Play
                             var dict = JsonSerializer.Deserialize<Dictionary<string, string>>(jsonElement);
                             return dict?.Values.ToArray() ?? System.Array.Empty<string>();
                         }
+                        case JsonValueKind.String:
+                            return new[] { jsonElement.GetString() };
                     }
 
-                    // A JSON string, number or null inside a JsonElement falls through to the
-                    // empty result. Only a plain CLR string takes the single-item case.
+                    // A JSON number or null inside a JsonElement falls through to the
+                    // empty result. A JSON string takes the single-item case.
                     break;
                 }
 
