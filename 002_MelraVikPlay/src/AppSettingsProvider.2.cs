@@ -12,9 +12,8 @@ namespace MelraVik.Play
 
         public AppSettingsProvider(AppSettings appSettings)
         {
-            // This assigns the parameter back to itself and leaves the static field unchanged.
-            // Only the null check has an effect.
-            appSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
+            // This stores the given settings in the static field after the null check.
+            _appSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
         }
 
         public static void CreateIfNotExists(string appSettingsDirectory)
