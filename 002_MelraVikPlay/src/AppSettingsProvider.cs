@@ -15,8 +15,8 @@ namespace MelraVik.Play
         public const string AppSettingsFileName = "AppSettings.json";
 
         /// <summary>
-        /// Static, so every provider instance shares one loaded value. It stays null until
-        /// CreateIfNotExists has run in this process.
+        /// Static, so every provider instance shares one loaded value. It is set by the
+        /// constructor and replaced when CreateIfNotExists runs.
         /// </summary>
         private static AppSettings _appSettings;
 
@@ -24,7 +24,7 @@ namespace MelraVik.Play
 
         public AppSettingsProvider(AppSettings appSettings, IPluginLogger log = null)
         {
-            appSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
+            _appSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
             _log = log ?? new Infrastructure.Logger.PluginLogger(LogLevel.Info);
         }
 
