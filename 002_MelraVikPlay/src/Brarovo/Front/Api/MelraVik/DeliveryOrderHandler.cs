@@ -297,7 +297,8 @@ namespace Brarovo.Front.Api.MelraVik
 
             Api.PluginContext.Log.Info($"[DetectChanges] Заказ ID: {deliveryOrder.Id}, Сохраненный статус: {storedState.Status}");
 
-            deliveryChangesStatus = GetDeliveryStatus(deliveryOrder, baseOrder.Status, storedState.Status, isPickup);
+            var stageStatus = GetDeliveryStatus(deliveryOrder, baseOrder.Status, storedState.Status, isPickup);
+            deliveryChangesStatus = stageStatus;
             Api.PluginContext.Log.Info($"[DetectChanges] Заказ ID: {deliveryOrder.Id}, Текущий статус доставки: {deliveryChangesStatus}");
 
             // storedState is never null here. This fires only when the stored courier was null and
@@ -321,7 +322,7 @@ namespace Brarovo.Front.Api.MelraVik
 
             // The new stage is stored only when it differs from the stored one, so each stage
             // change is announced once.
-            StoreSnapshot(deliveryOrder.Id, deliveryChangesStatus, startTime, lastCookingTime, deliveryOrder.Courier);
+            StoreSnapshot(deliveryOrder.Id, stageStatus, startTime, lastCookingTime, deliveryOrder.Courier);
 
             if (storedState != null)
                 Api.PluginContext.Log.Info($"[DetectChanges] Заказ ID: {deliveryOrder.Id}, Сменился статус доставки с {storedState.Status} на {deliveryChangesStatus}");
