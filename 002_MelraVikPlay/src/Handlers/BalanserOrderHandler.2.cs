@@ -54,8 +54,16 @@ namespace MelraVik.Play.Handlers
                         // The call with Guid.Empty decides whether the event is handled at all.
                         // The second call, for the base order, does not gate.
                         if (!TryPrepareSounds(_balanserConfig, nameof(BalanserOrderHandler), Guid.Empty, EntityType.Order, out _)) continue;
-                        var order = PluginContext.Operations.GetKitchenOrderById(action.Id);
-                        TryPrepareSounds(_balanserConfig, nameof(BalanserOrderHandler), order.BaseOrderId, EntityType.Order, out _);
+                        try
+                        {
+                            var order = PluginContext.Operations.GetKitchenOrderById(action.Id);
+                            TryPrepareSounds(_balanserConfig, nameof(BalanserOrderHandler), order.BaseOrderId, EntityType.Order, out _);
+                        }
+                        catch (Exception ex)
+                        {
+                            _log.Error("[BalanserOrderHandler] " + ex.Message);
+                            continue;
+                        }
                         // Waits before reading the order again, so the status used is the one
                         // after the delay. Cancellation here ends the loop silently through the
                         // outer catch.
@@ -63,7 +71,7 @@ namespace MelraVik.Play.Handlers
                         _log.Info(" [BalanserOrderHandler] Checking balancer notifications");
                         try
                         {
-                            order = PluginContext.Operations.GetKitchenOrderById(action.Id);
+                            var order = PluginContext.Operations.GetKitchenOrderById(action.Id);
                             var overallOrder = PluginContext.Operations.GetOrderById(order.BaseOrderId);
                             _log.Info($"[BalanserOrderHandler] Overall order status {overallOrder.Status}");
                             // A deleted parent order is cleaned up without playing any sound.
