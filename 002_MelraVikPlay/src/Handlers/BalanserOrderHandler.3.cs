@@ -112,15 +112,22 @@ namespace MelraVik.Play.Handlers
 
                         }
                     }
-                    var kitchenOrder = PluginContext.Operations.GetKitchenOrderById(entityAction.Id);
-                    if (_onSpeechGenerationEnabled)
+                    try
                     {
-                        // Speech is generated ahead only once per base order; the id stays in the
-                        // list, so later kitchen orders of the same base order reuse those sounds.
-                        if (!_orderIds.Contains(kitchenOrder.BaseOrderId))
+                        var kitchenOrder = PluginContext.Operations.GetKitchenOrderById(entityAction.Id);
+                        if (_onSpeechGenerationEnabled)
                         {
-                            PrepareOrderSounds(kitchenOrder.BaseOrderId, "Balanser");
+                            // Speech is generated ahead only once per base order; the id stays in the
+                            // list, so later kitchen orders of the same base order reuse those sounds.
+                            if (!_orderIds.Contains(kitchenOrder.BaseOrderId))
+                            {
+                                PrepareOrderSounds(kitchenOrder.BaseOrderId, "Balanser");
+                            }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        PluginContext.Log.Error($"[BalanserOrderHandler] {ex.Message}");
                     }
                     // The pause gives the front time to settle the order before it is read again
                     // below; setting Delay to zero skips the wait.
@@ -132,7 +139,7 @@ namespace MelraVik.Play.Handlers
                     { 
                         // Read again after the pause so the status compared below is the latest
                         // one, not the one seen when the entry arrived.
-                        kitchenOrder = PluginContext.Operations.GetKitchenOrderById(entityAction.Id);
+                        var kitchenOrder = PluginContext.Operations.GetKitchenOrderById(entityAction.Id);
                         var orderForKitchen = PluginContext.Operations.GetOrderById(kitchenOrder.BaseOrderId);
                         
                         PluginContext.Log.Info($"[BalanserOrderHandler] Статус общий заказа {orderForKitchen.Status}");
