@@ -62,8 +62,8 @@ namespace MelraVik.Play.Handlers
         {
             PluginContext.Log.Info($"Пришел новый заказ {orderId} ");
 
-            // The id is recorded before the lookup, so a failed lookup below still marks it as
-            // done and it is not retried.
+            // The id is recorded before the lookup; a failed lookup below removes it again so it
+            // can be retried.
             if (type == "Reserve")
             {
                 _reservesIds.Add(orderId);
@@ -86,6 +86,7 @@ namespace MelraVik.Play.Handlers
                 case "Balanser":
                     PluginContext.Log.Info($"Получение заказа (Order/Balanser) с ID {orderId}");
                     var order = PluginContext.Operations.TryGetOrderById(orderId);
+                    if (order == null) { _orderIds.Remove(orderId); PluginContext.Log.Warn($"Заказ {orderId} не найден"); return; }
                     entity = order;
                     number = order.Number;
                     entityId = order.Id;
@@ -95,6 +96,7 @@ namespace MelraVik.Play.Handlers
                 case "Kitchen":
                     PluginContext.Log.Info($"Получение кухонного заказа с ID {orderId}");
                     var kitchenOrder = PluginContext.Operations.TryGetKitchenOrderById(orderId);
+                    if (kitchenOrder == null) { _orderIds.Remove(orderId); PluginContext.Log.Warn($"Кухонный заказ {orderId} не найден"); return; }
                     entity = kitchenOrder;
                     number = kitchenOrder.Number;
                     entityId = kitchenOrder.Id;
@@ -104,6 +106,7 @@ namespace MelraVik.Play.Handlers
                 case "Delivery":
                     PluginContext.Log.Info($"Получение доставки с ID {orderId}");
                     var delivery = PluginContext.Operations.TryGetDeliveryOrderById(orderId);
+                    if (delivery == null) { _orderIds.Remove(orderId); PluginContext.Log.Warn($"Доставка {orderId} не найдена"); return; }
                     entity = delivery;
                     number = delivery.Number;
                     entityId = delivery.Id;
@@ -113,6 +116,7 @@ namespace MelraVik.Play.Handlers
                 case "Reserve":
                     PluginContext.Log.Info($"Получение резерва с ID {orderId}");
                     var reserve = PluginContext.Operations.TryGetReserveById(orderId);
+                    if (reserve == null) { _reservesIds.Remove(orderId); PluginContext.Log.Warn($"Резерв {orderId} не найден"); return; }
                     entity = reserve;
                     number = null;
                     entityId = reserve.Id;
