@@ -347,9 +347,9 @@ namespace MelraVik.Play.Handlers
                 PluginContext.Log.Info("Банкет завершён");
                 return new List<ReserveChangeType> { ReserveChangeType.BanquetClosed };
             }
-            // This branch is not limited to banquets, so any booking that moves to Started returns
+            // This branch is limited to banquets, so only a banquet that moves to Started returns
             // BanquetStarted.
-            if (bookingOld.Status != currentBooking.Status && currentBooking.Status == ReserveStatus.Started)
+            if (bookingOld.Status != currentBooking.Status && currentBooking.Status == ReserveStatus.Started && currentBooking.IsBanquet)
             {
                 PluginContext.Log.Info("Банкет начат");
                 return new List<ReserveChangeType> { ReserveChangeType.BanquetStarted };
@@ -438,12 +438,12 @@ namespace MelraVik.Play.Handlers
                 PluginContext.Log.Info($"Резерв привязан к заказу {currentBooking.Order.Number}");
                 insiders.Add(ReserveChangeType.BoundToOrder);
             }
-            if (currentBooking.IsBanquet && bookingOld.Tables != currentBooking.Tables)
+            if (currentBooking.IsBanquet && !bookingOld.Tables.SequenceEqual(currentBooking.Tables.Select(x => x.Id)))
             {
                 PluginContext.Log.Info("Изменён стол банкета");
                 insiders.Add(ReserveChangeType.BanquetTableChanged);
             }
-            if (!currentBooking.IsBanquet && bookingOld.Tables != currentBooking.Tables)
+            if (!currentBooking.IsBanquet && !insiders.Contains(ReserveChangeType.TableChanged) && !bookingOld.Tables.SequenceEqual(currentBooking.Tables.Select(x => x.Id)))
             {
                 PluginContext.Log.Info("Изменён стол резерва");
                 insiders.Add(ReserveChangeType.TableChanged);
