@@ -330,8 +330,8 @@ namespace MelraVik.Play.Handlers
                 return new List<ReserveChangeType> { ReserveChangeType.BanquetClosed };
             }
 
-            // A move to Started returns BanquetStarted for plain reserves as well as banquets.
-            if (existingBooking.Status != reserve.Status && reserve.Status == ReserveStatus.Started)
+            // A move to Started returns BanquetStarted for banquets only.
+            if (existingBooking.Status != reserve.Status && reserve.Status == ReserveStatus.Started && reserve.IsBanquet)
             {
                 he.Info("Banquet started");
                 return new List<ReserveChangeType> { ReserveChangeType.BanquetStarted };
