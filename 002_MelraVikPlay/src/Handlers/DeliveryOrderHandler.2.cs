@@ -149,8 +149,13 @@ namespace MelraVik.Play.Handlers
                         _orderLocks.TryRemove(entityAction.Id, out _);
 
                         // Финальные статусы — чистим состояние заказа
+                        if (deliveryStatus == DeliveryChangesStatus.Cancelled)
+                        {
+                            _deletedOrders[deliveryOrder.Id] = true;
+                        }
                         if (deliveryStatus == DeliveryChangesStatus.Delivered ||
-                            deliveryStatus == DeliveryChangesStatus.Closed)
+                            deliveryStatus == DeliveryChangesStatus.Closed ||
+                            deliveryStatus == DeliveryChangesStatus.Cancelled)
                         {
                             CleanupOrderNumber(deliveryOrder.Number);
                             CleanupOrderSounds(deliveryOrder.Id, deliveryOrder.Number, EntityType.Delivery);
