@@ -79,18 +79,18 @@ namespace MelraVik.Play.Handlers
                 {
                     foreach (var orderId in _orderChanges.GetConsumingEnumerable(token))
                     {
-                        // The config is read again for every id, so a settings change applies to
-                        // the next dequeued order.
-                        var version = PluginConfigManager.Current.Versions as V1;
-
-                        // Prepare sounds for KitchenOrder events.
-                        if (version != null)
-                            TryPrepareSounds(version.KitchenOrderConfig, "OrderHandler", orderId, EntityType.KitchenOrder, out _);
-
                         // Cancellation is rethrown to the outer handler, which stops the loop. Any
                         // other error is logged and the next id is processed.
                         try
                         {
+                            // The config is read again for every id, so a settings change applies to
+                            // the next dequeued order.
+                            var version = PluginConfigManager.Current?.Versions as V1;
+
+                            // Prepare sounds for KitchenOrder events.
+                            if (version != null)
+                                TryPrepareSounds(version.KitchenOrderConfig, "OrderHandler", orderId, EntityType.KitchenOrder, out _);
+
                             // The delay is in milliseconds and runs before the order is read.
                             // Because items are handled in series, each queued id costs at least
                             // this long.
