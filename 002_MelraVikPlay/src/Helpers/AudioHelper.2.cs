@@ -175,7 +175,9 @@ namespace MelraVik.Play.Helpers
         {
             if (wavFiles == null || wavFiles.Length == 0)
                 return null;
-            var first = wavFiles[0];
+            var first = Array.Find(wavFiles, w => w != null && w.Length >= WavHeaderSize);
+            if (first == null)
+                return null;
             int sampleRate = BitConverter.ToInt32(first, 24);
             int channels = BitConverter.ToInt16(first, 22);
             int bits = BitConverter.ToInt16(first, 34);
@@ -183,6 +185,7 @@ namespace MelraVik.Play.Helpers
             // per edge.
             int bytesPerMs = sampleRate * (bits / 8) * channels / 1000;
             int trimBytes = trimEdgeMs > 0 ? trimEdgeMs * bytesPerMs : 0;
+            int frameBytes = Math.Max(1, channels * (bits / 8));
             int totalPcm = 0;
             var pcmChunks = new List<byte[]>();
             for (int i = 0; i < wavFiles.Length; i++)
@@ -209,8 +212,8 @@ namespace MelraVik.Play.Helpers
                     pcm = ResamplePcm16(pcm, rate, sampleRate, ch);
                 // Each trim is capped at half of what remains, so a short clip is never cut to a
                 // negative length.
-                int trimStart = i > 0 && trimBytes > 0 ? Math.Min(trimBytes, pcm.Length / 2) : 0;
-                int trimEnd = i < wavFiles.Length - 1 && trimBytes > 0 ? Math.Min(trimBytes, (pcm.Length - trimStart) / 2) : 0;
+                int trimStart = i > 0 && trimBytes > 0 ? Math.Min(trimBytes, pcm.Length / 2 / frameBytes * frameBytes) : 0;
+                int trimEnd = i < wavFiles.Length - 1 && trimBytes > 0 ? Math.Min(trimBytes, (pcm.Length - trimStart) / 2 / frameBytes * frameBytes) : 0;
                 int len = pcm.Length - trimStart - trimEnd;
                 if (len <= 0) continue;
                 var chunk = new byte[len];
