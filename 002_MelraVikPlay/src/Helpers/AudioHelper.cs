@@ -240,7 +240,8 @@ namespace MelraVik.Play.Helpers
         private static byte[] ConcatenateWavsInternal(byte[][] wavFiles, int trimEdgeMs)
         {
             if (wavFiles == null || wavFiles.Length == 0) return null;
-            var firstWav = wavFiles[0];
+            var firstWav = Array.Find(wavFiles, w => w != null && w.Length >= WavHeaderSize);
+            if (firstWav == null) return null;
             int sampleRate = BitConverter.ToInt32(firstWav, 24);
             int channels = BitConverter.ToInt16(firstWav, 22);
             int bitsPerSample = BitConverter.ToInt16(firstWav, 34);
@@ -290,8 +291,9 @@ namespace MelraVik.Play.Helpers
                     }
 
                     // trim edges of each PCM block, not at file start/end
-                    int trimStartBytes = index > 0 && edgeSilenceBytes > 0 ? Math.Min(edgeSilenceBytes, pcmData.Length / 2) : 0;
-                    int trimEndBytes = index < wavFiles.Length - 1 && edgeSilenceBytes > 0 ? Math.Min(edgeSilenceBytes, (pcmData.Length - trimStartBytes) / 2) : 0;
+                    int chunkFrameBytes = Math.Max(1, chunkChannels * (chunkBitsPerSample / 8));
+                    int trimStartBytes = index > 0 && edgeSilenceBytes > 0 ? Math.Min(edgeSilenceBytes, pcmData.Length / 2) / chunkFrameBytes * chunkFrameBytes : 0;
+                    int trimEndBytes = index < wavFiles.Length - 1 && edgeSilenceBytes > 0 ? Math.Min(edgeSilenceBytes, (pcmData.Length - trimStartBytes) / 2) / chunkFrameBytes * chunkFrameBytes : 0;
                     int trimmedSize = pcmData.Length - trimStartBytes - trimEndBytes;
                     
                     if (trimmedSize > 0)
