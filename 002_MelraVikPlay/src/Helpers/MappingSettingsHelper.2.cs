@@ -171,15 +171,14 @@ namespace MelraVik.Play.Helpers
 
 		private SoundConfig CreateSoundConfig(EventDescription evt, string deviceName)
 		{
-			// IsEnable tests FileUrl when it is non-null, so a blank FileUrl disables the sound
-			// even if a mask is set. Only a non-blank FileUrl adds a sound entry, resolved to a
+			// IsEnable is true when either FileUrl or the mask is non-blank. Only a non-blank FileUrl adds a sound entry, resolved to a
 			// local file name under filePath.
 			var sound = new SoundConfig
 			{
 				Name = evt.Name,
 				DeviceName = deviceName,
 				EnableSpeakMode = evt.Settings.VoiceType == "text",
-				IsEnable = !string.IsNullOrWhiteSpace(evt.Settings.FileUrl ?? evt.Settings.GenerationMask),
+				IsEnable = !string.IsNullOrWhiteSpace(evt.Settings.FileUrl) || !string.IsNullOrWhiteSpace(evt.Settings.GenerationMask),
 				SpeechText = evt.Settings.GenerationMask,
 				Sounds = !string.IsNullOrWhiteSpace(evt.Settings.FileUrl)
 					? new List<Sound>
@@ -255,11 +254,11 @@ namespace MelraVik.Play.Helpers
 					string reserveOrderStatus = reserveOrderAttribute.Name;
 					foreach (var status in statuses)
 					{
-						// The key is built from the whole ReserveStatusFilter, not the loop
-						// variable, so a multi-value filter such as "a,b" only matches an
-						// attribute named with that full joined text. Example: ObjectType
+						// The key is built from each status of the ReserveStatusFilter, so a
+						// multi-value filter such as "a,b" matches an attribute named with
+						// either status. Example: ObjectType
 						// "reserve", filter "Cancelled", reason "X" gives "reserve_CancelledX".
-						if (reserveOrderStatus == $"{evt.ObjectType}_{evt.ReserveStatusFilter}{evt.ReserveСancelReason}")
+						if (reserveOrderStatus == $"{evt.ObjectType}_{status}{evt.ReserveСancelReason}")
 						{
 							var soundConfig = CreateSoundConfig(evt, defaultDeviceName);
 							property.SetValue(reserveOrderConfig, soundConfig);
