@@ -136,7 +136,7 @@ namespace MelraVik.Play.Helpers
         {
             // Only words with no stored sound are generated. A word that throws or fails the
             // audio-format check gets no entry, so the next call tries it again.
-            var tasks = BaseWords.Where(word => !BaseWordsSounds.ContainsKey(word))
+            var tasks = BaseWords.Where(word => !BaseWordsSounds.ContainsKey(word)).ToList()
                                 .Select(async word =>
                                 {
                                     try
