@@ -362,11 +362,15 @@ namespace MelraVik.Play.Helpers
             }
 
             var orderNumberText = orderNumber.ToString();
-            if (_orderNumbers.TryGetValue(orderNumber, out var builtNumber) && HasAudio(builtNumber))
+            if (phrase.Contains(orderNumberText) && _orderNumbers.TryGetValue(orderNumber, out var builtNumber) && HasAudio(builtNumber))
             {
                 // The number audio goes after the first text piece, so "Order" + number + "is
-                // ready".
-                if (chunks.Count >= 1)
+                // ready", or first when the phrase starts with the number.
+                if (phrase.TrimStart().StartsWith(orderNumberText, StringComparison.Ordinal))
+                {
+                    chunks.Insert(0, builtNumber);
+                }
+                else if (chunks.Count >= 1)
                 {
                     chunks.Insert(1, builtNumber);
                 }
@@ -778,7 +782,7 @@ namespace MelraVik.Play.Helpers
 
                 for (var i = 0; i < fadeLength && (dataSampleCount - i - 1) * bytesPerSample >= 0; i++)
                 {
-                    var fadeValue = (double)(fadeLength - i) / fadeLength;
+                    var fadeValue = (double)i / fadeLength;
                     var sampleOffset = (dataSampleCount - i - 1) * bytesPerSample;
                     var originalValue = BitConverter.ToInt16(data, sampleOffset);
                     var fadedValue = (short)(originalValue * fadeValue);
