@@ -45,7 +45,7 @@ namespace MelraVik.Play.Helpers
         private const string TemplateSplitPattern = @"\{+[a-zA-Z0-9_-]+\}+";
         private const string TemplatePattern = @"\{+([a-zA-Z0-9_-]+)\}+";
 
-        private static int _numberSplitDigitsCount;
+        private readonly int _numberSplitDigitsCount;
         private readonly bool _noMergeNumberGeneration;
 
         public TextFormatter(int numberSplitDigitsCount, bool noMergeNumberGeneration = false)
