@@ -190,7 +190,7 @@ namespace MelraVik.Play.Helpers
                     if (DateTime.UtcNow > info.ExpiresAt)
                     {
                         _log?.Info($"[TtsCacheManager] TTL expired for {cacheKey}, removing");
-                        // This also drops the key's semaphore from _fileLocks. The release in
+                        // The key's semaphore stays in _fileLocks. The release in
                         // finally still works on the local reference held by this call.
                         RemoveFromIndex(cacheKey);
                         TryDeleteFile(filePath);
@@ -337,7 +337,7 @@ namespace MelraVik.Play.Helpers
 
             foreach (var key in expired)
             {
-                if (_cacheIndex.TryGetValue(key, out var info))
+                if (_cacheIndex.TryGetValue(key, out var info) && DateTime.UtcNow > info.ExpiresAt)
                 {
                     TryDeleteFile(info.WavFilePath);
                     RemoveFromIndex(key);
@@ -482,9 +482,7 @@ namespace MelraVik.Play.Helpers
         private void RemoveFromIndex(string cacheKey)
         {
             _cacheIndex.TryRemove(cacheKey, out _);
-            // The key's semaphore is dropped together with the entry. A later call for the same
-            // key creates a fresh one.
-            _fileLocks.TryRemove(cacheKey, out _);
+            // The key's semaphore is kept, so later calls for the same key share the same one.
         }
 
         private void TryDeleteFile(string filePath)
