@@ -225,10 +225,10 @@ namespace MelraVik.Play.Helpers
 					{
 						_log?.Info($"[TtsCacheManager] TTL expired, removing ({Describe(info)})");
 						_log?.Debug($"[TtsCacheManager] TTL expired for {cacheKey}");
-						RemoveFromIndex(cacheKey);
-						// The expired file is deleted while the lock is held, so no save for this
-						// key can interleave.
+						// The expired file is deleted while the lock is held and before the entry
+						// and its lock leave the index, so no save for this key can interleave.
 						TryDeleteFile(filePath);
+						RemoveFromIndex(cacheKey);
 						return null;
 					}
 
@@ -367,9 +367,12 @@ namespace MelraVik.Play.Helpers
 					if (totalSize <= _maxCacheSizeBytes) break;
 
 					// The loop walks a ToList snapshot, so an entry removed concurrently may still
-					// be visited. RemoveFromIndex on a missing key does nothing.
-					TryDeleteFile(info.WavFilePath);
-					RemoveFromIndex(info.CacheKey);
+					// be visited. An entry removed or replaced since is skipped and the total recounted.
+					if (!TryRemoveUnderLock(info))
+					{
+						totalSize = _cacheIndex.Values.Sum(i => i.FileSizeBytes);
+						continue;
+					}
 					totalSize -= info.FileSizeBytes;
 					_log?.Info($"[TtsCacheManager] Removed file by size limit ({Describe(info)})");
 					_log?.Debug($"[TtsCacheManager] Removed file {info.CacheKey}");
@@ -397,10 +400,8 @@ namespace MelraVik.Play.Helpers
 
 			foreach (var key in expiredKeys)
 			{
-				if (_cacheIndex.TryGetValue(key, out var info))
+				if (_cacheIndex.TryGetValue(key, out var info) && now > info.ExpiresAt && TryRemoveUnderLock(info))
 				{
-					TryDeleteFile(info.WavFilePath);
-					RemoveFromIndex(key);
 					_log?.Info($"[TtsCacheManager] Removed expired file ({Describe(info)})");
 					_log?.Debug($"[TtsCacheManager] Removed expired file: {key}");
 				}
@@ -542,6 +543,34 @@ namespace MelraVik.Play.Helpers
 			_cacheIndex.TryRemove(cacheKey, out _);
 			// Clean up per-key lock to prevent unbounded growth.
 			_fileLocks.TryRemove(cacheKey, out _);
+		}
+
+		/// <summary>
+		/// Under the key's lock, deletes the file and entry if the index still holds this entry.
+		/// </summary>
+		private bool TryRemoveUnderLock(CachedPhraseInfo info)
+		{
+			SemaphoreSlim fileLock;
+			try
+			{
+				fileLock = _fileLocks.GetOrAdd(info.CacheKey, _ => new SemaphoreSlim(1, 1));
+				fileLock.Wait();
+			}
+			catch (ObjectDisposedException)
+			{
+				return false;
+			}
+			try
+			{
+				if (!_cacheIndex.TryGetValue(info.CacheKey, out var current) || !ReferenceEquals(current, info)) return false;
+				TryDeleteFile(info.WavFilePath);
+				RemoveFromIndex(info.CacheKey);
+				return true;
+			}
+			finally
+			{
+				try { fileLock.Release(); } catch (ObjectDisposedException) { }
+			}
 		}
 
 		private static string Describe(CachedPhraseInfo info)
