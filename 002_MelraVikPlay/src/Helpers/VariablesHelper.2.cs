@@ -235,6 +235,7 @@ namespace MelraVik.Play.Helpers
                         var result = new List<string>();
                         foreach (var item in enumerable2)
                         {
+                            if (item == null) continue;
                             var nameProp = GetCachedProperty(item.GetType(), "Name");
                             if (nameProp != null)
                             {
