@@ -77,10 +77,10 @@ namespace MelraVik.Play.Helpers
                 if (propName.EndsWith("First()"))
                 {
                     string collectionPropName = propName.Replace("First()", "");
-                    var collectionProperty = currentObject.GetType().GetProperty(collectionPropName, BindingFlags.Public | BindingFlags.Instance);
-                    if (collectionProperty == null)
+                    var collectionProperty = collectionPropName.Length == 0 ? null : currentObject.GetType().GetProperty(collectionPropName, BindingFlags.Public | BindingFlags.Instance);
+                    if (collectionPropName.Length > 0 && collectionProperty == null)
                         return null;
-                    var collection = collectionProperty.GetValue(currentObject) as System.Collections.IEnumerable;
+                    var collection = (collectionProperty == null ? currentObject : collectionProperty.GetValue(currentObject)) as System.Collections.IEnumerable;
                     if (collection != null)
                     {
                         var enumerator = collection.GetEnumerator();
