@@ -955,7 +955,7 @@ namespace MelraVik.Play.Infrastructure
                     _log.Error($"[Arrivals] PlaySound call error (OperationFailed): {callEx.Message}");
                     break;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is OperationCanceledException && cancellationToken.IsCancellationRequested))
                 {
                     lastException = ex;
                     _log.Error($"[Arrivals] Unexpected error while calling PlaySound: {ex.Message}", ex);
