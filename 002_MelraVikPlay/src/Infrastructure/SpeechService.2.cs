@@ -104,16 +104,30 @@ namespace MelraVik.Play.Infrastructure
             // Kills every process named "voicover" on the machine, including ones not started
             // here, before the owned instance is handled.
             foreach (var process in Process.GetProcessesByName("voicover"))
-                process.Kill();
+                using (process)
+                {
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch (InvalidOperationException) { }
+                    catch (System.ComponentModel.Win32Exception) { }
+                }
 
-            // Only a live process is cleared here; an exited one stays assigned, and the HasExited
-            // check in StartServer then allows a restart.
+            // Only a live process is killed here; an exited one is released and cleared, so
+            // StartServer then allows a restart.
             if (_voiceServer?.HasExited == false)
             {
                 _voiceServer.Kill();
                 _voiceServer.WaitForExit();
+                _voiceServer.Dispose();
                 _voiceServer = null;
                 PluginContext.Log.Info("Сервер озвучки завершён.");
+            }
+            else
+            {
+                _voiceServer?.Dispose();
+                _voiceServer = null;
             }
         }
 
