@@ -417,8 +417,9 @@ namespace MelraVik.Play.Infrastructure
                                 }
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            _log?.Error($"[TtsRoutingService] Failed to read base order {baseOrderId.Value} for placeholder values", ex);
                         }
                     }
                 }
