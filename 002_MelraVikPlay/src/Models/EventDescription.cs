@@ -76,15 +76,14 @@ namespace MelraVik.Play.Models
                     DeliveryStageFilter,
                     DeliveryStatusFilter,
                     OrderStatusFilter,
-                    KitchenStatusFilter,
-                    OrderStatusFilter
+                    KitchenStatusFilter
                     })
                     .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                     .Select(s => s.Trim())
                     .ToList();
             }
 
-            return ReserveStatusFilter.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+            return (ReserveStatusFilter ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                                       .Select(s => s.Trim()).ToList();
         }
     }
