@@ -74,11 +74,12 @@ namespace Brarovo.Front.Api.MelraVik
         }
 
         /// <summary>
-        /// Disposes the CPU counter resource.
+        /// Disposes the CPU counter and the process handle.
         /// </summary>
         public void Dispose()
         {
             _cpuCounter?.Dispose();
+            _process.Dispose();
             GC.SuppressFinalize(this);
         }
     }
