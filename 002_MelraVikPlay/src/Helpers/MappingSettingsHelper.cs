@@ -252,7 +252,7 @@ namespace MelraVik.Play.Helpers
                 DeviceType = ResolveDeviceType(device),
                 Devices = soundDevices,
                 EnableSpeakMode = evt.Settings.VoiceType == "text",
-                IsEnable = !string.IsNullOrWhiteSpace(evt.Settings.FileUrl ?? evt.Settings.GenerationMask),
+                IsEnable = !string.IsNullOrWhiteSpace(evt.Settings.FileUrl) || !string.IsNullOrWhiteSpace(evt.Settings.GenerationMask),
                 SpeechText = evt.Settings.GenerationMask ?? evt.Settings.TTS,
                 Sounds = !string.IsNullOrWhiteSpace(evt.Settings.FileUrl)
                     ? new List<Sound>
@@ -403,11 +403,10 @@ namespace MelraVik.Play.Helpers
 
                     foreach (var status in match)
                     {
-                        // The key joins ObjectType, "_", the whole ReserveStatusFilter string and
-                        // the cancel reason, not each split status. For example, objectType
-                        // "reserve", filter "new" and no reason give "reserve_new", while filter
-                        // "a,b" gives "reserve_a,b".
-                        if (keyValue == evt.ObjectType + "_" + evt.ReserveStatusFilter + evt.ReserveСancelReason)
+                        // The key joins ObjectType, "_", each split status and the cancel reason.
+                        // For example, objectType "reserve", filter "new" and no reason give
+                        // "reserve_new", while filter "a,b" tries "reserve_a" and "reserve_b".
+                        if (keyValue == evt.ObjectType + "_" + status + evt.ReserveСancelReason)
                         {
 
 
