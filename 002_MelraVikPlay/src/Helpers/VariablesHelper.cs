@@ -211,6 +211,7 @@ namespace MelraVik.Play.Helpers
                         var list = new System.Collections.Generic.List<string>();
                         foreach (var item in enumerable)
                         {
+                            if (item == null) continue;
                             var nameProp = GetCachedProperty(item.GetType(), "Name");
                             if (nameProp != null)
                             {
