@@ -399,13 +399,11 @@ namespace MelraVik.Play.Helpers
 
 			public List<string> Statuses()
 			{
-				// OrderStatusFilter appears twice, so its statuses are listed twice. The reserve
-				// branch throws when ReserveStatusFilter is null.
 				return Category != "ReserveCancelReason"
-								? string.Join(",", new[] { DeliveryStageFilter, DeliveryStatusFilter, OrderStatusFilter, KitchenStatusFilter, OrderStatusFilter })
+								? string.Join(",", new[] { DeliveryStageFilter, DeliveryStatusFilter, OrderStatusFilter, KitchenStatusFilter })
 									.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
 									.Select(s => s.Trim()).ToList()
-								: ReserveStatusFilter.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToList();
+								: (ReserveStatusFilter ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToList();
 			}
 		}
 
