@@ -51,6 +51,11 @@ namespace MelraVik.Play.Handlers
                     {
                         _log.Info($"Time to cook" + booking.Key);
                         var reserve = PluginContext.Operations.TryGetReserveById(booking.Key);
+                        if (reserve == null)
+                        {
+                            _log.Info("Reserve not found for booking " + booking.Key);
+                            continue;
+                        }
 
                         // A reserve without an order is announced with number 0.
                         int orderNumber = reserve.Order?.Number ?? 0;

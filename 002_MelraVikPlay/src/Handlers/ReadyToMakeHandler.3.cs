@@ -49,6 +49,11 @@ namespace MelraVik.Play.Handlers
                     {
                         PluginContext.Log.Info("Пора готовить" + book.Key);
                         var bookingInfo = PluginContext.Operations.TryGetReserveById(book.Key);
+                        if (bookingInfo == null)
+                        {
+                            PluginContext.Log.Info("Резерв не найден для бронирования " + book.Key);
+                            continue;
+                        }
                         // A reservation without an order is announced with number 0.
                         var orderNumber = bookingInfo.Order?.Number ?? 0;
                         ProcessNotificationSound(reserveOrderConfig.ReservePrepReminder,  orderNumber, book.Key, bookingInfo);
