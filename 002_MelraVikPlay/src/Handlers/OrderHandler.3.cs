@@ -57,28 +57,28 @@ namespace MelraVik.Play.Handlers
                 // so the task ends as cancelled.
                 foreach (var orderId in _orderChanges.GetConsumingEnumerable(token))
                 {
-                    if (PluginConfigManager.Current.Versions is V1 V1_cfg)
-                    {
-                        // Reread for every order so a config change applies to the next id; true
-                        // if any SoundConfig property of KitchenOrderConfig has EnableSpeakMode
-                        // set.
-                        _onSpeechGenerationEnabled = typeof(KitchenOrderConfig)
-                            .GetProperties()
-                            .Where(p => p.PropertyType == typeof(SoundConfig))
-                            .Select(p => p.GetValue(V1_cfg.KitchenOrderConfig) as SoundConfig)
-                            .Any(sc => sc?.EnableSpeakMode == true);
-                        if (_onSpeechGenerationEnabled) PluginContext.Log.Info(
-                            $"[OrderHandler] Озвучка включена хотя бы для одного события: {_onSpeechGenerationEnabled}");
-
-                        // Sounds are prepared only for ids not yet in _orderIds, so repeated
-                        // changes of one order do not regenerate them.
-                        if (_onSpeechGenerationEnabled && !_orderIds.Contains(orderId))
-                        {
-                            PrepareOrderSounds(orderId, "Order");
-                        }
-                    }
                     try
                     {
+                        if (PluginConfigManager.Current.Versions is V1 V1_cfg)
+                        {
+                            // Reread for every order so a config change applies to the next id; true
+                            // if any SoundConfig property of KitchenOrderConfig has EnableSpeakMode
+                            // set.
+                            _onSpeechGenerationEnabled = typeof(KitchenOrderConfig)
+                                .GetProperties()
+                                .Where(p => p.PropertyType == typeof(SoundConfig))
+                                .Select(p => p.GetValue(V1_cfg.KitchenOrderConfig) as SoundConfig)
+                                .Any(sc => sc?.EnableSpeakMode == true);
+                            if (_onSpeechGenerationEnabled) PluginContext.Log.Info(
+                                $"[OrderHandler] Озвучка включена хотя бы для одного события: {_onSpeechGenerationEnabled}");
+
+                            // Sounds are prepared only for ids not yet in _orderIds, so repeated
+                            // changes of one order do not regenerate them.
+                            if (_onSpeechGenerationEnabled && !_orderIds.Contains(orderId))
+                            {
+                                PrepareOrderSounds(orderId, "Order");
+                            }
+                        }
                         // основное тело
                         Thread.Sleep(_delay);
                         // A null result skips both status checks, so an unknown id records
