@@ -112,13 +112,21 @@ namespace MelraVik.Tests
         }
 
         [Fact]
-        public void NewReserve_PlaysReserveCreated()
+        public void NewReserve_PlaysReserveCreated_AndItsStartPlaysActivatedNotBanquetStarted()
         {
             _config.ReserveOrderConfig.IsEnable = true;
             _config.ReserveOrderConfig.ReserveCreated = Sound();
-            FrontHost.Reserves.Add(new Reserve { GuestsCount = 2, EstimatedStartTime = DateTime.Now.AddDays(1) });
-
+            _config.ReserveOrderConfig.ReserveActivated = Sound("Hall");
+            _config.ReserveOrderConfig.BanquetStarted = Sound();
+            var start = DateTime.Now.AddDays(1);
+            var reserve = new Reserve { GuestsCount = 2, EstimatedStartTime = start };
+            FrontHost.Reserves.Add(reserve);
             Assert.Single(WaitForWavs(1));
+            FrontHost.Reserves.Update(new Reserve { Id = reserve.Id, GuestsCount = 2, EstimatedStartTime = start, Status = ReserveStatus.Started });
+
+            var wavs = WaitForWavs(2);
+            Assert.Equal(2, wavs.Length);
+            Assert.Single(wavs, wav => wav.EndsWith("-Hall.wav"));
         }
 
         [Fact]

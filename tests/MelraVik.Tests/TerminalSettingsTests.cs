@@ -53,14 +53,16 @@ namespace MelraVik.Tests
             var closed = Event("closed", "{\"category\":\"orders_and_dishes\",\"orderStatus\":\"orderClosed\"}");
             var ready = Event("ready", "{\"category\":\"orders_and_dishes\",\"kitchenStatus\":\"Processed\"}");
             var delivery = Event("new delivery", "{\"category\":\"delivery\",\"deliveryStatus\":\"New\"}");
+            var guests = Event("guests", "{\"category\":\"booking\",\"objectType\":\"reserve\",\"reserveStatus\":[\"Activated\",\"Restored\"]}");
             FileHandler.EventIds = new List<Guid> { closed.Id };
             TextHandler.EventIds = new List<Guid> { ready.Id };
+            var maskHandler = new EventHandler { Id = Guid.NewGuid(), VoiceType = "file", FileUrl = "", Properties = JObject.Parse("{\"mask\":\"Гости пришли\"}"), EventIds = new List<Guid> { guests.Id } };
 
             new MappingSettingsHelper(folder, new PluginLogger()).SaveSettings(new TerminalSettingFromWeb
             {
                 OutputDevices = Devices(),
-                EventHandlers = new List<EventHandler> { FileHandler, TextHandler },
-                Events = new List<EventDescription> { closed, ready, delivery },
+                EventHandlers = new List<EventHandler> { FileHandler, TextHandler, maskHandler },
+                Events = new List<EventDescription> { closed, ready, delivery, guests },
                 RefDisplays = new List<RefDisplay> { new RefDisplay { EventHandlerId = FileHandler.Id.ToString(), OutputDeviceHash = "loc-1", DisplayHash = "12:BAR" } },
             });
 
@@ -72,6 +74,8 @@ namespace MelraVik.Tests
             Assert.Equal("Заказ {order_number} готов", v1.KitchenOrderConfig.ProcessedKitchenOrder.SpeechText);
             Assert.Equal(DeviceType.Arrivals, v1.KitchenOrderConfig.ProcessedKitchenOrder.DeviceType);
             Assert.Equal(("new delivery", "Hall", false), (v1.DeliveryOrderConfig.NewDeliverOrder.Name, v1.DeliveryOrderConfig.NewDeliverOrder.DeviceName, v1.DeliveryOrderConfig.NewDeliverOrder.IsEnable));
+            // A status list maps to its first matching slot; a blank file URL leaves the mask's sound on.
+            Assert.Equal(("guests", true, "Гости пришли"), (v1.ReserveOrderConfig.ReserveActivated.Name, v1.ReserveOrderConfig.ReserveActivated.IsEnable, v1.ReserveOrderConfig.ReserveActivated.SpeechText));
         }
 
         [Fact]
