@@ -8,8 +8,7 @@ using MelraVik.Play.Models;
 namespace MelraVik.Play.Helpers
 {
     /// <summary>
-    /// [VOICE-30] Tokenizes generationMask into segments using TextFormatter for text parts.
-    /// Spec: spec/specs/voice30-clause-tokenization.md
+    /// Tokenizes generationMask into segments using TextFormatter for text parts.
     /// Priority: var type check > text content check
     /// </summary>
     public class PhraseTokenizer
@@ -46,7 +45,7 @@ namespace MelraVik.Play.Helpers
         /// - Text parts: split by ITextFormatter.GetClausesFromText() (for abbreviations, numbers)
         /// - Variables: wrapped as single chunks {varName}
         /// 
-        /// VOICE-30 AC: Each clause is trimmed, variables are standalone chunks.
+        /// Each clause is trimmed, variables are standalone chunks.
         /// </summary>
         public List<TokenizedChunk> Tokenize(string generationMask,
                                              Dictionary<string, string> variables = null,
