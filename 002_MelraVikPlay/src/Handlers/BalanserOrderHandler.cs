@@ -93,14 +93,14 @@ namespace MelraVik.Play.Handlers
 
                             if (kitchenOrder == null)
                             {
-                                ib.Debug($"[BalanserOrderHandler] Kitchen order {action.Id} not found, event={action.EventType}");
+                                Log.Debug($"[BalanserOrderHandler] Kitchen order {action.Id} not found, event={action.EventType}");
                                 continue;
                             }
                             // Repeated now that the kitchen order is found; its result is ignored.
                             TryPrepareSounds(_balanserConfig, nameof(BalanserOrderHandler), kitchenOrder.Id, EntityType.KitchenOrder, out _);
 
                             await Task.Delay(_delay, token);
-                            ib.Info(" [BalanserOrderHandler] Checking balancer notifications");
+                            Log.Info(" [BalanserOrderHandler] Checking balancer notifications");
 
                             // Fetched again after the delay, so the status below is the one
                             // current after the wait, and an order removed in the meantime is
@@ -109,7 +109,7 @@ namespace MelraVik.Play.Handlers
 
                             if (kitchenOrder == null)
                             {
-                                ib.Debug($"[BalanserOrderHandler] Kitchen order {action.Id} not found after delay, event={action.EventType}");
+                                Log.Debug($"[BalanserOrderHandler] Kitchen order {action.Id} not found after delay, event={action.EventType}");
                                 continue;
                             }
 
@@ -120,14 +120,14 @@ namespace MelraVik.Play.Handlers
                             {
                                 if (kitchenOrder.BaseOrderId == Guid.Empty)
                                 {
-                                    ib.Debug($"[BalanserOrderHandler] Kitchen order {kitchenOrder.Id} has empty BaseOrderId (another terminal group), skipped");
+                                    Log.Debug($"[BalanserOrderHandler] Kitchen order {kitchenOrder.Id} has empty BaseOrderId (another terminal group), skipped");
                                     continue;
                                 }
-                                ib.Warn($"[BalanserOrderHandler] Base order not found for ID: {kitchenOrder.BaseOrderId}");
+                                Log.Warn($"[BalanserOrderHandler] Base order not found for ID: {kitchenOrder.BaseOrderId}");
                                 continue;
                             }
 
-                            ib.Info($"[BalanserOrderHandler] Overall order status {baseOrder.Status}");
+                            Log.Info($"[BalanserOrderHandler] Overall order status {baseOrder.Status}");
 
                             // For a deleted base order, caches are cleared by number and id and
                             // nothing is played.
@@ -142,7 +142,7 @@ namespace MelraVik.Play.Handlers
                             var status = GetStatusForKitchenOrder(kitchenOrder.ProcessingStatus);
 
                             var hasChages = false;
-                            ib.Info($"[BalanserOrderHandler] {kitchenOrder.Id} {status}");
+                            Log.Info($"[BalanserOrderHandler] {kitchenOrder.Id} {status}");
 
                             // Created records the first status without sound, so the first
                             // announcement comes from a later Updated that changes it. Other event
@@ -168,7 +168,7 @@ namespace MelraVik.Play.Handlers
                         }
                         catch (Exception ex)
                         {
-                            ib.Error($"[BalanserOrderHandler] Error for kitchen order {action.Id}", ex);
+                            Log.Error($"[BalanserOrderHandler] Error for kitchen order {action.Id}", ex);
                         }
                     }
                 }
@@ -219,7 +219,7 @@ namespace MelraVik.Play.Handlers
 
             if (snapshot.Status != status)
             {
-                ib.Info($"[BalanserOrderHandler] Balancer order status changed from {snapshot} to {status}");
+                Log.Info($"[BalanserOrderHandler] Balancer order status changed from {snapshot} to {status}");
                 StoreSnapshot(orderId, status);
                 hasChages = true;
 
@@ -241,7 +241,7 @@ namespace MelraVik.Play.Handlers
         /// </summary>
         private void HandleBalanserOrderStatus(PluginConfig currentConfig, BalanserStatus status, int orderNumber, Guid entityId, object entity, bool isDeliveryVoicedSeparately)
         {
-            ib.Info("HandleBalanserOrderStatus");
+            Log.Info("HandleBalanserOrderStatus");
             if (PluginConfigManager.Current.Versions is MelraVik.Common.Models.Configs.V1 versionedCfgBal)
             {
                 if (!versionedCfgBal.BalanserConfig.IsEnable)
@@ -252,16 +252,16 @@ namespace MelraVik.Play.Handlers
 
                 if (balanserConfig != null)
                 {
-                    ib.Debug(JsonConvert.SerializeObject(balanserConfig) ?? "");
+                    Log.Debug(JsonConvert.SerializeObject(balanserConfig) ?? "");
                 }
                 if (soundConfig == null)
                 {
-                    ib.Info($"[BalanserOrderHandler] Handler not configured");
+                    Log.Info($"[BalanserOrderHandler] Handler not configured");
                     return;
                 }
 
-                ib.Debug(JsonConvert.SerializeObject(soundConfig) ?? "");
-                ib.Info($"[BalanserOrderHandler] BalanserConfig {status} {soundConfig?.Sounds.FirstOrDefault(x => x.IsEnable)?.Path}");
+                Log.Debug(JsonConvert.SerializeObject(soundConfig) ?? "");
+                Log.Info($"[BalanserOrderHandler] BalanserConfig {status} {soundConfig?.Sounds.FirstOrDefault(x => x.IsEnable)?.Path}");
                 ProcessNotificationSound(soundConfig, orderNumber, entityId, entity);
 
                 // For a delivery order voiced by the delivery handler, only the id caches are
@@ -271,7 +271,7 @@ namespace MelraVik.Play.Handlers
                 {
                     if (isDeliveryVoicedSeparately)
                     {
-                        ib.Info($"[BalanserOrderHandler] Order #{orderNumber} is a delivery order, cache by number is kept for DeliveryOrderHandler");
+                        Log.Info($"[BalanserOrderHandler] Order #{orderNumber} is a delivery order, cache by number is kept for DeliveryOrderHandler");
                         CleanupOrderSounds(entityId, null, EntityType.KitchenOrder);
                     }
                     else

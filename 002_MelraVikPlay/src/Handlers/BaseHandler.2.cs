@@ -41,7 +41,7 @@ namespace MelraVik.Play.Handlers
         /// Whether registration with Arrivals has succeeded.
         /// </summary>
         public static bool ArrivalsRegistered { get; set; }
-        protected readonly IPluginLogger he;
+        protected readonly IPluginLogger Log;
 
         /// <summary>How long a per-order temp audio file lives before being deleted.</summary>
         private const int TempFileCleanupDelaySeconds = 10;
@@ -63,9 +63,9 @@ namespace MelraVik.Play.Handlers
             _parts = settings.DelimiterCount;
             _soundManager = soundManager;
             _ttsRouter = ttsRouter;
-            _variableHelper = new VariablesHelper(null, null, null, he);
+            _variableHelper = new VariablesHelper(null, null, null, Log);
             // A null logger is replaced by an Info-level PluginLogger.
-            he = log ?? new PluginLogger(Interfaces.LogLevel.Info);
+            Log = log ?? new PluginLogger(Interfaces.LogLevel.Info);
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace MelraVik.Play.Handlers
                 ? $", additionalEntityId={additionalEntityId.Value}"
                 : "";
 
-            he.Info($"{typeStr}[BaseHandler] CleanupOrderSounds: entityId={entityId}, orderNumber={orderNumber}{additionalStr}");
+            Log.Info($"{typeStr}[BaseHandler] CleanupOrderSounds: entityId={entityId}, orderNumber={orderNumber}{additionalStr}");
 
             _soundManager.RemoveOrder(entityId);
             // The number cache is touched only for positive numbers, so 0 and null skip it.
@@ -168,7 +168,7 @@ namespace MelraVik.Play.Handlers
                     var order = PluginContext.Operations.TryGetOrderById(orderId);
                     if (order == null)
                     {
-                        he.Warn($"[BaseHandler] Order not found for ID {orderId}");
+                        Log.Warn($"[BaseHandler] Order not found for ID {orderId}");
                         return;
                     }
                     entity = order;
@@ -180,7 +180,7 @@ namespace MelraVik.Play.Handlers
                     var kitchenOrder = PluginContext.Operations.TryGetKitchenOrderById(orderId);
                     if (kitchenOrder == null)
                     {
-                        he.Warn($"[BaseHandler] Kitchen order not found for ID {orderId}");
+                        Log.Warn($"[BaseHandler] Kitchen order not found for ID {orderId}");
                         return;
                     }
                     entity = kitchenOrder;
@@ -192,7 +192,7 @@ namespace MelraVik.Play.Handlers
                     var deliveryOrder = PluginContext.Operations.TryGetDeliveryOrderById(orderId);
                     if (deliveryOrder == null)
                     {
-                        he.Warn($"[BaseHandler] Delivery order not found for ID {orderId}");
+                        Log.Warn($"[BaseHandler] Delivery order not found for ID {orderId}");
                         return;
                     }
                     entity = deliveryOrder;
@@ -204,7 +204,7 @@ namespace MelraVik.Play.Handlers
                     var reserve = PluginContext.Operations.TryGetReserveById(orderId);
                     if (reserve == null)
                     {
-                        he.Warn($"[BaseHandler] Reserve not found for ID {orderId}");
+                        Log.Warn($"[BaseHandler] Reserve not found for ID {orderId}");
                         return;
                     }
                     entity = reserve;
@@ -215,12 +215,12 @@ namespace MelraVik.Play.Handlers
                     break;
 
                 default:
-                    he.Warn($"[BaseHandler] Unknown order type: '{type}' for ID {orderId}");
+                    Log.Warn($"[BaseHandler] Unknown order type: '{type}' for ID {orderId}");
                     return;
             }
             // Start asynchronous preparation
             Task.Run(() => _ttsRouter.PreGenerateSoundsAsync(_parts, entityId, number, entity, type))
-                .ContinueWith(t => he.Error("[BaseHandler] PreGenerateSoundsAsync failed: " + t.Exception?.GetBaseException().Message),
+                .ContinueWith(t => Log.Error("[BaseHandler] PreGenerateSoundsAsync failed: " + t.Exception?.GetBaseException().Message),
                     TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously);
         }
 
@@ -240,7 +240,7 @@ namespace MelraVik.Play.Handlers
             var isEnableProp = typeof(TConfig).GetProperty("IsEnable");
             if (isEnableProp != null && !(bool)isEnableProp.GetValue(config))
             {
-                he.Info($"[{handlerName}] Notifications disabled in config");
+                Log.Info($"[{handlerName}] Notifications disabled in config");
                 return false;
             }
 
@@ -266,7 +266,7 @@ namespace MelraVik.Play.Handlers
         {
             // Callers do not wait. Faults are logged rather than rethrown.
             ProcessNotificationSoundAsync(notificationConfig, orderNumber, entityId, entity, sourceEntity)
-                .ContinueWith(t => he.Error("[BaseHandler] ProcessNotificationSoundAsync failed: " + t.Exception?.GetBaseException().Message),
+                .ContinueWith(t => Log.Error("[BaseHandler] ProcessNotificationSoundAsync failed: " + t.Exception?.GetBaseException().Message),
                     TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously);
         }
 
@@ -275,7 +275,7 @@ namespace MelraVik.Play.Handlers
         /// </summary>
         public async Task ProcessNotificationSoundAsync(SoundConfig notificationConfig, int orderNumber, Guid entityId, object entity, object sourceEntity = null)
         {
-            he.Info(JsonConvert.SerializeObject(notificationConfig));
+            Log.Info(JsonConvert.SerializeObject(notificationConfig));
 
             // Speech mode alone is enough to continue, even when IsEnable is false.
             if (!notificationConfig.IsEnable && !notificationConfig.EnableSpeakMode)
@@ -283,7 +283,7 @@ namespace MelraVik.Play.Handlers
                 return;
             }
 
-            he.Info("ProcessNotificationSound");
+            Log.Info("ProcessNotificationSound");
 
             var arrivalsContext = ArrivalsOrderContextBuilder.Build(entity);
 
@@ -293,12 +293,12 @@ namespace MelraVik.Play.Handlers
                 // cannot be played.
                 if (string.IsNullOrWhiteSpace(notificationConfig.DeviceName) && !_useDefaultDevice)
                 {
-                    he.Warn("Playback disabled for default device, device not specified in settings");
+                    Log.Warn("Playback disabled for default device, device not specified in settings");
                     return;
                 }
 
                 var orderNumberSpeech = OrderNumberTextResolver.Resolve(
-                    entity, orderNumber, notificationConfig, ArrivalsService, he, sourceEntity);
+                    entity, orderNumber, notificationConfig, ArrivalsService, Log, sourceEntity);
 
                 var (spokenText, speech) = await GetEventSpeechAsync(
                         notificationConfig, entityId, entity, orderNumber, orderNumberSpeech)
@@ -307,7 +307,7 @@ namespace MelraVik.Play.Handlers
                 // either.
                 if (speech == null || speech.Length == 0)
                 {
-                    he.Error("[BaseHandler] Audio was not received, phrase is not played: '" + spokenText + "'");
+                    Log.Error("[BaseHandler] Audio was not received, phrase is not played: '" + spokenText + "'");
                     return;
                 }
 
@@ -339,7 +339,7 @@ namespace MelraVik.Play.Handlers
                 // With no enabled sound file, nothing plays and there is no fallback.
                 if (!string.IsNullOrEmpty(soundPath))
                 {
-                    he.Info("For " + notificationConfig.Name + " Sound notification " + soundPath);
+                    Log.Info("For " + notificationConfig.Name + " Sound notification " + soundPath);
                     await PlayOnDevicesAsync(orderNumber, speechBytes: null, soundPath, notificationConfig, arrivalsContext)
                         .ConfigureAwait(false);
                 }
@@ -413,7 +413,7 @@ namespace MelraVik.Play.Handlers
             var result = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
             var speechByNumber = new Dictionary<OrderNumberSpeech, byte[]>();
             var numbersByDevice = OrderNumberTextResolver.ResolveByArrivalsDevice(
-                entity, orderNumber, notificationConfig, ArrivalsService, he, sourceEntity);
+                entity, orderNumber, notificationConfig, ArrivalsService, Log, sourceEntity);
 
             foreach (var screenNumber in numbersByDevice)
             {
@@ -443,7 +443,7 @@ namespace MelraVik.Play.Handlers
                 // speechBytes when there is no entry.
                 if (speech == null)
                 {
-                    he.Error("[BaseHandler] Audio with order number '" + screenNumber.Value.Text +
+                    Log.Error("[BaseHandler] Audio with order number '" + screenNumber.Value.Text +
                              "' was not received for device " + screenNumber.Key +
                              ", the phrase with '" + orderNumberSpeech.Text + "' is played there");
                     continue;
@@ -510,7 +510,7 @@ namespace MelraVik.Play.Handlers
                 // screen accepted the sound and every non-null result asked for the fallback.
                 if (ShouldPlayLocally(arrivalsResults, localDevices.Count > 0))
                 {
-                    he.Warn("[BaseHandler] No Arrivals screen accepted the sound - playing on local speaker");
+                    Log.Warn("[BaseHandler] No Arrivals screen accepted the sound - playing on local speaker");
                     if (speechBytes != null)
                         Speak(orderNumber, speechBytes, config?.DeviceName, localFallback: true);
                     else
@@ -573,7 +573,7 @@ namespace MelraVik.Play.Handlers
             {
                 var service = ArrivalsService;
                 var display = OrderNumberTextResolver.FindBoundDisplay(
-                    device, service, he, out var fromService);
+                    device, service, Log, out var fromService);
                 if (display == null)
                     return true;
 
@@ -589,14 +589,14 @@ namespace MelraVik.Play.Handlers
                     return true;
 
                 var why = reason == null ? string.Empty : "; saved display filter: " + reason;
-                he.Info("[BaseHandler] Device '" + device.DeviceName + "' skipped - order is not shown " +
+                Log.Info("[BaseHandler] Device '" + device.DeviceName + "' skipped - order is not shown " +
                         "on the bound Arrivals display " +
                         $"'{device.RefDisplayHash}', order {orderNumber}{why}");
                 return false;
             }
             catch (Exception ex)
             {
-                he.Error("[BaseHandler] Visibility check on the bound Arrivals display '" +
+                Log.Error("[BaseHandler] Visibility check on the bound Arrivals display '" +
                          device.RefDisplayHash + "' failed, " +
                          $"order {orderNumber} is played on device '{device.DeviceName}': {ex.Message}",
                     ex);
@@ -653,13 +653,13 @@ namespace MelraVik.Play.Handlers
         /// </summary>
         private void Notify(int orderNumber, string path, string deviceName = null, bool localFallback = false)
         {
-            he.Info("Attempting to play sound " + path + " on " + DescribePlaybackTarget(deviceName, localFallback));
+            Log.Info("Attempting to play sound " + path + " on " + DescribePlaybackTarget(deviceName, localFallback));
 
             // With no device name, playback depends on UseDefaultDevice. When it is off, nothing
             // is queued.
             if (string.IsNullOrWhiteSpace(deviceName) && !_useDefaultDevice)
             {
-                he.Error(
+                Log.Error(
                     "Playback disabled for default device UseDefaultDevice, device not specified in settings");
                 return;
             }
@@ -683,7 +683,7 @@ namespace MelraVik.Play.Handlers
             // Empty audio is skipped with a warning and nothing is queued.
             if (speak == null || speak.Length == 0)
             {
-                he.Warn($"Empty audio file for order {orderNumber} on device {deviceName}");
+                Log.Warn($"Empty audio file for order {orderNumber} on device {deviceName}");
                 return;
             }
 
@@ -691,12 +691,12 @@ namespace MelraVik.Play.Handlers
             {
                 _player.Enqueue(orderNumber, soundPath: null, speechBytes: speak, deviceName,
                     delayMilliseconds: 0, fallbackToDefaultWhenDeviceNotFound: _useDefaultDevice);
-                he.Info(
+                Log.Info(
                     $"Audio for order {orderNumber} successfully queued on {DescribePlaybackTarget(deviceName, localFallback)}");
             }
             catch (Exception ex)
             {
-                he.Error($"Error playing audio for order {orderNumber} on device {deviceName}: {ex}");
+                Log.Error($"Error playing audio for order {orderNumber} on device {deviceName}: {ex}");
             }
         }
 
@@ -767,7 +767,7 @@ namespace MelraVik.Play.Handlers
                 variableValues["order_number"] = orderNumber.ToString();
             }
 
-            he?.Info($"[BaseHandler] BuildVariableValues: type={typeName}, order_number={orderNumber}");
+            Log?.Info($"[BaseHandler] BuildVariableValues: type={typeName}, order_number={orderNumber}");
 
             return variableValues;
         }
@@ -820,7 +820,7 @@ namespace MelraVik.Play.Handlers
                 var route = directDevice
                     ? $"deviceId {config.DeviceId}"
                     : $"handler {deviceHash}";
-                he.Warn($"[BaseHandler] Arrivals is not registered (_registeredArrivalsDevice=false, {route}) - local fallback will be used");
+                Log.Warn($"[BaseHandler] Arrivals is not registered (_registeredArrivalsDevice=false, {route}) - local fallback will be used");
                 return result;
             }
 
@@ -850,7 +850,7 @@ namespace MelraVik.Play.Handlers
                         .ConfigureAwait(false);
                     if (!visible)
                     {
-                        he.Info($"[BaseHandler] Arrivals screen skipped (deviceId {config.DeviceId}) - order is not shown on the Arrivals screen");
+                        Log.Info($"[BaseHandler] Arrivals screen skipped (deviceId {config.DeviceId}) - order is not shown on the Arrivals screen");
                         // The order is not on this screen. This result declines the fallback, so
                         // ShouldPlayLocally does not play locally on this device's account.
                         return nonAgentResult;
@@ -872,13 +872,13 @@ namespace MelraVik.Play.Handlers
                     : $"handler {deviceHash.Value}";
 
                 if (playResult.PlayedOnArrivals)
-                    he.Info($"[BaseHandler] Arrivals accepted the sound ({target}, displays={playResult.PlayedDisplaysCount}); screen playback is not confirmed by Arrivals");
+                    Log.Info($"[BaseHandler] Arrivals accepted the sound ({target}, displays={playResult.PlayedDisplaysCount}); screen playback is not confirmed by Arrivals");
                 else if (playResult.ArrivalsNotRegistered)
-                    he.Debug($"[BaseHandler] Arrivals is not registered ({target}) - local speaker");
+                    Log.Debug($"[BaseHandler] Arrivals is not registered ({target}) - local speaker");
                 else if (playResult.FallbackToLocal)
-                    he.Warn($"[BaseHandler] Arrivals did not accept the sound ({target}) - falling back to local speaker");
+                    Log.Warn($"[BaseHandler] Arrivals did not accept the sound ({target}) - falling back to local speaker");
                 else
-                    he.Warn($"[BaseHandler] Arrivals did not accept the sound ({target}) - local fallback skipped (timeout or screen handled)");
+                    Log.Warn($"[BaseHandler] Arrivals did not accept the sound ({target}) - local fallback skipped (timeout or screen handled)");
 
                 return playResult;
             }
@@ -918,7 +918,7 @@ namespace MelraVik.Play.Handlers
                 }
                 catch (Exception ex)
                 {
-                    he.Warn($"Failed to delete temp file {filePath}: {ex.Message}");
+                    Log.Warn($"Failed to delete temp file {filePath}: {ex.Message}");
                 }
             });
         }

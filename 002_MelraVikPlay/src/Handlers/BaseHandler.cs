@@ -53,7 +53,7 @@ namespace MelraVik.Play.Handlers
         /// Delimiter count from settings, passed unchanged to PreGenerateSoundsAsync.
         /// </summary>
         protected readonly int _parts;
-        protected readonly IPluginLogger ib;
+        protected readonly IPluginLogger Log;
         /// <summary>
         /// Optional; when null, StartPlayOnWebKds returns a completed task and no WebKDS screen is
         /// called.
@@ -116,10 +116,10 @@ namespace MelraVik.Play.Handlers
             _parts = settings.DelimiterCount;
             _soundManager = soundManager;
             _ttsRouter = ttsRouter;
-            _variableHelper = new VariablesHelper(null, null, null, this.ib);
+            _variableHelper = new VariablesHelper(null, null, null, Log);
             // Without a passed logger an Info-level PluginLogger is created, so the logging field
             // is set once construction ends.
-            ib = log ?? new PluginLogger(LogLevel.Info);
+            Log = log ?? new PluginLogger(LogLevel.Info);
         }
 
         public void Dispose()
@@ -145,7 +145,7 @@ namespace MelraVik.Play.Handlers
             var additionalLabel = additionalEntityId.HasValue && additionalEntityId.Value != Guid.Empty
                 ? $", additionalEntityId={additionalEntityId.Value}"
                 : "";
-            ib.Info($"{typeLabel}[BaseHandler] CleanupOrderSounds: entityId={entityId}, orderNumber={orderNumber}{additionalLabel}");
+            Log.Info($"{typeLabel}[BaseHandler] CleanupOrderSounds: entityId={entityId}, orderNumber={orderNumber}{additionalLabel}");
 
             // Order of removal: sound manager by entity id, then the router's number cache only
             // for a positive number (null or 0 skips it), then the router's entity cache.
@@ -215,7 +215,7 @@ namespace MelraVik.Play.Handlers
                         var order = PluginContext.Operations.TryGetOrderById(orderId);
                         if (order is null)
                         {
-                            ib.Warn($"[BaseHandler] Order not found for ID {orderId}");
+                            Log.Warn($"[BaseHandler] Order not found for ID {orderId}");
                             return;
                         }
                         entity = order;
@@ -228,7 +228,7 @@ namespace MelraVik.Play.Handlers
                         var kitchenOrder = PluginContext.Operations.TryGetKitchenOrderById(orderId);
                         if (kitchenOrder is null)
                         {
-                            ib.Warn($"[BaseHandler] Kitchen order not found for ID {orderId}");
+                            Log.Warn($"[BaseHandler] Kitchen order not found for ID {orderId}");
                             return;
                         }
                         entity = kitchenOrder;
@@ -241,14 +241,14 @@ namespace MelraVik.Play.Handlers
                         var deliveryOrder = PluginContext.Operations.TryGetDeliveryOrderById(orderId);
                         if (deliveryOrder is null)
                         {
-                            ib.Warn($"[BaseHandler] Delivery order not found for ID {orderId}");
+                            Log.Warn($"[BaseHandler] Delivery order not found for ID {orderId}");
                             return;
                         }
                         // Завершённая/неактуальная доставка: её заранее не озвучиваем.
                         if (MelraVik.Play.Helpers.DeliveryOrderRules.IsPreGenerationSkipped(deliveryOrder.DeliveryStatus)
                             || deliveryOrder.Status == OrderStatus.Deleted)
                         {
-                            ib.Info($"[BaseHandler] Delivery order #{deliveryOrder.Number} is finished ({deliveryOrder.DeliveryStatus}, order {deliveryOrder.Status}), pre-generation skipped");
+                            Log.Info($"[BaseHandler] Delivery order #{deliveryOrder.Number} is finished ({deliveryOrder.DeliveryStatus}, order {deliveryOrder.Status}), pre-generation skipped");
                             return;
                         }
                         entity = deliveryOrder;
@@ -261,7 +261,7 @@ namespace MelraVik.Play.Handlers
                         var reserve = PluginContext.Operations.TryGetReserveById(orderId);
                         if (reserve is null)
                         {
-                            ib.Warn($"[BaseHandler] Reserve not found for ID {orderId}");
+                            Log.Warn($"[BaseHandler] Reserve not found for ID {orderId}");
                             return;
                         }
                         entity = reserve;
@@ -271,7 +271,7 @@ namespace MelraVik.Play.Handlers
                         break;
                     }
                 default:
-                    ib.Warn($"[BaseHandler] Unknown order type: '{type}' for ID {orderId}");
+                    Log.Warn($"[BaseHandler] Unknown order type: '{type}' for ID {orderId}");
                     return;
             }
 
@@ -280,7 +280,7 @@ namespace MelraVik.Play.Handlers
             // Pre-generation runs on the thread pool and is not awaited: this method returns at
             // once and a fault is only logged by the OnlyOnFaulted continuation.
             Task.Run(() => _ttsRouter.PreGenerateSoundsAsync(partsSnapshot, entityIdCaptured, numberCaptured, entityCaptured, typeCaptured)).ContinueWith(
-                t => ib.Error($"[BaseHandler] PreGenerateSoundsAsync failed: {t.Exception?.GetBaseException().Message}"),
+                t => Log.Error($"[BaseHandler] PreGenerateSoundsAsync failed: {t.Exception?.GetBaseException().Message}"),
                 TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
         }
 
@@ -301,7 +301,7 @@ namespace MelraVik.Play.Handlers
             var isEnableProp = typeof(TConfig).GetProperty("IsEnable");
             if (isEnableProp != null && !(bool)isEnableProp.GetValue(config))
             {
-                ib.Info($"[{handlerName}] Notifications disabled in config");
+                Log.Info($"[{handlerName}] Notifications disabled in config");
                 return false;
             }
 
@@ -326,14 +326,14 @@ namespace MelraVik.Play.Handlers
             // Fire-and-forget wrapper: the caller does not wait for synthesis or playback, and
             // only a fault is logged.
             ProcessNotificationSoundAsync(notificationConfig, orderNumber, entityId, entity, sourceEntity).ContinueWith(
-                t => ib.Error($"[BaseHandler] ProcessNotificationSoundAsync failed: {t.Exception?.GetBaseException().Message}"),
+                t => Log.Error($"[BaseHandler] ProcessNotificationSoundAsync failed: {t.Exception?.GetBaseException().Message}"),
                 TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
         }
 
         public async Task ProcessNotificationSoundAsync(SoundConfig notificationConfig, int orderNumber, Guid entityId, object entity, object sourceEntity = null)
         {
             // Debug log of the whole config serialized as JSON.
-            ib.Debug(JsonConvert.SerializeObject(notificationConfig));
+            Log.Debug(JsonConvert.SerializeObject(notificationConfig));
 
             // Skipped only when both sound-file mode and speak mode are off; when both are on,
             // speak mode is used.
@@ -342,7 +342,7 @@ namespace MelraVik.Play.Handlers
                 return;
             }
 
-            ib.Info("ProcessNotificationSound");
+            Log.Info("ProcessNotificationSound");
 
             // Built once per event and shared by the visibility checks and by every Arrivals and
             // WebKDS call.
@@ -354,14 +354,14 @@ namespace MelraVik.Play.Handlers
                 // at all, not even on Arrivals or WebKDS devices.
                 if (string.IsNullOrWhiteSpace(notificationConfig.DeviceName) && !_useDefaultDevice)
                 {
-                    ib.Warn("Playback disabled for default device, device not specified in settings");
+                    Log.Warn("Playback disabled for default device, device not specified in settings");
                     return;
                 }
 
                 // Text for {order_number} in the main variant; GetEventSpeechAsync puts it into
                 // the template before any other variable.
                 var orderNumberSpeech = OrderNumberTextResolver.Resolve(
-                    entity, orderNumber, notificationConfig, ArrivalsService, ib, sourceEntity);
+                    entity, orderNumber, notificationConfig, ArrivalsService, Log, sourceEntity);
                 var (spokenText, speech) = await GetEventSpeechAsync(
                     notificationConfig, entityId, entity, orderNumber, orderNumberSpeech).ConfigureAwait(false);
 
@@ -390,8 +390,8 @@ namespace MelraVik.Play.Handlers
                 }
                 else
                 {
-                    ib.Error($"[BaseHandler] Audio was not received, phrase is not played: order {orderNumber}, textLength={spokenText?.Length ?? 0}");
-                    ib.Debug($"[BaseHandler] Phrase not played: '{spokenText}'");
+                    Log.Error($"[BaseHandler] Audio was not received, phrase is not played: order {orderNumber}, textLength={spokenText?.Length ?? 0}");
+                    Log.Debug($"[BaseHandler] Phrase not played: '{spokenText}'");
                 }
             }
             else
@@ -402,7 +402,7 @@ namespace MelraVik.Play.Handlers
                 // plays nothing.
                 if (!string.IsNullOrEmpty(sound))
                 {
-                    ib.Info($"For {notificationConfig.Name} Sound notification {sound}");
+                    Log.Info($"For {notificationConfig.Name} Sound notification {sound}");
                     var skippedDevices = await GetSkippedBoundDevicesAsync(
                         notificationConfig, arrivalsContext, orderNumber).ConfigureAwait(false);
                     // No speech and no per-device map, so every device gets the same file.
@@ -496,7 +496,7 @@ namespace MelraVik.Play.Handlers
             var speechByNumber = new Dictionary<OrderNumberSpeech, byte[]>();
             var devices = OrderNumberTextResolver.GetPlaybackDevices(notificationConfig);
             foreach (var screenNumber in OrderNumberTextResolver.ResolveByArrivalsDevice(
-                entity, orderNumber, notificationConfig, ArrivalsService, ib, sourceEntity))
+                entity, orderNumber, notificationConfig, ArrivalsService, Log, sourceEntity))
             {
                 // Основной вариант уже синтезирован; экран, пропускаемый всеми выбранными
                 // устройствами, не требует ни синтеза, ни добавления текста в список.
@@ -516,7 +516,7 @@ namespace MelraVik.Play.Handlers
                 }
                 if (speech == null)
                 {
-                    ib.Error($"[BaseHandler] Audio with order number '{screenNumber.Value.Text}' was not received for device {screenNumber.Key}, the phrase with '{orderNumberSpeech.Text}' is played there");
+                    Log.Error($"[BaseHandler] Audio with order number '{screenNumber.Value.Text}' was not received for device {screenNumber.Key}, the phrase with '{orderNumberSpeech.Text}' is played there");
                     continue;
                 }
                 result[screenNumber.Key] = speech;
@@ -603,7 +603,7 @@ namespace MelraVik.Play.Handlers
                 // locally. The fallback uses the main audio on config.DeviceName.
                 if (ShouldPlayLocally(results, localDevices.Count > 0))
                 {
-                    ib.Warn("[BaseHandler] No Arrivals screen accepted the sound - playing on local speaker");
+                    Log.Warn("[BaseHandler] No Arrivals screen accepted the sound - playing on local speaker");
                     if (speechBytes != null) Speak(orderNumber, speechBytes, config?.DeviceName, localFallback: true);
                     else Notify(orderNumber, Path(), config?.DeviceName, localFallback: true);
                 }
@@ -638,7 +638,7 @@ namespace MelraVik.Play.Handlers
             // task, so the caller's cleanup continuation runs at once.
             if (webKdsService == null || handlerId == null || !webKdsService.IsPlaySoundAvailable(handlerId.Value))
             {
-                ib.Debug($"[BaseHandler] WebKDS screens are not called: service={webKdsService != null}, handler={handlerId}");
+                Log.Debug($"[BaseHandler] WebKDS screens are not called: service={webKdsService != null}, handler={handlerId}");
                 return Task.CompletedTask;
             }
 
@@ -647,7 +647,7 @@ namespace MelraVik.Play.Handlers
             var soundPath = getSoundPath();
             if (string.IsNullOrEmpty(soundPath))
             {
-                ib.Debug($"[BaseHandler] WebKDS screens are not called: no sound file (handler {handlerId})");
+                Log.Debug($"[BaseHandler] WebKDS screens are not called: no sound file (handler {handlerId})");
                 return Task.CompletedTask;
             }
 
@@ -661,7 +661,7 @@ namespace MelraVik.Play.Handlers
                 }
                 catch (Exception ex)
                 {
-                    ib.Error($"[BaseHandler] Sending the sound to WebKDS screens failed (handler {handlerId}): {ex.Message}", ex);
+                    Log.Error($"[BaseHandler] Sending the sound to WebKDS screens failed (handler {handlerId}): {ex.Message}", ex);
                 }
             });
         }
@@ -712,7 +712,7 @@ namespace MelraVik.Play.Handlers
                 // A device with no binding plays. When FindBoundDisplay reports intentRead,
                 // visibility is evaluated locally from the binding and gives a reason for the log;
                 // otherwise the Arrivals service is asked by display hash, without a reason.
-                var binding = OrderNumberTextResolver.FindBoundDisplay(device, arrivalsService, ib, out var intentRead);
+                var binding = OrderNumberTextResolver.FindBoundDisplay(device, arrivalsService, Log, out var intentRead);
                 if (binding is null)
                     return true;
                 string reason = null;
@@ -723,14 +723,14 @@ namespace MelraVik.Play.Handlers
                 if (visible)
                     return true;
                 var reasonText = reason == null ? string.Empty : $"; saved display filter: {reason}";
-                ib.Info($"[BaseHandler] Device '{device.DeviceName}' skipped - order is not shown on the bound Arrivals display " +
+                Log.Info($"[BaseHandler] Device '{device.DeviceName}' skipped - order is not shown on the bound Arrivals display " +
                         $"'{device.RefDisplayHash}', order {orderNumber}{reasonText}");
                 return false;
             }
             catch (Exception ex)
             {
                 // Arrivals недоступен - играем на устройство, как без проверки.
-                ib.Error($"[BaseHandler] Visibility check on the bound Arrivals display '{device.RefDisplayHash}' failed, " +
+                Log.Error($"[BaseHandler] Visibility check on the bound Arrivals display '{device.RefDisplayHash}' failed, " +
                          $"order {orderNumber} is played on device '{device.DeviceName}': {ex.Message}", ex);
                 return true;
             }
@@ -808,10 +808,10 @@ namespace MelraVik.Play.Handlers
         /// </summary>
         private void Notify(int orderNumber, string path, string deviceName = null, bool localFallback = false)
         {
-            ib.Info($"Attempting to play sound {path} on {DescribePlaybackTarget(deviceName, localFallback)}");
+            Log.Info($"Attempting to play sound {path} on {DescribePlaybackTarget(deviceName, localFallback)}");
             if (string.IsNullOrWhiteSpace(deviceName) && !_useDefaultDevice)
             {
-                ib.Error($"Playback disabled for default device UseDefaultDevice, device not specified in settings");
+                Log.Error($"Playback disabled for default device UseDefaultDevice, device not specified in settings");
                 return;
             }
             _player.Enqueue(orderNumber, path, null, deviceName, 0, _useDefaultDevice);
@@ -831,18 +831,18 @@ namespace MelraVik.Play.Handlers
         {
             if (speak == null || speak.Length == 0)
             {
-                ib.Warn($"Empty audio file for order {orderNumber} on device {deviceName}");
+                Log.Warn($"Empty audio file for order {orderNumber} on device {deviceName}");
                 return;
             }
 
             try
             {
                 _player.Enqueue(orderNumber, null, speak, deviceName, 0, _useDefaultDevice);
-                ib.Info($"Audio for order {orderNumber} successfully queued on {DescribePlaybackTarget(deviceName, localFallback)}");
+                Log.Info($"Audio for order {orderNumber} successfully queued on {DescribePlaybackTarget(deviceName, localFallback)}");
             }
             catch (Exception ex)
             {
-                ib.Error($"Error playing audio for order {orderNumber} on device {deviceName}: {ex}");
+                Log.Error($"Error playing audio for order {orderNumber} on device {deviceName}: {ex}");
             }
         }
 
@@ -894,7 +894,7 @@ namespace MelraVik.Play.Handlers
             if (!result.ContainsKey("order_number"))
                 result["order_number"] = orderNumber.ToString();
 
-            ib?.Info($"[BaseHandler] BuildVariableValues: type={entityTypeName}, order_number={orderNumber}");
+            Log?.Info($"[BaseHandler] BuildVariableValues: type={entityTypeName}, order_number={orderNumber}");
             return result;
         }
 
@@ -927,7 +927,7 @@ namespace MelraVik.Play.Handlers
                 var reason = isGuestOfDevice
                     ? $"deviceId {config.DeviceId}"
                     : $"handler {guestHandlerId}";
-                ib.Warn($"[BaseHandler] Arrivals is not registered (_registeredArrivalsDevice=false, {reason}) - local fallback will be used");
+                Log.Warn($"[BaseHandler] Arrivals is not registered (_registeredArrivalsDevice=false, {reason}) - local fallback will be used");
                 return result;
             }
 
@@ -952,7 +952,7 @@ namespace MelraVik.Play.Handlers
                     // here.
                     if (!await service.IsOrderVisibleOnDeviceAsync(config.DeviceId, arrivalsContext).ConfigureAwait(false))
                     {
-                        ib.Info($"[BaseHandler] Arrivals screen skipped (deviceId {config.DeviceId}) - order is not shown on the Arrivals screen");
+                        Log.Info($"[BaseHandler] Arrivals screen skipped (deviceId {config.DeviceId}) - order is not shown on the Arrivals screen");
                         return localResult;
                     }
                 }
@@ -979,19 +979,19 @@ namespace MelraVik.Play.Handlers
                 // decides the caller's fallback.
                 if (playResult.PlayedOnArrivals)
                 {
-                    ib.Info($"[BaseHandler] Arrivals accepted the sound ({label}, displays={playResult.PlayedDisplaysCount}); screen playback is not confirmed by Arrivals");
+                    Log.Info($"[BaseHandler] Arrivals accepted the sound ({label}, displays={playResult.PlayedDisplaysCount}); screen playback is not confirmed by Arrivals");
                 }
                 else if (playResult.ArrivalsNotRegistered)
                 {
-                    ib.Debug($"[BaseHandler] Arrivals is not registered ({label}) - local speaker");
+                    Log.Debug($"[BaseHandler] Arrivals is not registered ({label}) - local speaker");
                 }
                 else if (playResult.FallbackToLocal)
                 {
-                    ib.Warn($"[BaseHandler] Arrivals did not accept the sound ({label}) - falling back to local speaker");
+                    Log.Warn($"[BaseHandler] Arrivals did not accept the sound ({label}) - falling back to local speaker");
                 }
                 else
                 {
-                    ib.Warn($"[BaseHandler] Arrivals did not accept the sound ({label}) - local fallback skipped (timeout or screen handled)");
+                    Log.Warn($"[BaseHandler] Arrivals did not accept the sound ({label}) - local fallback skipped (timeout or screen handled)");
                 }
                 return playResult;
             }
@@ -1029,7 +1029,7 @@ namespace MelraVik.Play.Handlers
                 }
                 catch (Exception ex)
                 {
-                    ib.Warn($"Failed to delete temp file {filePath}: {ex.Message}");
+                    Log.Warn($"Failed to delete temp file {filePath}: {ex.Message}");
                 }
             });
         }

@@ -25,7 +25,6 @@ namespace MelraVik.Play.Handlers
     /// </summary>
     public class BookingHandler : BaseHandler
     {
-        private IPluginLogger he => ib;
         public enum ReserveChangeType
         {
             ReserveCreated,
@@ -82,7 +81,7 @@ namespace MelraVik.Play.Handlers
             _reserveChanges = reserveOrderChanges;
             _reserveSnapshots = reserveSnapshots;
             _delay = settings.Delay;
-            he.Info($"BookingHandler initialized with delay {_delay}ms");
+            Log.Info($"BookingHandler initialized with delay {_delay}ms");
         }
 
         /// <summary>
@@ -93,16 +92,16 @@ namespace MelraVik.Play.Handlers
         {
             if (cancellationTokenSource == null)
             {
-                he.Warn("[ReserveOrderHandler] cancellationTokenSource == null, handler start cancelled");
+                Log.Warn("[ReserveOrderHandler] cancellationTokenSource == null, handler start cancelled");
                 return;
             }
 
-            he.Info($"[ReserveOrderHandler] Starting booking change processing. Delay={_delay}ms");
+            Log.Info($"[ReserveOrderHandler] Starting booking change processing. Delay={_delay}ms");
             var ct = cancellationTokenSource.Token;
 
             Task.Run(async () =>
             {
-                he.Info("[ReserveOrderHandler] Reserve processing thread started");
+                Log.Info("[ReserveOrderHandler] Reserve processing thread started");
 
                 try
                 {
@@ -114,11 +113,11 @@ namespace MelraVik.Play.Handlers
 
                         if (entityAction == null)
                         {
-                            he.Warn("[ReserveOrderHandler] Received null entityAction, skipping");
+                            Log.Warn("[ReserveOrderHandler] Received null entityAction, skipping");
                             continue;
                         }
 
-                        he.Info($"[ReserveOrderHandler] Action received. ReserveId={entityAction.Id}, IsRestored={entityAction.IsRestored}");
+                        Log.Info($"[ReserveOrderHandler] Action received. ReserveId={entityAction.Id}, IsRestored={entityAction.IsRestored}");
 
                         try
                         {
@@ -128,7 +127,7 @@ namespace MelraVik.Play.Handlers
                             var versions = PluginConfigManager.Current.Versions as MelraVik.Common.Models.Configs.V1;
                             if (versions == null)
                             {
-                                he.Warn("[ReserveOrderHandler] Configuration is not V1, skipping action");
+                                Log.Warn("[ReserveOrderHandler] Configuration is not V1, skipping action");
                                 continue;
                             }
 
@@ -143,16 +142,16 @@ namespace MelraVik.Play.Handlers
                             IReserve reserve = PluginContext.Operations.GetReserveById(entityAction.Id);
                             if (reserve == null)
                             {
-                                he.Warn($"[ReserveOrderHandler] Reserve not found. ReserveId={entityAction.Id}");
+                                Log.Warn($"[ReserveOrderHandler] Reserve not found. ReserveId={entityAction.Id}");
                                 continue;
                             }
 
-                            he.Info(
+                            Log.Info(
                                 $"[ReserveOrderHandler] Reserve retrieved. ReserveId={reserve.Id}, " +
                                 $"IsBanquet={reserve.IsBanquet}, Status={reserve.Status}, CancelReason={reserve.CancelReason}, " +
                                 $"Guests={reserve.GuestsCount}, Start={reserve.EstimatedStartTime:O}, Duration={reserve.Duration}");
 
-                            he.Info($"[ReserveOrderHandler] Delay before reading actual state. Delay={_delay}ms, ReserveId={entityAction.Id}");
+                            Log.Info($"[ReserveOrderHandler] Delay before reading actual state. Delay={_delay}ms, ReserveId={entityAction.Id}");
                             await Task.Delay(_delay, ct);
 
                             // The reserve is read again after the wait, so the changes are worked
@@ -161,7 +160,7 @@ namespace MelraVik.Play.Handlers
                             reserve = PluginContext.Operations.GetReserveById(entityAction.Id);
                             if (reserve == null)
                             {
-                                he.Warn($"[ReserveOrderHandler] Reserve not found after delay. ReserveId={entityAction.Id}");
+                                Log.Warn($"[ReserveOrderHandler] Reserve not found after delay. ReserveId={entityAction.Id}");
                                 continue;
                             }
 
@@ -169,7 +168,7 @@ namespace MelraVik.Play.Handlers
                             Guid linkedOrderId = reserve.Order?.Id ?? Guid.Empty;
                             var orderAfterDelay = PluginContext.Operations.TryGetOrderById(linkedOrderId);
 
-                            he.Info(
+                            Log.Info(
                                 $"[ReserveOrderHandler] Actual state. ReserveId={reserve.Id}, LinkedOrderId={(linkedOrderId == Guid.Empty ? "EMPTY" : linkedOrderId.ToString())}, OrderFound={(orderAfterDelay != null)}, OrderNumber={(orderAfterDelay != null ? orderAfterDelay.Number : 0)}");
 
                             // Restored actions bypass GetCurrentStatus and leave _bookingStore
@@ -179,27 +178,27 @@ namespace MelraVik.Play.Handlers
                             {
                                 if (orderAfterDelay == null)
                                 {
-                                    he.Info($"[ReserveOrderHandler] Restored booking without order. ReserveId={entityAction.Id}");
+                                    Log.Info($"[ReserveOrderHandler] Restored booking without order. ReserveId={entityAction.Id}");
                                     HandleBookingChanges(ReserveChangeType.Restored, 0, reserve.Id, reserve);
                                 }
                                 else
                                 {
-                                    he.Info($"[ReserveOrderHandler] Restored booking for order. ReserveId={entityAction.Id}, OrderNumber={orderAfterDelay.Number}");
+                                    Log.Info($"[ReserveOrderHandler] Restored booking for order. ReserveId={entityAction.Id}, OrderNumber={orderAfterDelay.Number}");
                                     HandleBookingChanges(ReserveChangeType.Restored, orderAfterDelay.Number, reserve.Id, reserve);
                                 }
                                 continue;
                             }
 
-                            he.Info($"[ReserveOrderHandler] Looking for changes. ReserveId={entityAction.Id}");
+                            Log.Info($"[ReserveOrderHandler] Looking for changes. ReserveId={entityAction.Id}");
                             List<ReserveChangeType> reserveChangeResult = GetCurrentStatus(entityAction.Id);
 
                             if (reserveChangeResult == null)
                             {
-                                he.Warn($"[ReserveOrderHandler] GetCurrentStatus returned null. ReserveId={entityAction.Id}");
+                                Log.Warn($"[ReserveOrderHandler] GetCurrentStatus returned null. ReserveId={entityAction.Id}");
                                 continue;
                             }
 
-                            he.Info($"[ReserveOrderHandler] Changes detected: {reserveChangeResult.Count}. ReserveId={entityAction.Id}. Statuses=[{string.Join(", ", reserveChangeResult)}]");
+                            Log.Info($"[ReserveOrderHandler] Changes detected: {reserveChangeResult.Count}. ReserveId={entityAction.Id}. Statuses=[{string.Join(", ", reserveChangeResult)}]");
 
                             foreach (ReserveChangeType status in reserveChangeResult)
                             {
@@ -207,11 +206,11 @@ namespace MelraVik.Play.Handlers
                                 // number.
                                 int orderNumber = orderAfterDelay != null ? orderAfterDelay.Number : 0;
 
-                                he.Info($"[ReserveOrderHandler] Processing change. DeviceType={status}, ReserveId={entityAction.Id}, OrderNumber={orderNumber}");
+                                Log.Info($"[ReserveOrderHandler] Processing change. DeviceType={status}, ReserveId={entityAction.Id}, OrderNumber={orderNumber}");
                                 HandleBookingChanges(status, orderNumber, reserve.Id, reserve);
                             }
 
-                            he.Info($"[ReserveOrderHandler] Action processed successfully. ReserveId={entityAction.Id}");
+                            Log.Info($"[ReserveOrderHandler] Action processed successfully. ReserveId={entityAction.Id}");
                         }
                         catch (OperationCanceledException)
                         {
@@ -219,7 +218,7 @@ namespace MelraVik.Play.Handlers
                         }
                         catch (Exception e)
                         {
-                            he.Error($"[ReserveOrderHandler] Error processing reserve {entityAction.Id}: {e.Message}, ex:{e}");
+                            Log.Error($"[ReserveOrderHandler] Error processing reserve {entityAction.Id}: {e.Message}, ex:{e}");
                         }
                     }
                 }
@@ -227,7 +226,7 @@ namespace MelraVik.Play.Handlers
                 {
                 }
 
-                he.Info("[ReserveOrderHandler] Reserve processing thread finished");
+                Log.Info("[ReserveOrderHandler] Reserve processing thread finished");
             }, ct);
         }
 
@@ -238,7 +237,7 @@ namespace MelraVik.Play.Handlers
         /// </summary>
         private List<ReserveChangeType> GetCurrentStatus(Guid bookingId)
         {
-            he.Info($"Determining status for reserve {bookingId}");
+            Log.Info($"Determining status for reserve {bookingId}");
 
             var reserveStatus = new List<ReserveChangeType>();
             // This is a separate read from the caller's. A booking that vanishes between the two
@@ -247,7 +246,7 @@ namespace MelraVik.Play.Handlers
 
             if (!_bookingStore.TryGetValue(bookingId, out var existingBooking))
             {
-                he.Info($"New booking {bookingId}, type: {(reserve.IsBanquet ? "Banquet" : "Reserve")}");
+                Log.Info($"New booking {bookingId}, type: {(reserve.IsBanquet ? "Banquet" : "Reserve")}");
 
                 _bookingStore[bookingId] = new ReserveInMemory
                 {
@@ -273,7 +272,7 @@ namespace MelraVik.Play.Handlers
                 // creation alert plays for it.
                 if ((reserve.CancelReason != null) || reserve.Status != ReserveStatus.New)
                 {
-                    he.Info($"Reserve {bookingId} is not new (Status: {reserve.Status}, CancelReason: {reserve.CancelReason}), skipping");
+                    Log.Info($"Reserve {bookingId} is not new (Status: {reserve.Status}, CancelReason: {reserve.CancelReason}), skipping");
                     return new List<ReserveChangeType> { ReserveChangeType.NoChanges };
                 }
 
@@ -308,32 +307,32 @@ namespace MelraVik.Play.Handlers
             {
                 // The early returns are checked in order. A close with a known cancel reason wins
                 // over BanquetClosed, and any status return skips every secondary check below.
-                he.Info("Guest did not arrive");
+                Log.Info("Guest did not arrive");
                 return new List<ReserveChangeType> { ReserveChangeType.NoShow };
             }
 
             if (existingBooking.Status != reserve.Status && reserve.Status == ReserveStatus.Closed && reserve.CancelReason == ReserveCancelReason.ClientRefused)
             {
-                he.Info("Client refused");
+                Log.Info("Client refused");
                 return new List<ReserveChangeType> { ReserveChangeType.ClientRefused };
             }
 
             if (existingBooking.Status != reserve.Status && reserve.Status == ReserveStatus.Closed && reserve.CancelReason == ReserveCancelReason.Other)
             {
-                he.Info("Cancelled for other reason");
+                Log.Info("Cancelled for other reason");
                 return new List<ReserveChangeType> { ReserveChangeType.CancelledOthers };
             }
 
             if (existingBooking.Status != reserve.Status && reserve.Status == ReserveStatus.Closed && reserve.IsBanquet)
             {
-                he.Info("Banquet finished");
+                Log.Info("Banquet finished");
                 return new List<ReserveChangeType> { ReserveChangeType.BanquetClosed };
             }
 
             // A move to Started returns BanquetStarted for banquets only.
             if (existingBooking.Status != reserve.Status && reserve.Status == ReserveStatus.Started && reserve.IsBanquet)
             {
-                he.Info("Banquet started");
+                Log.Info("Banquet started");
                 return new List<ReserveChangeType> { ReserveChangeType.BanquetStarted };
             }
 
@@ -341,30 +340,30 @@ namespace MelraVik.Play.Handlers
             // cancel reason reaches this check.
             if (existingBooking.Status != reserve.Status && reserve.Status == ReserveStatus.Closed && reserve.CancelReason == null)
             {
-                he.Info("Guest arrived, reserve closed");
+                Log.Info("Guest arrived, reserve closed");
                 return new List<ReserveChangeType> { ReserveChangeType.ReserveClosed };
             }
 
             // Secondary change checks
-            he.Info($"Comparing changes for reserve {bookingId}");
+            Log.Info($"Comparing changes for reserve {bookingId}");
 
             // From here, matches add to the list. Each one plays its own alert, in this order, for
             // the same action.
             if (existingBooking.EstimatedStartTime != reserve.EstimatedStartTime)
             {
-                he.Info($"Start time changed: {existingBooking.EstimatedStartTime} -> {reserve.EstimatedStartTime}");
+                Log.Info($"Start time changed: {existingBooking.EstimatedStartTime} -> {reserve.EstimatedStartTime}");
                 reserveStatus.Add(ReserveChangeType.TimeChanged);
             }
 
             if (existingBooking.Duration != reserve.Duration)
             {
-                he.Info($"Duration changed: {existingBooking.Duration} -> {reserve.Duration}");
+                Log.Info($"Duration changed: {existingBooking.Duration} -> {reserve.Duration}");
                 reserveStatus.Add(ReserveChangeType.DurationChanged);
             }
 
             if (existingBooking.GuestCount != reserve.GuestsCount)
             {
-                he.Info($"Guest count changed: {existingBooking.GuestCount} -> {reserve.GuestsCount}");
+                Log.Info($"Guest count changed: {existingBooking.GuestCount} -> {reserve.GuestsCount}");
                 reserveStatus.Add(ReserveChangeType.GuestsChanged);
             }
 
@@ -372,7 +371,7 @@ namespace MelraVik.Play.Handlers
             // null-safely.
             if (existingBooking.Client?.Id != reserve.Client?.Id)
             {
-                he.Info($"Client changed: {existingBooking.Client?.Id} -> {reserve.Client?.Id}");
+                Log.Info($"Client changed: {existingBooking.Client?.Id} -> {reserve.Client?.Id}");
                 reserveStatus.Add(ReserveChangeType.ClientChanged);
             }
 
@@ -380,13 +379,13 @@ namespace MelraVik.Play.Handlers
             // change.
             if (existingBooking.Comment != reserve.Comment)
             {
-                he.Info("Comment changed");
+                Log.Info("Comment changed");
                 reserveStatus.Add(ReserveChangeType.CommentChanged);
             }
 
             if (reserve.ShouldRemind && !existingBooking.ShouldRemind)
             {
-                he.Info("Preparation reminder set");
+                Log.Info("Preparation reminder set");
             }
 
             // This fires at most once per booking because the new state sets the flag once the
@@ -395,7 +394,7 @@ namespace MelraVik.Play.Handlers
             // 19:05.
             if (!existingBooking.StartTimeReachedAnnounced && DateTime.Now >= reserve.EstimatedStartTime)
             {
-                he.Info("Reserve start time reached");
+                Log.Info("Reserve start time reached");
                 reserveStatus.Add(ReserveChangeType.StartTimeReached);
             }
 
@@ -404,7 +403,7 @@ namespace MelraVik.Play.Handlers
                 reserve.GuestsComingTime != null ||
                 (existingBooking.Status != reserve.Status && reserve.Status == ReserveStatus.Started))
             {
-                he.Info("Reserve activated (guests arrived)");
+                Log.Info("Reserve activated (guests arrived)");
                 reserveStatus.Add(ReserveChangeType.Activated);
             }
 
@@ -412,7 +411,7 @@ namespace MelraVik.Play.Handlers
             // as BanquetOrderUpdated.
             if (existingBooking.Order == null && reserve.Order != null)
             {
-                he.Info($"Reserve linked to order {reserve.Order.Number}");
+                Log.Info($"Reserve linked to order {reserve.Order.Number}");
                 reserveStatus.Add(ReserveChangeType.BoundToOrder);
             }
 
@@ -420,14 +419,14 @@ namespace MelraVik.Play.Handlers
             // as a change.
             if (reserve.IsBanquet && !existingBooking.Tables.SequenceEqual(reserve.Tables.Select(x => x.Id)))
             {
-                he.Info("Banquet table changed");
+                Log.Info("Banquet table changed");
                 reserveStatus.Add(ReserveChangeType.BanquetTableChanged);
             }
 
             // Reserve table changed (not banquet)
             if (!reserve.IsBanquet && !existingBooking.Tables.SequenceEqual(reserve.Tables.Select(x => x.Id)))
             {
-                he.Info("Reserve table changed");
+                Log.Info("Reserve table changed");
                 reserveStatus.Add(ReserveChangeType.TableChanged);
             }
 
@@ -436,7 +435,7 @@ namespace MelraVik.Play.Handlers
             {
                 if (reserve.Order?.WasPrepaid ?? false)
                 {
-                    he.Info("Banquet prepayment added");
+                    Log.Info("Banquet prepayment added");
                     reserveStatus.Add(ReserveChangeType.BanquetPrepaymentAdded);
                 }
             }
@@ -445,7 +444,7 @@ namespace MelraVik.Play.Handlers
             {
                 if (!(reserve.Order?.WasPrepaid ?? false))
                 {
-                    he.Info("Banquet prepayment changed/refunded");
+                    Log.Info("Banquet prepayment changed/refunded");
                     reserveStatus.Add(ReserveChangeType.BanquetPrepaymentAdjusted);
                 }
             }
@@ -453,7 +452,7 @@ namespace MelraVik.Play.Handlers
             // Banquet order updated (linked order changed)
             if (existingBooking.Order != null && existingBooking.Order?.Id != reserve.Order?.Id)
             {
-                he.Info("Banquet menu updated");
+                Log.Info("Banquet menu updated");
                 reserveStatus.Add(ReserveChangeType.BanquetOrderUpdated);
             }
 
@@ -461,7 +460,7 @@ namespace MelraVik.Play.Handlers
             // gets a null config and plays nothing.
             if (reserveStatus.Count == 0)
             {
-                he.Info($"No changes detected for reserve {bookingId}");
+                Log.Info($"No changes detected for reserve {bookingId}");
                 reserveStatus.Add(ReserveChangeType.NoChanges);
             }
 
@@ -481,18 +480,18 @@ namespace MelraVik.Play.Handlers
                     return;
                 }
 
-                he.Info($"Processing booking change: {status}, order: {orderNumber}, ID: {entityId}");
-                he.Info("ReserveOrderConfig: " + JsonConvert.SerializeObject(_reserveOrderConfig));
+                Log.Info($"Processing booking change: {status}, order: {orderNumber}, ID: {entityId}");
+                Log.Info("ReserveOrderConfig: " + JsonConvert.SerializeObject(_reserveOrderConfig));
 
                 var soundConfig = GetSoundConfigByStatus(status, _reserveOrderConfig);
                 if (soundConfig == null)
                 {
-                    he.Info($"Handler not configured for status {status}");
+                    Log.Info($"Handler not configured for status {status}");
                     return;
                 }
 
-                he.Info("Sound configuration: " + JsonConvert.SerializeObject(soundConfig));
-                he.Info($"ReserveOrderConfig {status} {soundConfig.Sounds.FirstOrDefault(x => x.IsEnable)?.Path}");
+                Log.Info("Sound configuration: " + JsonConvert.SerializeObject(soundConfig));
+                Log.Info($"ReserveOrderConfig {status} {soundConfig.Sounds.FirstOrDefault(x => x.IsEnable)?.Path}");
 
                 ProcessNotificationSound(soundConfig, orderNumber, entityId, entity);
 
@@ -511,7 +510,7 @@ namespace MelraVik.Play.Handlers
                 return;
             }
 
-            he.Warn("Configuration is not V1, skipping processing");
+            Log.Warn("Configuration is not V1, skipping processing");
         }
 
         /// <summary>
@@ -520,7 +519,7 @@ namespace MelraVik.Play.Handlers
         /// </summary>
         private SoundConfig GetSoundConfigByStatus(ReserveChangeType status, ReserveOrderConfig reserveOrderConfig)
         {
-            he.Info($"Getting sound configuration for status {status}");
+            Log.Info($"Getting sound configuration for status {status}");
 
             switch (status)
             {
@@ -577,7 +576,7 @@ namespace MelraVik.Play.Handlers
                 case ReserveChangeType.ReserveClosed:
                     return reserveOrderConfig.ReserveClosed;
                 default:
-                    he.Warn($"Unknown booking status: {status}");
+                    Log.Warn($"Unknown booking status: {status}");
                     return null;
             }
         }
@@ -588,12 +587,12 @@ namespace MelraVik.Play.Handlers
         /// </summary>
         private void DetectChanges(Guid orderId, ReserveStatus status, out bool hasChanges)
         {
-            he.Info($"DetectChanges for order {orderId}, status: {status}");
+            Log.Info($"DetectChanges for order {orderId}, status: {status}");
             hasChanges = false;
 
             if (!_reserveSnapshots.TryGetValue(orderId, out var snapshot))
             {
-                he.Info($"New snapshot created for order {orderId}");
+                Log.Info($"New snapshot created for order {orderId}");
                 StoreSnapshot(orderId, status);
                 hasChanges = true;
                 return;
@@ -601,18 +600,18 @@ namespace MelraVik.Play.Handlers
 
             if (snapshot.Status != status)
             {
-                he.Info($"Booking status changed for order {orderId} from {snapshot.Status} to {status}");
+                Log.Info($"Booking status changed for order {orderId} from {snapshot.Status} to {status}");
                 StoreSnapshot(orderId, status);
                 hasChanges = true;
                 return;
             }
 
-            he.Info($"Order {orderId} status unchanged: {status}");
+            Log.Info($"Order {orderId} status unchanged: {status}");
         }
 
         private void StoreSnapshot(Guid orderId, ReserveStatus status)
         {
-            he.Info($"Saving snapshot for order {orderId}, status: {status}");
+            Log.Info($"Saving snapshot for order {orderId}, status: {status}");
 
             _reserveSnapshots[orderId] = new ReserveOrderSnapshot
             {
@@ -625,7 +624,7 @@ namespace MelraVik.Play.Handlers
         /// </summary>
         public void Add(Brarovo.Front.Api.MelraVik.EntityAction entityAction)
         {
-            he.Info($"Adding action for reserve {entityAction.Id} to processing queue");
+            Log.Info($"Adding action for reserve {entityAction.Id} to processing queue");
             _reserveChanges.Add(entityAction);
         }
     }

@@ -108,11 +108,11 @@ namespace MelraVik.Play.Handlers
                     seeded++;
                 }
 
-                ib.Info($"[DeliveryOrderHandler] SeedExistingOrders: {seeded} delivery snapshots stored");
+                Log.Info($"[DeliveryOrderHandler] SeedExistingOrders: {seeded} delivery snapshots stored");
             }
             catch (Exception ex)
             {
-                ib.Error("[DeliveryOrderHandler] SeedExistingOrders error", ex);
+                Log.Error("[DeliveryOrderHandler] SeedExistingOrders error", ex);
             }
         }
 
@@ -155,7 +155,7 @@ namespace MelraVik.Play.Handlers
                             var deliveryOrder = PluginContext.Operations.TryGetDeliveryOrderById(deliveryOrderChange.Id);
                             if (deliveryOrder == null)
                             {
-                                ib.Warn($"[DeliveryOrderHandler] Delivery order not found for ID: {deliveryOrderChange.Id}, event={deliveryOrderChange.EventType}");
+                                Log.Warn($"[DeliveryOrderHandler] Delivery order not found for ID: {deliveryOrderChange.Id}, event={deliveryOrderChange.EventType}");
                                 continue;
                             }
 
@@ -172,11 +172,11 @@ namespace MelraVik.Play.Handlers
                                 // Уже озвученную отмену пропускаем.
                                 if (DeliveryOrderRules.IsCancellationAlreadyVoiced(alreadyNotified, prevStatus))
                                 {
-                                    ib.Info($"[DeliveryOrderHandler] Order #{deliveryOrder.Number} ({deliveryOrder.Id}) cancellation already voiced, duplicate event skipped");
+                                    Log.Info($"[DeliveryOrderHandler] Order #{deliveryOrder.Number} ({deliveryOrder.Id}) cancellation already voiced, duplicate event skipped");
                                     continue;
                                 }
 
-                                ib.Info($"[DeliveryOrderHandler] Order {deliveryOrder.Id} cancelled, sending notification");
+                                Log.Info($"[DeliveryOrderHandler] Order {deliveryOrder.Id} cancelled, sending notification");
                                 _deletedOrders[deliveryOrder.Id] = true;
                                 // Storing Cancelled before playing makes a later event for this
                                 // order find Cancelled as its previous status.
@@ -239,7 +239,7 @@ namespace MelraVik.Play.Handlers
                         }
                         catch (Exception ex)
                         {
-                            ib.Error($"[DeliveryOrderHandler] Error for order {deliveryOrderChange.Id}", ex);
+                            Log.Error($"[DeliveryOrderHandler] Error for order {deliveryOrderChange.Id}", ex);
                         }
                     }
                 }
@@ -260,7 +260,7 @@ namespace MelraVik.Play.Handlers
             if (IsNumberUsedByOtherActiveDelivery(deliveryOrder))
             {
                 // Номер занят другой активной доставкой: кэш по номеру сохраняем, удаляем только звуки по нашему id.
-                ib.Info($"[DeliveryOrderHandler] Order #{deliveryOrder.Number} ({deliveryOrder.Id}): number is used by another active delivery, cache by number is kept");
+                Log.Info($"[DeliveryOrderHandler] Order #{deliveryOrder.Number} ({deliveryOrder.Id}): number is used by another active delivery, cache by number is kept");
                 CleanupOrderSounds(deliveryOrder.Id, null, EntityType.Delivery);
             }
             else
@@ -294,14 +294,14 @@ namespace MelraVik.Play.Handlers
                 if (copy == null)
                     return changes;
 
-                ib.Info($"[DeliveryOrderHandler] Order #{deliveryOrder.Number} ({deliveryOrder.Id}) storned to copy {copy.Id}, cancellation is voiced by the copy");
+                Log.Info($"[DeliveryOrderHandler] Order #{deliveryOrder.Number} ({deliveryOrder.Id}) storned to copy {copy.Id}, cancellation is voiced by the copy");
                 // Every change is suppressed, not just the cancellation, because the copy takes
                 // over announcing this order.
                 return new List<DeliveryChangesStatus>();
             }
             catch (Exception ex) 
             {
-                ib.Error($"[DeliveryOrderHandler] Order #{deliveryOrder.Number}: failed to look up storno copy", ex);
+                Log.Error($"[DeliveryOrderHandler] Order #{deliveryOrder.Number}: failed to look up storno copy", ex);
                 // If the lookup fails, the cancellation is voiced anyway rather than lost.
                 return changes;
             }
@@ -320,7 +320,7 @@ namespace MelraVik.Play.Handlers
             }
             catch (Exception ex)
             {
-                ib.Error($"[DeliveryOrderHandler] Order #{deliveryOrder.Number}: failed to check other deliveries with the same number", ex);
+                Log.Error($"[DeliveryOrderHandler] Order #{deliveryOrder.Number}: failed to check other deliveries with the same number", ex);
                 return false;
             }
         }
@@ -335,7 +335,7 @@ namespace MelraVik.Play.Handlers
             if (soundConfig == null || (!soundConfig.IsEnable && !soundConfig.EnableSpeakMode))
                 return;
 
-            ib.Info($"[DeliveryOrderHandler] Order #{deliveryOrder.Number} status={change}");
+            Log.Info($"[DeliveryOrderHandler] Order #{deliveryOrder.Number} status={change}");
 
             try
             {
@@ -349,7 +349,7 @@ namespace MelraVik.Play.Handlers
             }
             catch (Exception ex)
             {
-                ib.Error($"[DeliveryOrderHandler] Order #{deliveryOrder.Number}: failed to voice {change}", ex);
+                Log.Error($"[DeliveryOrderHandler] Order #{deliveryOrder.Number}: failed to voice {change}", ex);
             }
         }
 
@@ -386,7 +386,7 @@ namespace MelraVik.Play.Handlers
                 // Any status without a case, such as PickupNew, is logged and returns null, so it
                 // stays silent.
                 default:
-                    ib.Info($"[DeliveryOrderHandler]GetSoundConfigByStatus did not find configuration for status: {status}");
+                    Log.Info($"[DeliveryOrderHandler]GetSoundConfigByStatus did not find configuration for status: {status}");
                     return null;
             }
         }
@@ -417,7 +417,7 @@ namespace MelraVik.Play.Handlers
                 {
                     var copyStatus = GetDeliveryStatus(deliveryOrder, deliveryOrder.Status, DeliveryChangesStatus.New, isPickup);
                     StoreSnapshot(deliveryOrder.Id, copyStatus, cookingFinish, parsedCookingFinish, deliveryOrder.Courier);
-                    ib.Info($"[DeliveryOrderHandler] Order #{deliveryOrder.Number} ({deliveryOrder.Id}) is a storno copy of {deliveryOrder.StornedOrderId}, initial status {copyStatus} is not voiced");
+                    Log.Info($"[DeliveryOrderHandler] Order #{deliveryOrder.Number} ({deliveryOrder.Id}) is a storno copy of {deliveryOrder.StornedOrderId}, initial status {copyStatus} is not voiced");
                     return new List<DeliveryChangesStatus>();
                 }
 
@@ -444,7 +444,7 @@ namespace MelraVik.Play.Handlers
             if (changes.Count == 0)
                 return changes;
 
-            ib.Info($"[DeliveryOrderHandler] Order #{deliveryOrder.Number} status: {prev.Status} -> {string.Join(", ", changes)}");
+            Log.Info($"[DeliveryOrderHandler] Order #{deliveryOrder.Number} status: {prev.Status} -> {string.Join(", ", changes)}");
 
             return changes;
         }
@@ -506,7 +506,7 @@ namespace MelraVik.Play.Handlers
 
             if (isPickup && DeliveryOrderRules.IsSkippedForPickup(order.DeliveryStatus))
             {
-                ib.Info($"[GetDeliveryStatus] Order ID: {order.Id}, {order.DeliveryStatus} delivery status for pickup, returning {prevStatus}");
+                Log.Info($"[GetDeliveryStatus] Order ID: {order.Id}, {order.DeliveryStatus} delivery status for pickup, returning {prevStatus}");
                 return prevStatus;
             }
 
@@ -527,13 +527,13 @@ namespace MelraVik.Play.Handlers
                         // The rule may map Packed to another status when the restaurant's packing
                         // setting is off. Only that substitution is logged.
                         if (packed != DeliveryChangesStatus.Packed)
-                            ib.Info($"[GetDeliveryStatus] Order ID: {order.Id}, Packed delivery status with packing disabled, returning {packed}");
+                            Log.Info($"[GetDeliveryStatus] Order ID: {order.Id}, Packed delivery status with packing disabled, returning {packed}");
 
                         return packed;
                     }
                 case Brarovo.Front.Api.Data.Brd.DeliveryStatus.WaitingForCourier: return DeliveryChangesStatus.DeliveryStatusWaiting;
                 case Brarovo.Front.Api.Data.Brd.DeliveryStatus.OnWay:
-                    ib.Info($"[GetDeliveryStatus] Order ID: {order.Id}, Delivery status OnWay");
+                    Log.Info($"[GetDeliveryStatus] Order ID: {order.Id}, Delivery status OnWay");
                     return DeliveryChangesStatus.DeliveryStatusOnWay;
                 case Brarovo.Front.Api.Data.Brd.DeliveryStatus.Delivered: return DeliveryChangesStatus.DeliveryStatusDelivered;
                 case Brarovo.Front.Api.Data.Brd.DeliveryStatus.Closed: return DeliveryChangesStatus.DeliveryStatusClosed;
@@ -549,7 +549,7 @@ namespace MelraVik.Play.Handlers
         /// </summary>
         private void StoreSnapshot(Guid orderId, DeliveryChangesStatus deliveryStatus, DateTime cookingCompletedTime, DateTime? orderCookingFinishTime, IUser courier)
         {
-            ib.Info($"StoreSnapshot");
+            Log.Info($"StoreSnapshot");
             _orderDeliverySnapshots[orderId] = new DeliverySnapshot
             {
                 Status = deliveryStatus,

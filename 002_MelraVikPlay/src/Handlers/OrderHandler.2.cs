@@ -62,7 +62,7 @@ namespace MelraVik.Play.Handlers
             {
                 // Failures are logged and swallowed, so startup carries on with whatever ids were
                 // added before the error.
-                he.Error("[OrderHandler] SeedExistingOrders error: " + ex.Message);
+                Log.Error("[OrderHandler] SeedExistingOrders error: " + ex.Message);
             }
         }
 
@@ -103,9 +103,9 @@ namespace MelraVik.Play.Handlers
                             // 🔹 Удаление
                             if (entity?.Status == OrderStatus.Deleted)
                             {
-                                he.Info($"Deleted order {orderId} ");
+                                Log.Info($"Deleted order {orderId} ");
                                 if (_deletedOrders.TryAdd(orderId, false))
-                                    he.Info($"Not yet notified that order {orderId} is deleted ");
+                                    Log.Info($"Not yet notified that order {orderId} is deleted ");
 
                                  // cleanup happens after kitchen removes the card (see block below)
                             }
@@ -113,10 +113,10 @@ namespace MelraVik.Play.Handlers
                             // 🔹 Закрытие
                             if (entity?.Status == OrderStatus.Closed)
                             {
-                                he.Info($"Closed order {orderId} ");
+                                Log.Info($"Closed order {orderId} ");
                                 if (_closedOrders.TryAdd(orderId, true))
                                 {
-                                    he.Info($"Not yet notified that order {orderId} is closed — sending OrderClosed notification");
+                                    Log.Info($"Not yet notified that order {orderId} is closed — sending OrderClosed notification");
 
                                     var closeVersion = PluginConfigManager.Current?.Versions as V1;
                                     if (closeVersion?.KitchenOrderConfig?.OrderClosed != null)
@@ -151,7 +151,7 @@ namespace MelraVik.Play.Handlers
                         catch (OperationCanceledException) { throw; }
                         catch (Exception ex)
                         {
-                            he.Error($"Error in HandleOrderChanges: {ex.ToString()}");
+                            Log.Error($"Error in HandleOrderChanges: {ex.ToString()}");
                         }
                     }
                 }

@@ -25,7 +25,6 @@ namespace MelraVik.Play.Handlers
 {
    public class OrderHandler : BaseHandler
    {
-     private IPluginLogger Log => ib;
      /// <summary>
      /// Queue of changed order IDs; the loop in HandleOrderChanges blocks on it until an item
      /// arrives or the token is cancelled.
