@@ -51,7 +51,7 @@ namespace MelraVik.Play.Helpers
             using (var reader = new BinaryReader(fileStream))
             {
                 // 44 bytes is the smallest canonical PCM WAV header.
-                if (fileStream.Length < 44)
+                if (fileStream.Length < AudioHelper.WavHeaderSize)
                 {
                     return null;
                 }

@@ -795,8 +795,8 @@ namespace MelraVik.Play.Helpers
                     {
                         var wav = wavChunks[i];
                         var hdr = wav.Length >= 4 ? System.Text.Encoding.ASCII.GetString(wav, 0, 4) : "?";
-                        var dataSize = wav.Length >= 44 ? BitConverter.ToInt32(wav, 40) : 0;
-                        _log.Debug($"[PhraseGenerator]   merge chunk #{chunkDiagIdx}: text='{TruncateText(chunks[i].Text, 60)}', {wav.Length} bytes, header={hdr}, headerDataSize={dataSize}, actualDataSize={wav.Length - 44}, pauseAfter={chunks[i].PauseAfterMs}ms");
+                        var dataSize = wav.Length >= AudioHelper.WavHeaderSize ? BitConverter.ToInt32(wav, 40) : 0;
+                        _log.Debug($"[PhraseGenerator]   merge chunk #{chunkDiagIdx}: text='{TruncateText(chunks[i].Text, 60)}', {wav.Length} bytes, header={hdr}, headerDataSize={dataSize}, actualDataSize={wav.Length - AudioHelper.WavHeaderSize}, pauseAfter={chunks[i].PauseAfterMs}ms");
                         chunkDiagIdx++;
                     }
                     
@@ -815,7 +815,7 @@ namespace MelraVik.Play.Helpers
             swMerge.Stop();
 
             // Anything shorter than a 44-byte WAV header is treated as an empty result.
-            if (completeWav == null || completeWav.Length < 44)
+            if (completeWav == null || completeWav.Length < AudioHelper.WavHeaderSize)
             {
                 _log?.Warn("[PhraseGenerator] Merge result is empty");
                 return (null, null, new List<string>());

@@ -20,6 +20,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using MelraVik.Common.Models;
+using MelraVik.Play.Helpers;
 using MelraVik.Play.Models;
 using MelraVik.Play.Interfaces;
 using Newtonsoft.Json;
@@ -285,12 +286,12 @@ namespace MelraVik.Play.Infrastructure
                                         // 44-byte header, where the data size sits at byte 40.
                                         // Files with extra chunks log mismatched sizes, but
                                         // nothing here rejects them.
-                                        if (wavBytes.Length >= 44)
+                                        if (wavBytes.Length >= AudioHelper.WavHeaderSize)
                                         {
                                             var riff = Encoding.ASCII.GetString(wavBytes, 0, 4);
                                             var wave = Encoding.ASCII.GetString(wavBytes, 8, 4);
                                             var dataSizeFromHeader = BitConverter.ToInt32(wavBytes, 40);
-                                            var actualDataSize = wavBytes.Length - 44;
+                                            var actualDataSize = wavBytes.Length - AudioHelper.WavHeaderSize;
                                             _log.Debug("[MelraVikGenerator] WAV '" + TruncateText(kvp.Key, 60) + "': header=" + riff + "/" + wave + ", headerDataSize=" + dataSizeFromHeader + ", actualDataSize=" + actualDataSize + ", totalSize=" + wavBytes.Length);
                                         }
                                     }

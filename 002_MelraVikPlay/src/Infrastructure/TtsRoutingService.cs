@@ -838,7 +838,7 @@ namespace MelraVik.Play.Infrastructure
 
                 // Anything shorter than the 44-byte canonical WAV header counts as an empty result
                 // and is neither cached nor returned.
-                if (wavBytes == null || wavBytes.Length < 44)
+                if (wavBytes == null || wavBytes.Length < AudioHelper.WavHeaderSize)
                 {
                     _log?.Error($"[TtsRoutingService] Generator: PhraseGenerator returned empty result (in {sw.ElapsedMilliseconds}ms) for entityId={entityId}");
                     return null;
