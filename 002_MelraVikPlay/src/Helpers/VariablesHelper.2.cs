@@ -242,7 +242,7 @@ namespace MelraVik.Play.Helpers
                                 var nameValue = nameProp.GetValue(item);
                                 if (nameValue != null) result.Add(nameValue.ToString());
                             }
-                            else if (item != null)
+                            else
                             {
                                 result.Add(item.ToString());
                             }

@@ -221,8 +221,7 @@ namespace MelraVik.Play.Helpers
                             }
                             else
                             {
-                                if (item != null)
-                                    list.Add(item.ToString());
+                                list.Add(item.ToString());
                             }
                         }
                         return string.Join(", ", list);
