@@ -142,13 +142,19 @@ namespace MelraVik.Tests
         }
 
         [Fact]
-        public void NewDeliveryOrder_PlaysNewDeliverOrder()
+        public void NewDeliveryOrder_PlaysNewDeliverOrder_AndAChangeWhileUnconfirmedPlaysUnconfirmed()
         {
             _config.DeliveryOrderConfig.IsEnable = true;
             _config.DeliveryOrderConfig.NewDeliverOrder = Sound();
-            FrontHost.DeliveryOrders.Add(new DeliveryOrder { Number = 9, DeliveryStatus = DeliveryStatus.New });
+            _config.DeliveryOrderConfig.DeliveryStatusUnconfirmed = Sound();
+            var order = new DeliveryOrder { Number = 9, DeliveryStatus = DeliveryStatus.New };
+            FrontHost.DeliveryOrders.Add(order);
 
             Assert.Single(WaitForWavs(1));
+
+            FrontHost.DeliveryOrders.Update(new DeliveryOrder { Id = order.Id, Number = 9, DeliveryStatus = DeliveryStatus.Unconfirmed });
+            Assert.Equal(2, WaitForWavs(2).Length);
+            Assert.Contains("Order #9 status: New -> Unconfirmed", Log);
         }
 
         [Fact]

@@ -515,6 +515,7 @@ namespace MelraVik.Play.Handlers
                 // Only the initial state differs between pickup and delivery. The later states map
                 // to the same values.
                 case Brarovo.Front.Api.Data.Brd.DeliveryStatus.None: return isPickup ? DeliveryChangesStatus.PickupNew : DeliveryChangesStatus.New;
+                case Brarovo.Front.Api.Data.Brd.DeliveryStatus.Unconfirmed: return DeliveryChangesStatus.Unconfirmed;
                 case Brarovo.Front.Api.Data.Brd.DeliveryStatus.Confirmed: return DeliveryChangesStatus.Confirmed;
                 case Brarovo.Front.Api.Data.Brd.DeliveryStatus.Cooking: return DeliveryChangesStatus.Cooking;
                 case Brarovo.Front.Api.Data.Brd.DeliveryStatus.Prepared: return DeliveryChangesStatus.Prepared;

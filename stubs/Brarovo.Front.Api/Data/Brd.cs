@@ -27,6 +27,7 @@ namespace Brarovo.Front.Api.Data.Brd
     public enum DeliveryStatus
     {
         None,
+        Unconfirmed,
         New,
         Confirmed,
         Cooking,

@@ -338,6 +338,7 @@ namespace Brarovo.Front.Api.MelraVik
             return order.DeliveryStatus switch
             {
                 DeliveryStatus.New => isPickup ? DeliveryChangesStatus.PickupNew : DeliveryChangesStatus.New,
+                DeliveryStatus.Unconfirmed => DeliveryChangesStatus.DeliveryUnconfirmed,
                 DeliveryStatus.Confirmed => DeliveryChangesStatus.Confirmed,
                 DeliveryStatus.Cooked => DeliveryChangesStatus.Cooking,
                 DeliveryStatus.Prepared => DeliveryChangesStatus.Prepared,
