@@ -171,8 +171,8 @@ namespace MelraVik.Play.Helpers
 
 		private SoundConfig CreateSoundConfig(EventDescription evt, string deviceName)
 		{
-			// IsEnable is true when either FileUrl or the mask is non-blank. Only a non-blank FileUrl adds a sound entry, resolved to a
-			// local file name under filePath.
+			// IsEnable is true when either FileUrl or the mask is non-blank. Only a non-blank
+			// FileUrl adds a sound entry, resolved to a local file name under filePath.
 			var sound = new SoundConfig
 			{
 				Name = evt.Name,
